@@ -1,0 +1,15 @@
+namespace SolneRel.Pro.Core.Investigation;
+
+public enum OpenMode {
+  None,
+  GuiOnly,
+  AfterCli
+}
+
+/// <summary>
+/// Arguments passed to the GUI process.
+/// </summary>
+public static class GuiArguments {
+  public const string Pipeline = "--uvp-pipeline";
+  public const string Open = "--uvp-open";
+}

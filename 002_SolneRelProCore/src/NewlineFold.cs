@@ -1,0 +1,6 @@
+namespace SolneRel.Pro.Core;
+
+/// <summary>
+/// Which newline forms are folded.
+/// </summary>
+public enum NewlineFold { None, CrLf, Cr }

@@ -1,0 +1,10 @@
+namespace SolneRel.Pro.Core.Pbf;
+
+/// <summary>
+/// Kind of a PBF blob.
+/// </summary>
+internal enum PbfBlobKind {
+  Header,
+  Data,
+  Other
+}
