@@ -5,7 +5,7 @@
  */
 namespace SolneRel.Pro.App;
 
-public static class ProApp
+public static partial class ProApp
 {
     /// <summary>起動時の引数（ファイル、--uvp-open、--uvp-pipeline）。</summary>
     public static string[]? LaunchFileArgs { get; set; }
