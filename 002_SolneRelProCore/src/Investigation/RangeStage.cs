@@ -4,7 +4,7 @@ namespace SolneRel.Pro.Core.Investigation;
 /// Marks a section boundary in the pipeline, with a cap on its line count.
 /// </summary>
 /// <param name="MaxLines">Per-section cumulative cap.</param>
-public sealed record RangeStage(int MaxLines = DefaultMaxLines) : PipelineStage
+public sealed record RangeStage(int MaxLines = RangeStage.DefaultMaxLines) : PipelineStage
 {
     /// <summary>Default per-section cumulative cap.</summary>
     public const int DefaultMaxLines = 100000;

@@ -8,8 +8,6 @@
  */
 using System.Text;
 using System.Text.Json.Nodes;
-using SolneRel.Core.Runer;
-using SolneRel.Pro.Core.UwVanish;
 
 namespace SolneRel.Pro.Core.Mcp
 {

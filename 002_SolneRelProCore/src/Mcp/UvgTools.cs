@@ -90,11 +90,12 @@ public sealed class UvgTools
             ? UvgSandbox.RealPath(Path.GetFullPath(samplesFolder))
             : null;
         _maxHits = maxHits > 0 ? maxHits : DefaultMaxHits;
+        Tools = BuildTools(_limits);
     }
 
-    public IReadOnlyList<McpTool> Tools { get; } = BuildTools();
+    public IReadOnlyList<McpTool> Tools { get; }
 
-    static IReadOnlyList<McpTool> BuildTools()
+    static IReadOnlyList<McpTool> BuildTools(UvgLimits limits)
     {
         static JsonObject Str(string d) => new()
         {
@@ -209,8 +210,8 @@ public sealed class UvgTools
                     ["stages"] = Stages("順に当てる段。例 [{\"grep\":\" 503 \"},{\"grep\":\"retry\",\"ignoreCase\":true},{\"head\":20}]"),
                     ["context"] = Integer($"当たった行の前後 N 行も返す（0〜{MaxContext}。range のブロックには付かない）", 0),
                     ["mask"] = Mask(),
-                    ["limit"] = Integer($"返す最大行数（0 なら行を返さず件数だけ。既定 {{_limits.MaxLines:N0}}・上限 {{_limits.MaxLines:N0}}）"),
-                    ["maxBytes"] = Integer($"返す本文の最大バイト数（既定 {{_limits.MaxBytes:N0}}・上限 {{_limits.MaxBytes:N0}}。足りないときは nextCursor で続きを取る）", 1024),
+                    ["limit"] = Integer($"返す最大行数（0 なら行を返さず件数だけ。既定 {limits.MaxLines:N0}・上限 {limits.MaxLines:N0}）"),
+                    ["maxBytes"] = Integer($"返す本文の最大バイト数（既定 {limits.MaxBytes:N0}・上限 {limits.MaxBytes:N0}。足りないときは nextCursor で続きを取る）", 1024),
                     ["offset"] = Integer("先頭から何件を飛ばすか（既定 0。続きは nextCursor を uvg_next に渡す。nextOffset を offset に入れても同じ）", 0),
                 }, "source", "stages"), true),
 
@@ -393,10 +394,10 @@ public sealed class UvgTools
                 if (regex)
                     CheckRegex(stage, "grep", pattern);
                 stages.Add(new GrepStage(pattern,
-                    ignoreCase: stage.Bool("ignoreCase"),
-                    regex: regex,
-                    wholeWord: stage.Bool("word"),
-                    invert: stage.Bool("invert")));
+                    IgnoreCase: stage.Bool("ignoreCase"),
+                    Regex: regex,
+                    Word: stage.Bool("word"),
+                    Invert: stage.Bool("invert")));
             }
             else
             {
@@ -612,7 +613,7 @@ public sealed class UvgTools
         bool governed = false;
         foreach (var root in roots)
             governed |= !Collect(root, found, sample: false, offset + MaxSources);
-        if (_samples != null && !a.Has("folder"))
+        if (_samples != null && a.Str("folder") is not { Length: > 0 })
             Collect(_samples, found, sample: true, int.MaxValue);
         // Working folders before samples.
         var working = new List<(string, bool)>();
@@ -787,7 +788,8 @@ public sealed class UvgTools
         item["filesReturned"] = returned;
         item["filesTruncated"] = filesTrimmed;
         item["files"] = files;
-        item["stale"] = anyNewer ? true : anyUnchecked ? null : false;
+        // Without readable metadata nothing was checked, which is not "fresh".
+        item["stale"] = anyNewer ? true : anyUnchecked || sidecar == null ? null : false;
         if (!anyNewer && anyUnchecked)
             item["staleNote"] = "元ファイルが許可フォルダの外にあるので、.uwvz より新しいかは調べていません";
         return (item, returned, filesTrimmed);
@@ -866,7 +868,9 @@ public sealed class UvgTools
             if (!_sandbox.Roots.Any(root => UvgSandbox.IsUnder(real, root))
                 && (note == null || !UvgSandbox.IsUnder(real, note)))
                 return null;
-            return File.Exists(real) && File.GetLastWriteTimeUtc(real) > uwvzTimeUtc;
+            if (!File.Exists(real))
+                return null;
+            return File.GetLastWriteTimeUtc(real) > uwvzTimeUtc;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException
             or NotSupportedException)
@@ -928,6 +932,8 @@ public sealed class UvgTools
                     {
                         if (budget.Take(TransformText(t, ref mask), emitted == 0, countLine: false) is { } tk)
                             taken.Add(tk);
+                        else if (emitted == 0)
+                            taken.Add(("", true));
                         else
                         {
                             whole = false;
@@ -1302,7 +1308,7 @@ public sealed class UvgTools
                     ("offset", (long)(offset + items.Count)));
             }
             result2["resultStatus"] = truncated ? "searchTruncated"
-                : byValue.Count > ranking.Count ? "topOnly" : "complete";
+                : offset + items.Count < byValue.Count ? "topOnly" : "complete";
             result2["outputTruncated"] = vTrim || fTrim;
             if (vTrim)
                 result2["outputNote"] = $"値が長いので、上位 {items.Count} 件までを返しました（バイト数の上限 {_limits.MaxBytes}）。key で値を短く取り出してください";
