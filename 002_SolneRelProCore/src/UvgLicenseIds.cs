@@ -49,9 +49,15 @@ public static class UvgLicenseIds
     public const string WrongProductStatus = "wrong_product";
 
     /// <summary>
-    /// The server address the refresh code gives its client whenever ClientFactory is unset.
+    /// The server address the refresh code gives its client whenever ClientFactory is unset. The
+    /// environment variable <see cref="ServerVariable"/>, when set, names another server (the
+    /// local stand-in in stubs/ where the real one can't be reached).
     /// </summary>
-    public static string BaseUrl => "https://api.polar.sh";
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable(ServerVariable) is { Length: > 0 } url ? url : "https://api.polar.sh";
+
+    /// <summary>ライセンスサーバーの差し替え先を入れる環境変数。</summary>
+    public const string ServerVariable = "UVG_LICENSE_SERVER";
 
     /// <summary>View と Edit Upgrade は Polar の別商品。ベネフィット id は商品ごとに異なる。</summary>
     public static readonly string[] ViewBenefitIds =
