@@ -36,6 +36,7 @@ public sealed class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        ProApp.StartLicense();
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = new Views.MainWindow();
         base.OnFrameworkInitializationCompleted();

@@ -27,6 +27,7 @@ public static class Program
     public static int Main(string[] args)
     {
         string? arg1 = args.Length > 0 ? args[0] : null;
+        SolneRel.Pro.Core.LicenseText.English = !Japanese;
         if (!StartsScreen(arg1))
         {
             return arg1 switch

@@ -13,8 +13,12 @@ using SolneRel.Core.Cli;
 
 namespace SolneRel.Pro.Core.Investigation;
 
-/// <summary>CLI dispatch environment. The GUI wpf host fills StdOut/StdErr from its own
-/// AttachConsole setup; LaunchGui opens the viewer. Tests use in-memory streams and a LaunchGui stub.</summary>
+/// <summary>
+/// P1-10: gathered-once, testable front-end context for <see cref="CliRunner"/>.
+/// Bundles dependencies (License, build number, UI-language flag) and the
+/// console I/O surface so tests can drive the runner without touching static
+/// singletons, the host process's stdout/stderr, or WinForms.
+/// </summary>
 public sealed class CliEnvironment
 {
     /// <summary>Human-readable build identifier shown by <c>-version</c>. Tests leave it
@@ -30,11 +34,12 @@ public sealed class CliEnvironment
     /// a test supplies a MemoryStream. Never System.Console.In: that text reader
     /// would translate CRLF and mangle JSON/binary.</summary>
     public Stream StdIn { get; init; }
-    /// <summary>open the graphical viewer, filtered as requested. dbDir is the single
-    /// catalog root that was [d]-overridden (a `.catalog` path, not its parent DB dir) or
-    /// null for the inbox links. The second argument is the "suggested answer" for any
-    /// disk prompt the viewer raises (true for an explicit [d] override, false otherwise).</summary>
-    public System.Func<string, string, bool> LaunchGui { get; init; }
+    /// <summary>
+    /// Injection seam for the GUI fallback (no-mode-flag invocation). Returns true if
+    /// SolneRel.Pro.exe launched successfully. In-process CLI tests inject a stub so
+    /// they never start a real GUI window. Null → no fallback.
+    /// </summary>
+    public System.Func<string, string, bool>? LaunchGui { get; init; }
     /// <summary>is the process without a display? Set by the host; a test can force false or true.
     /// `-|` uses it to separate "there is no display at all" (no seat to unlock on this
     /// machine → the plain missing-license text) from "a display is present but the worker is
@@ -43,8 +48,12 @@ public sealed class CliEnvironment
     /// <summary>presence queries the license decision by default (via the persisted
     /// record, licensed bases shortcircuited). Tests and the zcl host inject their own.</summary>
     public System.Func<LicenseFeatures> License { get; init; } = DefaultLicense;
-    /// <summary>default hit ceiling: read from the learned SearchMaxHits in the GUI settings
-    /// file (the one the user actually tunes).</summary>
+    /// <summary>
+    /// Seed for the <see cref="CliRunOptions.MaxHits"/> default when `--max-hits` is
+    /// not given. Reads `search_max_hits` from the shared ui_state.json so the CLI
+    /// honors the same cap as the GUI. Injectable so tests
+    /// don't touch the real roaming app-data file.
+    /// </summary>
     public System.Func<int> DefaultMaxHits { get; init; } = () => CliSettings.ReadSearchMaxHits("SolneRelPro");
     /// <summary>
     /// Evaluated once per instance from the UI culture: "ja-JP" yields "ja", so this is true, while
@@ -60,11 +69,11 @@ public sealed class CliEnvironment
         // read below.
         string pro = LicenseFiles.FolderFor("SolneRelPro");
         // Static state, so every call resets the product for the whole process.
-        SolneRel.Core.Cli.FixedTrialKey.Product = SolneRel.Core.Cli.FixedTrialProduct.Uvg;
+        FixedTrialKey.Product = FixedTrialProduct.Uvg;
         // Only installs a delegate when none exists, so one set earlier by a host or test is kept,
         // and the first call's folder stays captured afterwards.
-        if (SolneRel.Core.Cli.FixedTrialKey.SeenFolders == null) {
-            SolneRel.Core.Cli.FixedTrialKey.SeenFolders = () => new[] { pro, LicenseFiles.MarkerFolder(pro) };
+        if (FixedTrialKey.SeenFolders == null) {
+            FixedTrialKey.SeenFolders = () => new[] { pro, LicenseFiles.MarkerFolder(pro) };
         }
         // The online grid-registration revoke (docs/ServerBasedAuth.md) shortcircuits to licensed,
         // exactly like activation's Recover/4-recon read of the installed shared key: reading the
@@ -72,7 +81,7 @@ public sealed class CliEnvironment
         // rewrites/deletes the key there).
         if (UvgTestLicense.SharedKeyPresent()) {
             // Grants both features at once, skipping the server refresh and the file read.
-            return new LicenseFeatures(InstantSearch: true, SpeedRating: true);
+            return new LicenseFeatures(CanView: true, CanEdit: true);
         }
         // Refresh the UVG layer against the license server first (cached, background-wired by the
         // caller) so a grid unlock / expiry / revoke from ANOTHER machine reaches this CLI and the
