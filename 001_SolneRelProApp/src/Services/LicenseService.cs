@@ -253,7 +253,8 @@ public sealed class LicenseService
             Recompute();
             return FixedTrialKey.Check(entry.Key, FixedTrialProduct.UvgView, DateTimeOffset.UtcNow) == FixedTrialResult.Granted
                 ? (true, null)
-                : (false, LicenseText.T("固定試用キーの期限が切れています", "The fixed trial key has expired"));
+                : (false, FixedTrialKey.RejectMessage(entry.Key, FixedTrialProduct.UvgView, DateTimeOffset.UtcNow)
+                    ?? LicenseText.T("固定試用キーの期限が切れています", "The fixed trial key has expired"));
         }
 
         var v = await _client.ValidateAsync(entry.Key, entry.ActivationId);
@@ -472,7 +473,7 @@ public sealed class LicenseService
                 : (ja ? "未認証（ライセンス未登録）" : "Not activated");
         }
 
-        if (Trial is { } trial && Features.CanEdit)
+        if (Trial is { } trial && !TrialExpired && Features.CanEdit)
         {
             // When the trial has no remaining-day count, 0 is shown.
             int days1 = trial.RemainingDays(DateTimeOffset.UtcNow) ?? 0;
