@@ -133,7 +133,8 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
         try
         {
             if (!File.Exists(uwvzPath)) return null;
-            handle = File.OpenHandle(uwvzPath, FileMode.Open, FileAccess.Read, FileShare.Read,
+            // Delete sharing lets a rebuilt sidecar replace this one while it is open (see Extras).
+            handle = File.OpenHandle(uwvzPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete,
                 FileOptions.RandomAccess);
 
             // The fixed 72-byte header; TryOpen checks below that the header length field equals
@@ -262,6 +263,8 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
 
         // A length that does not match means the sidecar and the source disagree, so it is
         // rejected rather than returned as short data.
+        // The buffer no longer holds the block it is labelled with once Unwrap writes into it.
+        local.BlockIndex = -1;
         var written = local.Decompressor.Unwrap(compressed, local.Plain);
         if (written != blockPlainLen)
             throw new InvalidDataException($"uwvz block {bi}: decompressed {written}, expected {blockPlainLen}");

@@ -25,7 +25,7 @@ public sealed class SidecarAppender : IAsyncDisposable
     private int    _stagingLen;
     private int    _nextIdx;
     private long   _expectedOffset;
-    private bool   _failed;
+    private volatile bool _failed;
 
     /// <summary>Gets at which source offset the next <see cref="Append"/> expects new bytes.</summary>
     public long NextOffset => _expectedOffset;
@@ -105,7 +105,10 @@ public sealed class SidecarAppender : IAsyncDisposable
         // skip covers all of it and nothing is added.
         var skip = (int)Math.Min(bytes.Length, _expectedOffset - fileOffset);
         var rest = bytes[skip..];
-        while (!rest.IsEmpty)
+        // Bytes past SourceLength (a log that grew since the build started) belong to no block the
+        // header will declare, so they are left out.
+        rest = rest[..(int)Math.Min(rest.Length, Math.Max(0, _state.SourceLength - _expectedOffset))];
+        while (!rest.IsEmpty && !_failed)
         {
             int take = Math.Min(_state.BlockSize - _stagingLen, rest.Length);
             rest[..take].CopyTo(_staging.AsSpan(_stagingLen));
@@ -123,7 +126,11 @@ public sealed class SidecarAppender : IAsyncDisposable
         // Blocks when the bounded queue is full, which holds back the caller while workers catch
         // up.
         if (!_toCompress.Writer.TryWrite((_nextIdx, _staging, _stagingLen)))
-            _toCompress.Writer.WriteAsync((_nextIdx, _staging, _stagingLen)).AsTask().GetAwaiter().GetResult();
+        {
+            // The queue is closed when the collector failed; the appender has failed with it.
+            try { _toCompress.Writer.WriteAsync((_nextIdx, _staging, _stagingLen)).AsTask().GetAwaiter().GetResult(); }
+            catch (ChannelClosedException) { _failed = true; return; }
+        }
         _nextIdx++;
         // A fresh buffer is needed because the previous one now belongs to a worker until the
         // collector returns it.
@@ -132,6 +139,28 @@ public sealed class SidecarAppender : IAsyncDisposable
     }
 
     private async Task CollectAsync()
+    {
+        try { await CollectBlocksAsync(); }
+        catch (Exception ex)
+        {
+            // A write that failed (disk full, I/O error) stops the collector. The workers would then
+            // block on the full _done queue and the caller on _toCompress, so the queue is closed and
+            // _done drained until the workers have ended.
+            _failed = true;
+            _toCompress.Writer.TryComplete(ex);
+            try
+            {
+                await foreach (var (_, staging, _, comp, _) in _done.Reader.ReadAllAsync())
+                {
+                    ArrayPool<byte>.Shared.Return(staging);
+                    ArrayPool<byte>.Shared.Return(comp);
+                }
+            }
+            catch (Exception) { /* the workers ended with the same failure */ }
+        }
+    }
+
+    private async Task CollectBlocksAsync()
     {
         var pending = new Dictionary<int, (byte[] Staging, int Len, byte[] Comp, int CompLen)>();
         int next        = _state.NextBlock;
@@ -177,10 +206,13 @@ public sealed class SidecarAppender : IAsyncDisposable
     public async Task<bool> FinishAsync()
     {
         if (_failed) return false;
-        Flush();
-        _toCompress.Writer.Complete();
+        // A short block is the final one only when the input reached SourceLength; otherwise it
+        // stays unwritten, so the blocks on disk keep their boundaries for a later resume.
+        if (_expectedOffset == _state.SourceLength) Flush();
+        _toCompress.Writer.TryComplete();
         await _workers;
         await _collector;
+        if (_failed) return false;
         // Fewer blocks than expected means the source has not yet reached its full length; the
         // temporary file stays for a later resume.
         if (_state.NextBlock != _state.BlockCount) return false;
