@@ -53,11 +53,7 @@ public static class Program
         return 2;
     }
 
-    private static int RunConvert(string[] files)
-    {
-        Console.Error.WriteLine(Japanese ? "convert はまだ使えません。" : "convert is not available yet.");
-        return 2;
-    }
+    private static int RunConvert(string[] files) => ConvertCommand.Run(files, Console.Out, Console.Error);
 
     private static int Help(TextWriter o)
     {

@@ -4,6 +4,7 @@
  */
 using System.Text;
 using SolneRel.Core;
+using SolneRel.Pro.App;
 using SolneRel.Pro.Core;
 
 namespace SolneRel.Tests;
@@ -169,5 +170,39 @@ public sealed class UwvzTests : IDisposable
         Assert.False(UwvzLayout.IsCurrentVersion(cut));
         Assert.False(UwvzLayout.IsCurrentVersion(Path.Combine(_dir, "missing.uwvz")));
         Assert.Null(SidecarMetadata.Read(cut));
+    }
+
+    private static (int Code, string Out, string Err) Main(params string[] args)
+    {
+        var (o, e) = (Console.Out, Console.Error);
+        var (outText, errText) = (new StringWriter(), new StringWriter());
+        Console.SetOut(outText);
+        Console.SetError(errText);
+        try { return (Program.Main(args), outText.ToString(), errText.ToString()); }
+        finally { Console.SetOut(o); Console.SetError(e); }
+    }
+
+    [Fact]
+    public void Convert_ThroughMain_WritesUwvz_RefusesMissingFileAndUwvzInput()
+    {
+        var path = Path.Combine(_dir, "small.log");
+        File.WriteAllText(path, "a\r\nb\r\nc");
+        var (code, output, _) = Main("convert", path);
+        Assert.Equal(0, code);
+        Assert.Contains("small.log.uwvz", output);
+        var uwvz = SidecarFiles.CompressedCachePathFor(path);
+        Assert.True(UwvzLayout.IsCurrentVersion(uwvz));
+        Assert.Equal(3, PersistedLineIndex.TryLoad(uwvz, path)!.TotalLines);
+        Assert.Equal("small.log", SidecarMetadata.Read(uwvz)!.PrimarySource!.Name);
+
+        (code, output, var err) = Main("convert", Path.Combine(_dir, "missing.log"), path);
+        Assert.Equal(2, code);
+        Assert.Contains("missing.log", err);
+        Assert.Contains("small.log.uwvz", output);
+
+        (code, _, err) = Main("convert", uwvz);
+        Assert.Equal(2, code);
+        Assert.Contains(".uwvz", err);
+        Assert.False(File.Exists(uwvz + ".uwvz"));
     }
 }
