@@ -205,4 +205,23 @@ public sealed class UwvzTests : IDisposable
         Assert.Contains(".uwvz", err);
         Assert.False(File.Exists(uwvz + ".uwvz"));
     }
+
+    [Fact]
+    public async Task Utf8Restorer_RestoresTheRecordedEncoding_AcrossChunks()
+    {
+        var sjis = new SourceEncoding("shift_jis", 0, 10, "Crlf");
+        var text = Encoding.UTF8.GetBytes("日本語\r\n€x");
+        var outPath = Path.Combine(_dir, "t.uwvz");
+        await SidecarBuilder.BuildAsync(new ArrayBlockSource(text), outPath, 0, 0, NewlineStyle.Crlf,
+            carriedMetadata: new SidecarMetadata([new SidecarSource(SidecarSource.KindGzip, "t.gz", 10) { Encoding = sjis }]));
+        var restorer = new Utf8Restorer(Utf8Restorer.EncodingOf(outPath)!);
+        // Cut inside the second character: its bytes wait for the next chunk.
+        var restored = restorer.Restore(text.AsSpan(0, 4)).ToArray()
+            .Concat(restorer.Restore(text.AsSpan(4)).ToArray())
+            .Concat(restorer.Restore([], final: true).ToArray()).ToArray();
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        Assert.Equal(Encoding.GetEncoding(932).GetBytes("日本語\r\n?x"), restored);
+        Assert.Equal(1, restorer.Unrepresentable);
+        Assert.Empty(restorer.Bom);
+    }
 }
