@@ -27,6 +27,7 @@ public static class Program
     public static int Main(string[] args)
     {
         string? arg1 = args.Length > 0 ? args[0] : null;
+        SolneRel.Pro.Core.LicenseText.English = !Japanese;
         if (!StartsScreen(arg1))
         {
             return arg1 switch
@@ -53,11 +54,7 @@ public static class Program
         return 2;
     }
 
-    private static int RunConvert(string[] files)
-    {
-        Console.Error.WriteLine(Japanese ? "convert はまだ使えません。" : "convert is not available yet.");
-        return 2;
-    }
+    private static int RunConvert(string[] files) => ConvertCommand.Run(files, Console.Out, Console.Error);
 
     private static int Help(TextWriter o)
     {
