@@ -494,7 +494,7 @@ public sealed class ConcatTextSource : ISequentialTextSource
     /// <summary>
     /// One piece opened for reading according to its kind.
     /// </summary>
-    private sealed class Piece : IDisposable
+    private sealed class Piece : IDisposable, IRawReader
     {
         private readonly MergedPiece _piece;
         private readonly System.IO.FileStream? _plain;
@@ -554,9 +554,9 @@ public sealed class ConcatTextSource : ISequentialTextSource
         }
 
         /// <summary>
-        /// Whether the data read must be checked against a CRC: gzip members and zip entries.
+        /// Whether the data read must be checked against a CRC: sources that ask for it (gzip) and zip entries.
         /// </summary>
-        public bool NeedsCrc => _gzip is GzipTextSource || _entry is not null;
+        public bool NeedsCrc => _gzip?.NeedsWholeCrc == true || _entry is not null;
 
         /// <summary>
         /// Office progress is a fraction clamped to 0..1 and multiplied by the file length; 0.25 of

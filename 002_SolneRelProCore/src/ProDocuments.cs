@@ -210,7 +210,7 @@ public static partial class ProDocuments
         var metadata = SidecarMetadata.Read(uwvzPath);
         // With no metadata to read, the file is taken as a conversion only if the source itself is
         // compressed.
-        return metadata is null ? CompressedInput.Probe(sourcePath).Kind != CompressedInput.Kind.Plain
+        return metadata is null ? CompressedInput.Probe(sourcePath).Kind != CompressedKind.None
             : metadata.PrimarySource is { } primary && StandsAlone(primary);
     }
 

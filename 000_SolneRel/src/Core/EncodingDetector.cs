@@ -12,6 +12,7 @@ namespace SolneRel.Core;
 public sealed record DetectedEncoding(Encoding Encoding, int BomLength)
 {
     public bool IsUtf32 => Encoding.CodePage is 12000 or 12001;
+    public bool IsUtf8 => Encoding.CodePage == 65001;
 }
 
 public static class EncodingDetector

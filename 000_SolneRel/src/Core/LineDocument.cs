@@ -190,7 +190,28 @@ public sealed class LineDocument
     public string GetLine(long line) => ReadLineAt(LineStartOffset(line)).Text;
 
     /// <summary>Text of the line that holds byte <paramref name="offset"/>.</summary>
-    public string GetLineAtOffset(long offset) => ReadLineAt(LineStartOffset(LineIndexOfOffset(offset))).Text;
+    public string GetLineAtOffset(long offset) => ReadLineAt(LineStartAtOrBefore(offset)).Text;
+
+    /// <summary>Start offset of the line holding byte <paramref name="offset"/>, found by looking back for the previous line break.</summary>
+    public long LineStartAtOrBefore(long offset)
+    {
+        offset = Math.Clamp(offset, BomLength, TotalLength);
+        var buffer = ArrayPool<byte>.Shared.Rent(64 * 1024);
+        try
+        {
+            long end = offset;
+            while (end > BomLength)
+            {
+                long from = Math.Max(BomLength, end - buffer.Length);
+                int n = EncodingDetector.ReadFully(Source, from, buffer.AsSpan(0, (int)(end - from)));
+                int after = Separator.IndexAfterLast(buffer.AsSpan(0, n), from);
+                if (after >= 0) return from + after;
+                end = from;
+            }
+            return BomLength;
+        }
+        finally { ArrayPool<byte>.Shared.Return(buffer); }
+    }
 
     /// <summary>Reads raw bytes of the document.</summary>
     public int Read(long offset, Span<byte> buffer) => Source.Read(offset, buffer);

@@ -134,10 +134,3 @@ internal sealed class PbfBlobReader : IDisposable
         sr.Dispose();
     }
 }
-
-internal enum PbfBlobKind
-{
-    Header,
-    Data,
-    Other,
-}

@@ -1,0 +1,12 @@
+/*
+ * Office documents the program reads as text (SolneRel.Core.Documents.OfficeText).
+ */
+namespace SolneRel.Core;
+
+public enum OfficeKind
+{
+    None,
+    Docx,
+    Xlsx,
+    Pdf,
+}
