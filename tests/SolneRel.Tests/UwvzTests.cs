@@ -224,4 +224,46 @@ public sealed class UwvzTests : IDisposable
         Assert.Equal(1, restorer.Unrepresentable);
         Assert.Empty(restorer.Bom);
     }
+
+    [Fact]
+    public async Task Appender_StopsAtBlockBoundary_ResumesAndIgnoresBytesPastSourceLength()
+    {
+        var bytes = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 30000).Select(i => $"row {i}\n")));
+        var path = Path.Combine(_dir, "grow.log");
+        File.WriteAllBytes(path, bytes);
+        var (length, ticks) = SidecarFiles.SourceKey(path);
+        const int block = 64 * 1024;
+        int blocks = (int)((length + block - 1) / block);
+        var uwvz = SidecarFiles.CompressedCachePathFor(path);
+        var state = new PartialSidecar
+        {
+            TmpPath = uwvz + ".tmp", UwvzPath = uwvz, SourcePath = path, SourceLength = length, SourceTicks = ticks,
+            BlockSize = block, BlockCount = blocks, Offsets = new long[blocks + 1], Checksums = new ulong[blocks],
+            Separator = LineSeparator.Lf, BlockLines = 1000,
+        };
+        state.Offsets[0] = UwvzLayout.HeaderLength;
+
+        // A search that stops inside block 2: the short block is not written, so a resume starts at a boundary.
+        var first = SidecarAppender.Begin(state)!;
+        first.Append(0, bytes.AsSpan(0, 2 * block + 100));
+        Assert.False(await first.FinishAsync());
+        await first.DisposeAsync();
+        Assert.Equal(2, state.NextBlock);
+        Assert.Equal(2L * block, state.ScannedTo);
+        Assert.True(state.CanResume);
+
+        // The rest, read from a file that has grown meanwhile: bytes past SourceLength stay out.
+        var rest = SidecarAppender.Resume(state)!;
+        Assert.Equal(2L * block, rest.NextOffset);
+        rest.Append(0, [.. bytes, .. "grown\n"u8.ToArray()]);
+        Assert.True(await rest.FinishAsync());
+        await rest.DisposeAsync();
+        Assert.Equal("", state.TmpPath);
+
+        await using (var src = CompressedByteSource.TryOpen(uwvz, null)!)
+            Assert.Equal(bytes, ReadAll(src));
+        var index = PersistedLineIndex.TryLoad(uwvz, path)!;
+        Assert.Equal(30000, index.TotalLines);
+        Assert.Equal(30, index.CheckpointCount);
+    }
 }
