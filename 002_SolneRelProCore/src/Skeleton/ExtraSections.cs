@@ -5,15 +5,10 @@
  * build, so nothing starts beside a sidecar build and nothing is appended after it; the readers
  * find the sections that a file carries.
  */
-using SolneRel.Core;
-
 namespace SolneRel.Pro.Core.Skeleton;
 
 public static class ExtraSections
 {
-    /// <summary>Whether sections are built when a sidecar is made.</summary>
-    public static ExtraMode Mode { get; set; } = ExtraMode.AtCreate;
-
     /// <summary>Never write sections (the MCP server only reads).</summary>
     public static bool SkipCreate { get; set; }
 
@@ -56,15 +51,14 @@ public static class ExtraSections
 /// <summary>The skeleton section (kind 1) of a .uwvz: where its gzipped archive lies in the file.</summary>
 public sealed class SkeletonIndex : IDisposable
 {
-    private SkeletonIndex(string path, UwvzExtras.Entry section) { Path = path; Section = section; }
+    private SkeletonIndex(UwvzExtras.Entry section) => Section = section;
 
-    public string Path { get; }
-
+    /// <summary>Where the section lies in <see cref="ExtraSections.PathFor"/>'s file.</summary>
     public UwvzExtras.Entry Section { get; }
 
     /// <summary>The skeleton of <paramref name="uwvzPath"/> for its current block layout; null when it has none.</summary>
     public static SkeletonIndex? TryOpen(string uwvzPath, UwvzExtras.Key key) =>
-        ExtraSections.Find(uwvzPath, key, UwvzExtras.KindSkeleton) is { } e ? new SkeletonIndex(ExtraSections.PathFor(uwvzPath), e) : null;
+        ExtraSections.Find(uwvzPath, key, UwvzExtras.KindSkeleton) is { } e ? new SkeletonIndex(e) : null;
 
     public void Dispose() { }
 }
@@ -75,15 +69,14 @@ public static class BlockMarks
     /// <summary>The marks section of a .uwvz: where its layer lies in the file.</summary>
     public sealed class Index : IDisposable
     {
-        private Index(string path, UwvzExtras.Entry section) { Path = path; Section = section; }
+        private Index(UwvzExtras.Entry section) => Section = section;
 
-        public string Path { get; }
-
+        /// <summary>Where the section lies in <see cref="ExtraSections.PathFor"/>'s file.</summary>
         public UwvzExtras.Entry Section { get; }
 
         /// <summary>The marks of <paramref name="uwvzPath"/> for its current block layout; null when it has none.</summary>
         public static Index? TryOpen(string uwvzPath, UwvzExtras.Key key) =>
-            ExtraSections.Find(uwvzPath, key, UwvzExtras.KindMarks) is { } e ? new Index(ExtraSections.PathFor(uwvzPath), e) : null;
+            ExtraSections.Find(uwvzPath, key, UwvzExtras.KindMarks) is { } e ? new Index(e) : null;
 
         public void Dispose() { }
     }
