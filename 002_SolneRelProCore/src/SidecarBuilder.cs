@@ -186,7 +186,7 @@ public static class SidecarBuilder
             var primary = SidecarSource.FromFile(SidecarSource.KindPlain, sourcePath)
                 with { ExpandedLength = length, LogicalLength = length, FirstLine = 0 };
             Prepare(state, SidecarFiles.CompressedCachePathFor(sourcePath), length, ticks, bomLength, newline,
-                blockLines, new SidecarMetadata([primary], textEncoding: encoding?.WebName));
+                blockLines, new SidecarMetadata([primary], SidecarSource.Iso(DateTime.UtcNow), encoding?.WebName));
             state.SourcePath = sourcePath;
 
             using var handle = File.OpenHandle(sourcePath, FileMode.Open, FileAccess.Read,
@@ -215,7 +215,7 @@ public static class SidecarBuilder
 
             var state = new PartialSidecar();
             Prepare(state, outPath, length, sourceStamp, bomLength, LineSeparator.For(newline, detected.Encoding),
-                DefaultBlockLines, carriedMetadata?.Restamped() ?? new SidecarMetadata([], textEncoding: detected.Encoding.WebName));
+                DefaultBlockLines, carriedMetadata?.Restamped() ?? new SidecarMetadata([], SidecarSource.Iso(DateTime.UtcNow), detected.Encoding.WebName));
             return await WriteAsync(state, (at, dest) => { source.ReadBlock(at, dest); return dest.Length; }, progress, ct);
         }, ct);
     }

@@ -37,14 +37,14 @@ public sealed class SidecarMetadata
         JsonObject? extra = null)
     {
         Sources = sources;
-        CreatedAt = createdAt ?? SidecarSource.Iso(DateTime.UtcNow);
+        CreatedAt = createdAt;
         TextEncoding = textEncoding;
         _extra = extra;
     }
 
     /// <summary>The same metadata for a newly written file: same sources, a new creation time.</summary>
     internal SidecarMetadata Restamped() =>
-        new(Sources, null, TextEncoding, (JsonObject?)_extra?.DeepClone());
+        new(Sources, SidecarSource.Iso(DateTime.UtcNow), TextEncoding, (JsonObject?)_extra?.DeepClone());
 
     /// <summary>
     /// Reads the metadata of <paramref name="uwvzPath"/>; null when the file has no metadata footer.
@@ -99,7 +99,7 @@ public sealed class SidecarMetadata
         JsonObject? extra = null;
         foreach (var (key, value) in root)
             if (!Known.Contains(key)) (extra ??= new JsonObject())[key] = value?.DeepClone();
-        return new SidecarMetadata(sources, root["createdAt"]?.GetValue<string>() ?? "",
+        return new SidecarMetadata(sources, root["createdAt"]?.GetValue<string>(),
             root["textEncoding"]?.GetValue<string>(), extra);
     }
 
