@@ -261,10 +261,10 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
         if (XxHash3.HashToUInt64(compressed, 0) != _checksums[bi])
             throw new InvalidDataException($"uwvz block {bi}: checksum mismatch (file corrupted)");
 
-        // A length that does not match means the sidecar and the source disagree, so it is
-        // rejected rather than returned as short data.
         // The buffer no longer holds the block it is labelled with once Unwrap writes into it.
         local.BlockIndex = -1;
+        // A length that does not match means the sidecar and the source disagree, so it is
+        // rejected rather than returned as short data.
         var written = local.Decompressor.Unwrap(compressed, local.Plain);
         if (written != blockPlainLen)
             throw new InvalidDataException($"uwvz block {bi}: decompressed {written}, expected {blockPlainLen}");
