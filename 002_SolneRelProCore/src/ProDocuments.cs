@@ -261,6 +261,29 @@ public static partial class ProDocuments
         return session;
     }
 
+    /// <summary>
+    /// .uwvz だけを開く（本体を探さず、何も書かず、読み速度も測らない）。開けなければ null。
+    /// Used by tools that only read (uvg mcp).
+    /// </summary>
+    public static DocumentSession? OpenUwvzOnly(string uwvzPath)
+    {
+        if (IsUtf32(uwvzPath)) return null;
+        try
+        {
+            var source = CompressedByteSource.TryOpen(uwvzPath, null);
+            if (source is null) return null;
+            var session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult();
+            GetState(session).IsStandalone = true;
+            if (PersistedLineIndex.TryLoad(uwvzPath, null) is { } persisted)
+                SessionInterop.TryInjectIndex(session, persisted);
+            return session;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>索引づくりを始める。</summary>
     public static Task StartIndexingAsync(DocumentSession session)
     {
@@ -357,6 +380,8 @@ public static partial class ProDocuments
                     SessionInterop.SetIndexing(session, false, 1.0);
                     if (injected)
                         SessionInterop.RaiseIndexCompleted(session);
+                    else
+                        _ = session.BuildIndexAsync();     // 索引が読めなければメモリ上で作る
                 });
             }
             finally { pending?.Dispose(); }

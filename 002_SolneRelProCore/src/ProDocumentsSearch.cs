@@ -288,6 +288,12 @@ public static partial class ProDocuments
             else ResumeIndexing(session, partial!);
             P2Log($"indexed={session.IsIndexed} mode={session.Mode} lines={session.Document.TotalLines}");
         }
+        else if (partial is not null)
+        {
+            // 追記しなかった作りかけも、続きから作る（閉じるところなら捨てる）。
+            if (state.Closing) partial.Discard();
+            else ResumeIndexing(session, partial);
+        }
         if (IsCurrent(mine)) SessionInterop.CompleteSearch(session, truncated);
         if (separateReader is not null) await separateReader.DisposeAsync();
         // The failure is rethrown only after the appender and the reader have been released and

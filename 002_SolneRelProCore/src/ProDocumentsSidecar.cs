@@ -28,8 +28,11 @@ public static partial class ProDocuments
         {
             var length = LinkedFile.Info(source).Length;
             if (length < MinSidecarBytes) return false;
-            // DriveInfo にはパスのルートを渡す。
-            var root = Path.GetPathRoot(Path.GetFullPath(source));
+            // DriveInfo にはファイルのあるマウント（一番長く一致するルート）を渡す。
+            var full = Path.GetFullPath(source);
+            var root = DriveInfo.GetDrives().Select(d => d.RootDirectory.FullName)
+                .Where(r => full.StartsWith(r, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+                .MaxBy(r => r.Length) ?? Path.GetPathRoot(full);
             if (root is null) return false;
             // サイドカーの見込みの大きさに 1GB の余裕を足した空きが要る。
             return new DriveInfo(root).AvailableFreeSpace > length / AssumedRatio + 1024L * 1024 * 1024;
@@ -43,7 +46,7 @@ public static partial class ProDocuments
     /// <summary>検索を始める。先に走っている検索は止め、その終わりを待ってから始める。</summary>
     public static Task StartSearchAsync(DocumentSession session, SearchOptions options, bool invert = false)
     {
-        if (!ProEnabled()) return session.StartSearchAsync(options);
+        if (!ProEnabled()) return session.StartSearchAsync(options, invert);
         var state = GetState(session);
         // The previous search task is passed in so the new search can wait for it before starting.
         var task = SearchAsync(session, state, options, invert, state.SearchTask);
@@ -57,8 +60,12 @@ public static partial class ProDocuments
         var state = GetState(session);
         // A partial sidecar that cannot be resumed, or that has no source, is discarded instead of
         // left half-written.
-        if (!partial.CanResume) { partial.Discard(); return; }
-        if (partial.SourcePath is not { } source) { partial.Discard(); return; }
+        if (!partial.CanResume || partial.SourcePath is not { } source)
+        {
+            partial.Discard();
+            _ = session.BuildIndexAsync();      // 続けられないならメモリ上で索引を作る
+            return;
+        }
         var ct = new CancellationTokenSource();
         var token = ct.Token;
         var syncCtx = System.Threading.SynchronizationContext.Current;
@@ -76,7 +83,12 @@ public static partial class ProDocuments
         state.BuildTask = Task.Run(async () =>
         {
             var appender = SidecarAppender.Resume(partial);
-            if (appender is null) { OnUi(() => SessionInterop.SetIndexing(session, false, 0)); return; }
+            if (appender is null)
+            {
+                partial.Discard();
+                OnUi(() => { SessionInterop.SetIndexing(session, false, 0); _ = session.BuildIndexAsync(); });
+                return;
+            }
             bool finished = false;
             try
             {
@@ -107,6 +119,7 @@ public static partial class ProDocuments
                     ExtraSections.AfterCreate(packed, token);
             }
             catch (Exception e) when (e is OperationCanceledException || token.IsCancellationRequested) { }
+            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { partial.Discard(); }
             finally { await appender.DisposeAsync(); }
 
             OnUi(() =>
@@ -114,8 +127,12 @@ public static partial class ProDocuments
                 if (finished) AdoptFinishedSidecar(session, partial);
                 else
                 {
-                    // 止められたのでなければ、進捗表示を下ろす
-                    if (!token.IsCancellationRequested) SessionInterop.SetIndexing(session, false, 0);
+                    // 止められたのでなければ、進捗表示を下ろしてメモリ上で索引を作る
+                    if (!token.IsCancellationRequested)
+                    {
+                        SessionInterop.SetIndexing(session, false, 0);
+                        _ = session.BuildIndexAsync();
+                    }
                 }
             });
         }, token);
@@ -145,5 +162,6 @@ public static partial class ProDocuments
         }
         SessionInterop.SetIndexing(session, false, 1.0);
         if (injected) SessionInterop.RaiseIndexCompleted(session);
+        else _ = session.BuildIndexAsync();
     }
 }

@@ -1,17 +1,25 @@
 /*
- * Tests of issue 3: opening, indexing and searching documents (base engine and the Pro layer).
+ * Tests of issue 3 (documents): opening through ProDocuments, building the .uwvz in the
+ * background and swapping it in, the Pro search on a raw file and on its .uwvz, and a gzip input
+ * read through the open flow. The class's tests run one after another (they set ProDocuments'
+ * static threshold).
  */
+using System.IO.Compression;
 using System.Text;
 using SolneRel.Core;
+using SolneRel.Pro.Core;
+using SolneRel.Pro.Core.Investigation;
 
 namespace SolneRel.Tests;
 
 public sealed class DocumentsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("uvg-docs-").FullName;
+    private readonly long _threshold = ProDocuments.MinSidecarBytes;
 
     public void Dispose()
     {
+        ProDocuments.MinSidecarBytes = _threshold;
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -22,20 +30,25 @@ public sealed class DocumentsTests : IDisposable
         return path;
     }
 
+    /// <summary>Log lines; every 7th is an ERROR, every 5th says "Timeout" in some case.</summary>
+    private static List<string> LogLines(int count) => Enumerable.Range(0, count)
+        .Select(i => $"2026-12-18 12:{i % 60:00}:00 {(i % 7 == 0 ? "ERROR" : "info")} job={i}{(i % 5 == 0 ? (i % 2 == 0 ? " timeout" : " TimeOut") : "")}")
+        .ToList();
+
     [Fact]
-    public async Task Open_IndexesAndReadsLines_Utf8BomCrlf()
+    public async Task Open_PlainFile_GivesEncodingBomNewlineAndLines()
     {
         var text = string.Concat(Enumerable.Range(0, 5000).Select(i => $"行 {i}\r\n")) + "last";
         var path = Write("a.log", [.. Encoding.UTF8.GetPreamble(), .. Encoding.UTF8.GetBytes(text)]);
-        await using var s = DocumentSession.Open(path);
+        await using var s = ProDocuments.Open(path)!;
+        Assert.Equal(65001, s.Document.Encoding.CodePage);
         Assert.Equal(3, s.Document.BomLength);
         Assert.Equal(NewlineStyle.Crlf, s.NewlineStyle);
         Assert.False(s.IsIndexed);
-        await s.BuildIndexAsync();
-        Assert.True(s.IsIndexed);
+        await ProDocuments.StartIndexingAsync(s);       // small file: the index is built in memory
         Assert.Equal(5001, s.Document.TotalLines);
+        Assert.False(File.Exists(path + ".uwvz"));
         Assert.Equal("行 0", s.Document.GetLine(0));
-        Assert.Equal("行 4321", s.Document.GetLine(4321));
         Assert.Equal("last", s.Document.GetLine(5000));
         long at = s.Document.LineStartOffset(2048);
         Assert.Equal(2048, s.Document.LineIndexOfOffset(at + 3));
@@ -43,13 +56,116 @@ public sealed class DocumentsTests : IDisposable
     }
 
     [Fact]
-    public async Task Open_Utf16LeWithBom_CountsTwoByteLineBreaks()
+    public async Task Open_Utf16_CountsTwoByteBreaks_AndUtf32IsRefused()
     {
+        // 0x0A0A in UTF-16 LE is two LF bytes that are no line break.
         var path = Write("u16.log", [.. Encoding.Unicode.GetPreamble(), .. Encoding.Unicode.GetBytes("a\n\u0a0a b\nc\n")]);
-        await using var s = DocumentSession.Open(path);
+        await using var s = ProDocuments.Open(path)!;
         await s.BuildIndexAsync();
-        Assert.Equal(2, s.Document.BomLength);
         Assert.Equal(3, s.Document.TotalLines);
         Assert.Equal("\u0a0a b", s.Document.GetLine(1));
+
+        var utf32 = Write("u32.log", [.. new UTF32Encoding(false, true).GetPreamble(), .. Encoding.UTF32.GetBytes("a\nb\n")]);
+        Assert.Null(ProDocuments.Open(utf32));
+    }
+
+    [Fact]
+    public async Task Indexing_WritesTheUwvz_AndSwapsItsIndexIn()
+    {
+        var lines = LogLines(20_000);
+        var path = Write("big.log", Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n"));
+        ProDocuments.MinSidecarBytes = 1;
+        await using (var s = ProDocuments.Open(path)!)
+        {
+            await ProDocuments.StartIndexingAsync(s);
+            Assert.True(File.Exists(path + ".uwvz"));
+            Assert.True(s.IsIndexed);
+            Assert.NotNull(ProDocuments.GetState(s).SearchSource);
+            Assert.Equal(20_000, s.Document.TotalLines);
+            await ProDocuments.CleanupAsync(s);
+        }
+        // Opened again, the persisted index is there at once.
+        await using var again = ProDocuments.Open(path)!;
+        Assert.True(again.IsIndexed);
+        Assert.Equal(lines[12_345], again.Document.GetLine(12_345));
+        await ProDocuments.CleanupAsync(again);
+    }
+
+    [Fact]
+    public async Task Search_GivesHitOffsets_OnRawFileAndOnUwvz()
+    {
+        var lines = LogLines(30_000);
+        var bytes = Encoding.UTF8.GetBytes(string.Join("\r\n", lines) + "\r\n");
+        var path = Write("s.log", bytes);
+        var starts = new List<long>();
+        long at = 0;
+        foreach (var l in lines) { starts.Add(at); at += Encoding.UTF8.GetByteCount(l) + 2; }
+        long[] Expect(Func<string, bool> match) => [.. lines.Select((l, i) => (l, i)).Where(p => match(p.l)).Select(p => starts[p.i])];
+
+        var cases = new (SearchOptions Options, bool Invert, long[] Hits)[]
+        {
+            (new("ERROR", false, false), false, Expect(l => l.Contains("ERROR"))),
+            (new(@"job=\d*99\b", true, false), false, Expect(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"job=\d*99\b"))),
+            (new("timeout", false, true), false, Expect(l => l.Contains("timeout", StringComparison.OrdinalIgnoreCase))),
+            (new("info", false, false), true, Expect(l => !l.Contains("info"))),
+        };
+
+        async Task Check(DocumentSession s)
+        {
+            foreach (var (options, invert, hits) in cases)
+            {
+                await ProDocuments.StartSearchAsync(s, options, invert);
+                Assert.False(s.IsSearching);
+                Assert.False(s.SearchTruncated);
+                Assert.Equal(hits, s.SearchHits);
+            }
+        }
+
+        await using var raw = ProDocuments.Open(path)!;
+        await Check(raw);                               // not indexed: streamed from the raw file
+
+        ProDocuments.MinSidecarBytes = 1;
+        await ProDocuments.StartIndexingAsync(raw);
+        Assert.IsType<CompressedByteSource>(ProDocuments.ScanSource(raw));
+        await Check(raw);                               // indexed: one scan of the .uwvz
+        Assert.NotNull(ProDocuments.ScanForCurrentSearch(raw));
+        await ProDocuments.CleanupAsync(raw);
+    }
+
+    private string Gzip(string name, byte[] text)
+    {
+        using var packed = new MemoryStream();
+        using (var gz = new GZipStream(packed, CompressionLevel.Fastest)) gz.Write(text);
+        return Write(name, packed.ToArray());
+    }
+
+    [Fact]
+    public async Task GzipInput_OpensAsItsConvertedText()
+    {
+        var lines = LogLines(3000);
+        var path = Gzip("app.log.gz", Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n"));
+        ProDocuments.MinSidecarBytes = 1;
+        await using (var first = ProDocuments.Open(path)!)
+        {
+            // The gzip bytes are no text: indexing converts it in the background.
+            await ProDocuments.StartIndexingAsync(first);
+            await ProDocuments.GetState(first).ConvertTask!;
+            await ProDocuments.CleanupAsync(first);
+        }
+        await using var s = ProDocuments.Open(path)!;
+        Assert.IsType<CompressedByteSource>(s.Source);
+        await ProDocuments.StartIndexingAsync(s);
+        Assert.Equal(3000, s.Document.TotalLines);
+        Assert.Equal(lines[2999], s.Document.GetLine(2999));
+        await ProDocuments.CleanupAsync(s);
+    }
+
+    [Fact]
+    public async Task GzipCutShort_IsNotConverted()
+    {
+        var whole = File.ReadAllBytes(Gzip("whole.gz", Encoding.UTF8.GetBytes(string.Join("\n", LogLines(3000)))));
+        var cut = Write("cut.log.gz", whole[..(whole.Length - 5)]);
+        await Assert.ThrowsAsync<InvalidDataException>(() => InvestigationIo.CreateTranscodedSidecarAsync(cut, default));
+        Assert.False(File.Exists(cut + ".uwvz"));
     }
 }

@@ -168,8 +168,11 @@ public partial class DocumentSession : IAsyncDisposable
     /// <summary>Hits arrived, progress moved, or the search ended or was cleared.</summary>
     public event EventHandler? SearchUpdated;
 
-    /// <summary>The standard search: every line matching <paramref name="options"/>, one thread, streamed in batches.</summary>
-    public async Task StartSearchAsync(SearchOptions options)
+    /// <summary>
+    /// The standard search: every line matching <paramref name="options"/> (with
+    /// <paramref name="invert"/>, every line that does not), one thread, streamed in batches.
+    /// </summary>
+    public async Task StartSearchAsync(SearchOptions options, bool invert = false)
     {
         _searchCts?.Cancel();
         var regex = SearchService.BuildRegex(options);
@@ -186,7 +189,7 @@ public partial class DocumentSession : IAsyncDisposable
                 long count = 0, length = Document.TotalLength, lastReport = 0;
                 foreach (var (offset, text) in Document.EnumerateLines(Document.BomLength, length, ct))
                 {
-                    if (!regex.IsMatch(text)) continue;
+                    if (regex.IsMatch(text) == invert) continue;
                     batch.Add(offset);
                     if (++count >= MaxSearchHits) { truncated = true; break; }
                     if (batch.Count >= 4096 || offset - lastReport > 64L * 1024 * 1024)
