@@ -8,6 +8,8 @@
 using System.Globalization;
 using Avalonia;
 using SolneRel.Core.Cli;
+using SolneRel.Pro.Core.Investigation;
+using SolneRel.Pro.Core.Mcp;
 
 namespace SolneRel.Pro.App;
 
@@ -48,10 +50,12 @@ public static class Program
     public static string Version =>
         typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
+    /// <summary>"uvg mcp ...": the MCP server over standard input and output until stdin ends.</summary>
     private static int RunMcp(string[] args)
     {
-        Console.Error.WriteLine(Japanese ? "mcp はまだ使えません。" : "mcp is not available yet.");
-        return 2;
+        UvgMcpServer.PrepareProcess();
+        return UvgMcpServer.Run(args[1..], Console.OpenStandardInput(), Console.OpenStandardOutput(), Console.Error,
+            CliEnvironment.DefaultLicense, Version);
     }
 
     private static int RunConvert(string[] files) => ConvertCommand.Run(files, Console.Out, Console.Error);

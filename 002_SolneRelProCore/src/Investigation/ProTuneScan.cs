@@ -23,6 +23,9 @@ public static class ProTuneScan
             int n = (int)Math.Min(buffer.Length, _length - offset);
             return _inner.Read(offset, buffer[..n]);
         }
+        /// <summary>
+        /// Disposing this wrapper leaves inner open, so whoever created inner still disposes it.
+        /// </summary>
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }

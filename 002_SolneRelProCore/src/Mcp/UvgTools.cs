@@ -791,7 +791,7 @@ public sealed class UvgTools
         // Without readable metadata nothing was checked, which is not "fresh".
         item["stale"] = anyNewer ? true : anyUnchecked || sidecar == null ? null : false;
         if (!anyNewer && anyUnchecked)
-            item["staleNote"] = "元ファイルが許可フォルダの外にあるので、.uwvz より新しいかは調べていません";
+            item["staleNote"] = "元ファイルが許可フォルダの外にあるか見つからないので、.uwvz より新しいかは調べていません";
         return (item, returned, filesTrimmed);
     }
 
