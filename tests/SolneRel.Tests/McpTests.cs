@@ -207,6 +207,7 @@ public class McpTests
             new([new GrepStage("a"), new HeadStage(2)]),
             new([new SeqStage(["a", "b"]), new RangeStage(10), new UniqStage("(x)")]),
             new([new GrepStage("a"), new UniqStage(@"(\w+)"), new SortStage(SortStage.ByValue)]),
+            new([new GrepStage(@"id=(\w+)", Regex: true), new FormatStage("$1", false)]),
         ];
         PipelineSpec[] bad =
         [
@@ -215,6 +216,7 @@ public class McpTests
             new([new SeqStage(["a"])]),
             new([new GrepStage("a"), new UniqStage("(")]),
             new([new MaskStage("a", "b")]),
+            new([new GrepStage("id=(x)"), new FormatStage("$1", false)]),
         ];
         foreach (var spec in broken ? bad : good)
             Assert.Equal(broken, PipelineRules.Validate(spec).Error != null);

@@ -14,7 +14,9 @@
  *   - a trailing uniq ranks the values of its key with Tally, over the kept lines or the block
  *     lines, and still returns the lines before it; sort orders lines by a key (TextStages.SortByKey)
  *     or a ranking by count or value.
- * skipLine drops lines before any stage sees them (the MCP "files" filter). Nothing is written.
+ * mask and format stages leave the kept lines as they are: the printer applies them (OutputMasker,
+ * RecordFormatter). skipLine drops lines before any stage sees them (the MCP "files" filter).
+ * Nothing is written.
  */
 using System.Diagnostics;
 using System.Text;

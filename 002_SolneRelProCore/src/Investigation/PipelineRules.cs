@@ -2,8 +2,9 @@
  * The order rules of an output pipeline, and the shape its output takes. grep, head and tail
  * chains give lines; seq gives sequences, and range straight after it turns each sequence into
  * the block from its first line to its last; a trailing uniq ranks values over whatever came
- * before; sort orders lines by a key, or orders a ranking by count or value. mask stages only
- * change the printed text and may stand anywhere. Errors come in Japanese and English.
+ * before; sort orders lines by a key, or orders a ranking by count or value; format renders the
+ * matches of the regex grep before it as records. mask stages only change the printed text and
+ * may stand anywhere. Errors come in Japanese and English.
  */
 namespace SolneRel.Pro.Core.Investigation;
 
@@ -23,8 +24,8 @@ public static class PipelineRules
             if (stage is MaskStage)
                 continue;
             any = true;
-            // Only sort (of the ranking) may follow uniq, and nothing may follow sort.
-            if (previous is SortStage)
+            // Only sort (of the ranking) may follow uniq, and nothing may follow sort or format.
+            if (previous is SortStage or FormatStage)
                 return Fail(shape, $"{stage.Describe()} は -sort の後に書けません（-sort は最後の段です）",
                     $"{stage.Describe()} cannot follow -sort (-sort is the last stage)");
             if (previous is UniqStage && stage is not SortStage)
@@ -87,6 +88,14 @@ public static class PipelineRules
                         return Fail(shape, "-sort は seq・range の後に書けません", "-sort cannot follow seq or range");
                     }
                     break;
+                case FormatStage:
+                    if (shape != PipelineShape.Lines)
+                        return Fail(shape, "-format は grep の後に書いてください", "-format must follow grep stages");
+                    if (FormatSource(spec, spec.Stages.ToList().IndexOf(stage)) == null)
+                        return Fail(shape, "-format の前に、( ) のある正規表現の検索を書いてください",
+                            "Write a regex search with ( ) before -format");
+                    shape = PipelineShape.Records;
+                    break;
                 default:
                     return Fail(shape, $"この段は検索では使えません: {stage.Describe()}",
                         $"This stage cannot be used in a search: {stage.Describe()}");
@@ -97,6 +106,18 @@ public static class PipelineRules
             return Fail(shape, "段がありません（grep・seq・head・tail を 1 つ以上）",
                 "The pipeline has no stage (grep, seq, head or tail)");
         return (shape, null, null);
+    }
+
+    /// <summary>
+    /// The grep whose matches the format stage at <paramref name="formatIndex"/> renders: the last
+    /// regex grep before it that keeps matching lines and has a ( ) group; null when there is none.
+    /// </summary>
+    public static GrepStage? FormatSource(PipelineSpec spec, int formatIndex)
+    {
+        for (int i = formatIndex - 1; i >= 0; i--)
+            if (spec.Stages[i] is GrepStage { Regex: true, Invert: false } grep && RecordFormatter.GroupCount(grep.Pattern) > 0)
+                return grep;
+        return null;
     }
 
     static (PipelineShape, string?, string?) Fail(PipelineShape shape, string ja, string en) => (shape, ja, en);

@@ -28,7 +28,7 @@ public sealed class RecordFormatter
         Regex = Compile(pattern, ignoreCase);
         _csv = csv;
         _all = all;
-        (List<List<Part>> fields, (string En, string Ja)? error) = Parse(template, Regex, csv);
+        (List<List<Part>> fields, (string Ja, string En)? error) = Parse(template, Regex, csv);
         if (error is not null)
         {
             // Only the first message of the pair goes into the exception, which is the Japanese
@@ -111,7 +111,7 @@ public sealed class RecordFormatter
         return numbers.Count == count ? numbers.ToArray() : [.. Enumerable.Range(1, count)];
     }
     /// <summary>テンプレートが正規表現と合うかを調べる。合わなければその説明、式が読めなければ null。</summary>
-    public static (string En, string Ja)? Check(string template, string pattern)
+    public static (string Ja, string En)? Check(string template, string pattern)
     {
         try { return Parse(template, Compile(pattern, false), false).Error; }
         catch (ArgumentException) { return null; }
@@ -258,7 +258,7 @@ public sealed class RecordFormatter
             RegexOptions.CultureInvariant | RegexOptions.Compiled
             | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
     }
-    private static (List<List<Part>> Fields, (string En, string Ja)? Error) Parse(string template, Regex regex, bool csv)
+    private static (List<List<Part>> Fields, (string Ja, string En)? Error) Parse(string template, Regex regex, bool csv)
     {
         var fields = new List<List<Part>> { new() };
         var text = new StringBuilder();
