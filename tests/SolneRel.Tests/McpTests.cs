@@ -197,6 +197,25 @@ public class McpTests
         Assert.Equal("invalid_input", (string?)refused["status"]);
     }
 
+    [Fact]
+    public void ASequenceLongerThanThePageStillGoesOutCutAndThePagesMoveOn()
+    {
+        string dir = NewFolder();
+        string log = Path.Combine(dir, "long.log");
+        File.WriteAllText(log, "start " + new string('x', 3000) + "\nend\nstart y\nend\n");
+        Assert.Equal(0, ConvertCommand.Run([log], TextWriter.Null, TextWriter.Null));
+        string[] argv = ["--allow", dir, "--max-bytes", "1024"];
+        var page = Tool(argv, Licensed, "uvg_search", new JsonObject
+        {
+            ["source"] = log + ".uwvz", ["stages"] = Stages(new JsonObject { ["seq"] = new JsonArray("start", "end") }),
+        });
+        Assert.Equal(1, (long)page["returned"]!);
+        Assert.True((bool)page["hits"]![0]!["steps"]![0]!["textTruncated"]!);
+        page = Tool(argv, Licensed, "uvg_next", new JsonObject { ["cursor"] = (string)page["nextCursor"]! });
+        Assert.Equal(3, (long)page["hits"]![0]!["line"]!);
+        Assert.Null(page["nextCursor"]);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
