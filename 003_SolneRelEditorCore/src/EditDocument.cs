@@ -81,7 +81,8 @@ public sealed class EditDocument
                 if (p.SrcOffset != origPos) return pos;       // 順番が原本と違う -> 食い違い
                 origPos = p.SrcOffset + p.Length;
             }
-            return -1;
+            // A document that stops short of the original's end lost its tail: it diverges at its end.
+            return origPos < _original.Length ? _tree.TotalBytes : -1;
         }
         finally { _rw.ExitReadLock(); }
     }

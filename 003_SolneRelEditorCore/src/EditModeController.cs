@@ -215,9 +215,9 @@ public sealed class EditModeController : System.IAsyncDisposable
     public void DeleteLines(long fromLine, long toLine)
     {
         long from = Document.LineStartOffset(fromLine);
-        // The last line has no following line start, so it runs to the end of the document,
-        // including a trailing line without a newline.
-        long to = toLine + 1 >= Document.TotalLines ? Document.TotalLength : Document.LineStartOffset(toLine + 1);
+        // Past the last line the next line start is the end of the document, so the last line
+        // runs to the end, including a trailing line without a newline.
+        long to = Document.LineStartOffset(toLine + 1);
         if (to > from) Delete(from, to - from);
     }
 
@@ -233,7 +233,7 @@ public sealed class EditModeController : System.IAsyncDisposable
             long from = Document.LineStartOffset(pos);
             if (!set.ContainsKey(from))
             {
-                long to = pos + 1 >= Document.TotalLines ? Document.TotalLength : Document.LineStartOffset(pos + 1);
+                long to = Document.LineStartOffset(pos + 1);
                 set[from] = to - from;
             }
         }

@@ -56,13 +56,18 @@ public static class EditRegions
         // Each window starts at offset rather than at piece boundaries. A piece that starts
         // exactly at offset is skipped by cursor > offset, and the search moves on to later
         // pieces.
+        // An edit piece that starts at or before the end of the edit pieces already seen belongs
+        // to their region (or was seen in the previous window), so only a region's first piece counts.
+        long editEnd = -1;
         for (var from = offset; from < total; from = Math.Min(total, from + window))
         {
             var to = Math.Min(total, from + window);
             foreach (var (cursor, piece) in doc.PiecesInRange(from, to))
             {
-                if (piece.Src == PieceSource.Edit && cursor > offset)
+                if (piece.Src != PieceSource.Edit) continue;
+                if (cursor > offset && cursor > editEnd)
                     return cursor;
+                editEnd = Math.Max(editEnd, cursor + piece.Length);
             }
         }
         return null;
@@ -75,6 +80,7 @@ public static class EditRegions
     public static long? PreviousBefore(EditDocument doc, long offset, long window = 64L << 20)
     {
         long? found = null;
+        long editEnd = -1;
         // The scan always starts at 0, so the cost grows with offset rather than with the distance
         // to the previous edit.
         for (long from = 0; from < offset; )
@@ -82,8 +88,11 @@ public static class EditRegions
             var to = Math.Min(offset, from + window);
             foreach (var (cursor, piece) in doc.PiecesInRange(from, to))
             {
-                if (piece.Src == PieceSource.Edit && cursor < offset)
+                if (piece.Src != PieceSource.Edit || cursor >= offset) continue;
+                // A piece joined to the edit pieces before it continues their region.
+                if (cursor > editEnd)
                     found = cursor; // 最後に見つかった値が最大の開始位置
+                editEnd = Math.Max(editEnd, cursor + piece.Length);
             }
             from = to;
         }

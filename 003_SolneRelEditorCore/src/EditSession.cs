@@ -87,7 +87,7 @@ public sealed class EditSession : IAsyncDisposable
         _owned = owned;
         _originalLines = originalLines;
         OriginalNewlines = NewlineCountOf(original, originalLines);
-        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines);
+        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines >= 0 ? OriginalNewlines : -1);
 
         Restore(ct);
 
@@ -107,14 +107,17 @@ public sealed class EditSession : IAsyncDisposable
         // is disposed before the exception propagates.
         var original = UwvzOriginalSource.TryOpen(uwvzPath)
             ?? throw new InvalidDataException(".uwvz を開けません: " + uwvzPath);
+        EwvzFile? ewvz = null;
         try
         {
             var key = EwvzTargetKey.From(uwvzPath);
-            var ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), key);
+            ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), key);
             return new EditSession(ewvz, original, original, original.TotalLines, ct) { UwvzPath = uwvzPath };
         }
         catch
         {
+            // The .ewvz opened for this session is closed too, so a retry or a discard can open it again.
+            ewvz?.Dispose();
             original.DisposeAsync().AsTask().GetAwaiter().GetResult();
             throw;
         }
@@ -229,7 +232,13 @@ public sealed class EditSession : IAsyncDisposable
                     int idx = _undoStack.FindLastIndex(x => x.Seq == e.TargetSeq);
                     if (idx >= 0)
                     {
-                        _redoStack.Add(_undoStack[idx]);
+                        // A group is undone newest first, and at run time its newest entry ends
+                        // on top of the redo stack; so each later (older) entry of the same batch
+                        // goes below the ones already moved.
+                        int at = _redoStack.Count;
+                        while (e.BatchId != 0 && at > 0 && _redoStack[at - 1].BatchId == e.BatchId)
+                            at--;
+                        _redoStack.Insert(at, _undoStack[idx]);
                         _undoStack.RemoveAt(idx);
                     }
                     break;
@@ -408,6 +417,10 @@ public sealed class EditSession : IAsyncDisposable
         // range.
         if (!original.IsEmpty && original.Length != length)
             throw new ArgumentException("置換前のバイト列の長さが範囲と一致しません", nameof(original));
+        // The range is checked before anything is journaled: caller-supplied original bytes skip
+        // the read that would otherwise reject it.
+        if (offset < 0 || offset + length > Document.TotalLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
         long nl = ByteScan.CountNewlines(bytes);
         long undoSrc = original.IsEmpty ? StashRange(offset, length, out long delNl) : StashBytes(original, out delNl);
         long at = StepTiming ? System.Diagnostics.Stopwatch.GetTimestamp() : 0;
@@ -690,7 +703,8 @@ public sealed class EditSession : IAsyncDisposable
         _owned = newOriginal;
         _original = newOriginal;
         _ewvz = newEwvz;
-        Document.ResetTo(newOriginal, new EwvzEditStore(newEwvz), newOriginal.TotalLines);
+        Document.ResetTo(newOriginal, new EwvzEditStore(newEwvz),
+            newOriginal.TotalLines >= 0 ? NewlineCountOf(newOriginal, newOriginal.TotalLines) : -1);
         _originalLines = newOriginal.TotalLines;
         OriginalNewlines = NewlineCountOf(newOriginal, newOriginal.TotalLines);
         _lineDelta = 0;
