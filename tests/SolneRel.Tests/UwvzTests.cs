@@ -4,6 +4,7 @@
  */
 using System.Text;
 using SolneRel.Core;
+using SolneRel.Pro.App;
 using SolneRel.Pro.Core;
 
 namespace SolneRel.Tests;
@@ -169,5 +170,58 @@ public sealed class UwvzTests : IDisposable
         Assert.False(UwvzLayout.IsCurrentVersion(cut));
         Assert.False(UwvzLayout.IsCurrentVersion(Path.Combine(_dir, "missing.uwvz")));
         Assert.Null(SidecarMetadata.Read(cut));
+    }
+
+    private static (int Code, string Out, string Err) Main(params string[] args)
+    {
+        var (o, e) = (Console.Out, Console.Error);
+        var (outText, errText) = (new StringWriter(), new StringWriter());
+        Console.SetOut(outText);
+        Console.SetError(errText);
+        try { return (Program.Main(args), outText.ToString(), errText.ToString()); }
+        finally { Console.SetOut(o); Console.SetError(e); }
+    }
+
+    [Fact]
+    public void Convert_ThroughMain_WritesUwvz_RefusesMissingFileAndUwvzInput()
+    {
+        var path = Path.Combine(_dir, "small.log");
+        File.WriteAllText(path, "a\r\nb\r\nc");
+        var (code, output, _) = Main("convert", path);
+        Assert.Equal(0, code);
+        Assert.Contains("small.log.uwvz", output);
+        var uwvz = SidecarFiles.CompressedCachePathFor(path);
+        Assert.True(UwvzLayout.IsCurrentVersion(uwvz));
+        Assert.Equal(3, PersistedLineIndex.TryLoad(uwvz, path)!.TotalLines);
+        Assert.Equal("small.log", SidecarMetadata.Read(uwvz)!.PrimarySource!.Name);
+
+        (code, output, var err) = Main("convert", Path.Combine(_dir, "missing.log"), path);
+        Assert.Equal(2, code);
+        Assert.Contains("missing.log", err);
+        Assert.Contains("small.log.uwvz", output);
+
+        (code, _, err) = Main("convert", uwvz);
+        Assert.Equal(2, code);
+        Assert.Contains(".uwvz", err);
+        Assert.False(File.Exists(uwvz + ".uwvz"));
+    }
+
+    [Fact]
+    public async Task Utf8Restorer_RestoresTheRecordedEncoding_AcrossChunks()
+    {
+        var sjis = new SourceEncoding("shift_jis", 0, 10, "Crlf");
+        var text = Encoding.UTF8.GetBytes("日本語\r\n€x");
+        var outPath = Path.Combine(_dir, "t.uwvz");
+        await SidecarBuilder.BuildAsync(new ArrayBlockSource(text), outPath, 0, 0, NewlineStyle.Crlf,
+            carriedMetadata: new SidecarMetadata([new SidecarSource(SidecarSource.KindGzip, "t.gz", 10) { Encoding = sjis }]));
+        var restorer = new Utf8Restorer(Utf8Restorer.EncodingOf(outPath)!);
+        // Cut inside the second character: its bytes wait for the next chunk.
+        var restored = restorer.Restore(text.AsSpan(0, 4)).ToArray()
+            .Concat(restorer.Restore(text.AsSpan(4)).ToArray())
+            .Concat(restorer.Restore([], final: true).ToArray()).ToArray();
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        Assert.Equal(Encoding.GetEncoding(932).GetBytes("日本語\r\n?x"), restored);
+        Assert.Equal(1, restorer.Unrepresentable);
+        Assert.Empty(restorer.Bom);
     }
 }
