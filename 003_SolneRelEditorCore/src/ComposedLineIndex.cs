@@ -27,26 +27,19 @@ public sealed class ComposedLineIndex : ILineIndex
     private long _batchFrom = long.MaxValue;
     private long _batchLines;
 
-    private ComposedLineIndex(EditDocument doc, int blockLines, long newlines)
+    private ComposedLineIndex(EditDocument doc, long newlines)
     {
         _doc = doc;
-        BlockLines = blockLines;
         _newlines = newlines;
     }
 
     /// <summary>
-    /// Seeds the index from the original document: <paramref name="newlineCount"/> newlines, and
-    /// the original's checkpoint spacing (<paramref name="sourceCheckpoints"/>, null when the
-    /// .uwvz has no persisted index).
+    /// Seeds the index with the original document's <paramref name="newlineCount"/>. The original's
+    /// checkpoints (<paramref name="sourceCheckpoints"/>) already serve every lookup: the document's
+    /// original pieces count and find newlines through them (<see cref="UwvzOriginalSource"/>).
     /// </summary>
     public static ComposedLineIndex FromOriginal(EditDocument doc, ILineCheckpoints? sourceCheckpoints, long newlineCount)
-        => new(doc, sourceCheckpoints?.BlockLines ?? 0, newlineCount);
-
-    /// <summary>Newlines per checkpoint block of the original's index (0 when it had none).</summary>
-    public int BlockLines { get; }
-
-    /// <summary>Bumped on every change of the line layout, so the display can drop cached lines.</summary>
-    public long Version { get; private set; }
+        => new(doc, newlineCount);
 
     /// <summary>True while the newline total is being recounted.</summary>
     public bool NeedsRebuild { get { lock (_gate) return _scanPos >= 0; } }
@@ -66,7 +59,7 @@ public sealed class ComposedLineIndex : ILineIndex
     }
 
     /// <summary>Newlines in the document, or null while a recount is pending.</summary>
-    public long? NewlineCount { get { lock (_gate) return _scanPos >= 0 ? null : _newlines; } }
+    private long? NewlineCount { get { lock (_gate) return _scanPos >= 0 ? null : _newlines; } }
 
     /// <summary>Display lines: the newlines, plus the last line when it has no newline; null while recounting.</summary>
     public long? TotalLines
@@ -128,7 +121,6 @@ public sealed class ComposedLineIndex : ILineIndex
 
     private void ApplyCore(long offset, long lineDelta)
     {
-        Version++;
         if (_scanPos < 0)
         {
             _newlines += lineDelta;
@@ -146,7 +138,6 @@ public sealed class ComposedLineIndex : ILineIndex
         lock (_gate)
         {
             _newlines = newlines;
-            Version++;
         }
     }
 
@@ -155,7 +146,6 @@ public sealed class ComposedLineIndex : ILineIndex
     {
         lock (_gate)
         {
-            Version++;
             StartRecount(_scanPos >= 0 ? Math.Min(offset, _scanPos) : offset);
         }
     }
@@ -188,7 +178,6 @@ public sealed class ComposedLineIndex : ILineIndex
             if (_scanPos < total) return true;
             _newlines = _scanLines;
             _scanPos = -1;
-            Version++;
             return false;
         }
     }
