@@ -324,7 +324,12 @@ public sealed class EditorTests : IDisposable
         await EditorIo.ExportTextAsync(crashed, txt, applyEdits: true);
         Assert.Equal(edited, File.ReadAllBytes(txt));
         await using (var d = await Start(crashed, discard: true))
+        {
             Assert.Equal(MadeText.Value, ReadAll(d.Document));
+            d.Insert(0, "x"u8);
+            await d.DiscardAsync();
+        }
+        Assert.False(File.Exists(EwvzFile.PathFor(crashed)));
     }
 
     // S8: a failed open left the .ewvz open.
