@@ -6,7 +6,9 @@
  * tab or jumps inside the merged tab. The header templates bind by property name to whatever data
  * context each tab item carries.
  */
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -125,11 +127,9 @@ public partial class ProMainView : UserControl
             Background = Brushes.Transparent,
         };
         close.Bind(TemplatedControl.ForegroundProperty, close.GetResourceObservable("Uv_Text"));
-        // The localized tip may come back as a binding, which is bound so it can follow language
-        // changes, or as a plain value, which is set directly.
-        var closeTip = new LocalizeExtension("TipCloseTabX").ProvideValue(null!);
-        if (closeTip is BindingBase tipBinding) close.Bind(ToolTip.TipProperty, tipBinding);
-        else ToolTip.SetTip(close, closeTip);
+        // The localized tip comes back as a binding when the extension is given its target, so it
+        // follows language changes; ApplyLocalized supplies that target.
+        ApplyLocalized(close, ToolTip.TipProperty, "TipCloseTabX");
         close.Bind(Button.CommandProperty, new Binding("CloseCommand"));
         // Tabs whose CanClose is false show no close button.
         close.Bind(Visual.IsVisibleProperty, new Binding("CanClose"));

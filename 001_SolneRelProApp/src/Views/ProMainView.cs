@@ -88,8 +88,8 @@ public partial class ProMainView : UserControl
         // applied back to the session.
         _suppressEncodingApply = true;
         // EncodingOptions must contain an entry for the session's decoding; First throws when
-        // nothing matches.
-        _vm.SelectedEncoding = _vm.EncodingOptions.First(o => o.Value == tab?.Session.Decoding);
+        // nothing matches. With no tab (the last one closed) the combo shows Auto.
+        _vm.SelectedEncoding = _vm.EncodingOptions.First(o => o.Value == (tab?.Session.Decoding ?? TextDecoding.Auto));
         _suppressEncodingApply = false;
         // Same guard for the tail toggle: reflecting the tab's state must not start or stop
         // tailing.
