@@ -130,8 +130,8 @@ public sealed record SidecarSource(string Kind, string Name, long CompressedLeng
     /// <summary>Source encoding a gz-kind (or PDF) source was transcoded from; null = UTF-8 pass-through.</summary>
     public SourceEncoding Encoding { get; init; }
 
-    /// <summary>True when the source was transcoded from a non-UTF-8 encoding.</summary>
-    public bool Transcoded => Encoding != null;
+    /// <summary>True when the source was transcoded from a non-UTF-8 encoding (UTF-8 pass-through has an empty name).</summary>
+    public bool Transcoded => Encoding is { Name.Length: > 0 };
 }
 
 /// <summary>The source encoding (and line-ending convention) a gz forward-decode — or a PDF's extracted text — was transcoded from.</summary>
@@ -141,6 +141,9 @@ public sealed record SidecarSource(string Kind, string Name, long CompressedLeng
 /// <param name="Newline">Line convention: <c>Lf</c>|<c>Crlf</c>|<c>Cr</c>|<c>Lfcr</c>|<c>Mixed</c>, null = unknown (EBCDIC sources always carry one: the code-page decoder reveals nothing about line endings). Metadata only — the fixed-width contract forbids folding, so like the BOM it is never applied to the display lines.</param>
 public sealed record SourceEncoding(string Name, int Bom, long OriginalLength, string Newline = null)
 {
+    /// <summary>UTF-8 pass-through (empty name, no BOM); written to the sidecar as absent.</summary>
+    public static SourceEncoding Utf8 { get; } = new("", 0, 0);
+
     /// <summary>Canonical fold tag for this record's <see cref="Newline" />; <c>None</c> when unknown.</summary>
     public NewlineFold Fold => NewlineFolding.FromName(Newline);
 
