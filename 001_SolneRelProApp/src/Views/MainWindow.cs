@@ -1,9 +1,11 @@
 /*
  * The main window: a menu whose items call the ProApp hooks that the main view sets, and the main
- * view below it. Closing asks the view to settle edited tabs first and saves the session.
+ * view (ProMainView over a MainViewModel) below it. Closing asks the view to settle edited tabs
+ * first and saves the session.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
+using SolneRel.ViewModels;
 
 namespace SolneRel.Pro.App.Views;
 
@@ -35,7 +37,7 @@ public sealed class MainWindow : Window
         var root = new DockPanel();
         DockPanel.SetDock(menu, Dock.Top);
         root.Children.Add(menu);
-        root.Children.Add(new Panel());
+        root.Children.Add(new ProMainView { DataContext = new MainViewModel(ProApp.Settings) });
         Content = root;
         Closing += OnClosing;
     }
