@@ -125,4 +125,24 @@ public class MainViewTests
         Assert.Single(vm.ActiveTab.Session.Bookmarks);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ACompressedFileOpensThroughTheUwvzMadeFromIt()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string gz = Path.Combine(dir, "d.log.gz");
+        using (var z = new System.IO.Compression.GZipStream(File.Create(gz), System.IO.Compression.CompressionLevel.Fastest))
+            z.Write(System.Text.Encoding.UTF8.GetBytes("first\nsecond\nthird\n"));
+        ProMainView.ConfirmForTests = _ => Task.FromResult(true);
+        try
+        {
+            var (window, view, vm) = Start(gz);
+            var session = vm.ActiveTab!.Session;
+            Assert.True(File.Exists(SolneRel.Pro.Core.SidecarFiles.CompressedCachePathFor(gz)));
+            Assert.Equal(3, session.Document.TotalLines);
+            Assert.Equal("second", session.Document.GetLine(1));
+            window.Close();
+        }
+        finally { ProMainView.ConfirmForTests = null; }
+    }
 }

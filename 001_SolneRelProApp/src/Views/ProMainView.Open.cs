@@ -20,8 +20,6 @@ namespace SolneRel.Pro.App.Views;
 
 public partial class ProMainView
 {
-    private static readonly string[] CompressedExtensions = { ".gz", ".bz2", ".xz", ".lzma", ".zst", ".lz4", ".br", ".zip" };
-
     /// <summary>Maps a picked path to the path to open, or null to open nothing (set by <see cref="HookCompressedOpen"/>).</summary>
     private Func<string, Task<string?>>? _openRedirect;
 
@@ -116,22 +114,49 @@ public partial class ProMainView
     }
 
     /// <summary>
-    /// Compressed inputs (gz, zip, ...) are shown through their .uwvz: an existing one opens in their
-    /// place; without one, the user is told how to build it (uvg convert) or where to find it.
+    /// Compressed inputs (gz, bz2, xz, zst, ...) are shown through their converted .uwvz: one made before
+    /// opens in their place; otherwise, when the user agrees, it is made now (the text decoded to UTF-8
+    /// beside the file) and then opened. When it cannot be made there, the user may point at one made
+    /// elsewhere. An archive of several files is refused.
     /// </summary>
     private void HookCompressedOpen()
     {
         _openRedirect = async path =>
         {
-            if (!CompressedExtensions.Any(e => path.EndsWith(e, StringComparison.OrdinalIgnoreCase))) return path;
-            var uwvz = SidecarFiles.CompressedCachePathFor(path);
-            if (File.Exists(uwvz)) return uwvz;
-            // The index may have been made elsewhere: the user can point at it.
-            var ask = EditT($"{Path.GetFileName(path)} は圧縮ファイルです。作成済みの .uwvz を選びますか？（作るには: uvg convert \"{path}\"）",
-                            $"{Path.GetFileName(path)} is compressed. Pick its .uwvz? (To build one: uvg convert \"{path}\")");
+            var kind = CompressedInput.Probe(path).Kind;
+            if (kind == CompressedKind.None || ProDocuments.ConvertedFor(path) is not null) return path;
+            if (kind == CompressedKind.Zip)
+            {
+                SetTransientStatus(EditT($"{Path.GetFileName(path)} は複数のファイルをまとめたアーカイブなので開けません",
+                                         $"{Path.GetFileName(path)} is an archive of several files and cannot be opened"));
+                return null;
+            }
+            var ask = EditT($"{Path.GetFileName(path)} は圧縮されています。展開した .uwvz を作って開きますか？",
+                            $"{Path.GetFileName(path)} is compressed. Make its .uwvz (the text unpacked) and open it?");
             if (!await ConfirmAsync(ask)) return null;
-            var picked = AskIndexPathForTests is { } test ? await test(path) : await PickUwvzAsync();
-            return picked is not null && File.Exists(picked) ? picked : null;
+            var cts = new CancellationTokenSource();
+            var uwvz = SidecarFiles.CompressedCachePathFor(path);
+            BeginTaskProgress(EditT("展開: ", "Unpacking: ") + Path.GetFileName(path),
+                () => (0, File.Exists(uwvz + ".text.tmp") ? SizeText(new FileInfo(uwvz + ".text.tmp").Length) : ""), cts.Cancel);
+            try
+            {
+                await InvestigationIo.CreateTranscodedSidecarAsync(path, cts.Token);
+                EndTaskProgress(null, null);
+                OperationLog.Add("展開: " + Path.GetFileName(uwvz), "Unpacked: " + Path.GetFileName(uwvz));
+                return path;
+            }
+            catch (OperationCanceledException)
+            {
+                EndTaskProgress(null, null);
+                return null;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                EndTaskProgress(EditT("展開できません: ", "Cannot unpack: ") + ex.Message, null);
+                // The index may have been made elsewhere (a folder that can be written): the user can point at it.
+                var picked = AskIndexPathForTests is { } test ? await test(path) : await PickUwvzAsync();
+                return picked is not null && File.Exists(picked) ? picked : null;
+            }
         };
     }
 

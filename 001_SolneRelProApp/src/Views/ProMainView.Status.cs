@@ -239,7 +239,12 @@ public partial class ProMainView
         DockPanel.SetDock(_banner, Dock.Top);
         if (Content is DockPanel root) root.Children.Insert(2, _banner);
         _bannerTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        _bannerTimer.Tick += (_, _) => ApplyExternalChange(_vm?.ActiveTab);
+        _bannerTimer.Tick += (_, _) =>
+        {
+            // The session notices a change on disk only when asked (or while tailing).
+            _vm?.ActiveTab?.Session.CheckExternalChange();
+            ApplyExternalChange(_vm?.ActiveTab);
+        };
         _bannerTimer.Start();
     }
 
