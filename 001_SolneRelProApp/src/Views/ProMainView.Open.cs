@@ -180,8 +180,9 @@ public partial class ProMainView
     }
 
     /// <summary>
-    /// The launch arguments: files to open, "--uvp-open PATH" from uvg, and "--uvp-pipeline JSON" (a
-    /// uvg pipeline to show: its first stage runs as the search, the rest go to the results window).
+    /// The launch arguments: files to open, "--uvp-open MODE" from uvg (a path there is opened too), and
+    /// "--uvp-pipeline JSON" (a uvg pipeline to show: its first grep runs as the search, the rest go to the
+    /// results window; its source is opened when no file is given).
     /// With no file given, the tabs of the last session open again.
     /// </summary>
     private void RunStartup(string[] inbound)
@@ -191,38 +192,36 @@ public partial class ProMainView
         _startupDone = true;
         var files = new List<string>();
         string? pipeline = null;
+        var open = OpenMode.None;
         for (int i = 0; i < inbound.Length; i++)
         {
-            if (inbound[i] == "--uvp-open" && i + 1 < inbound.Length) files.Add(inbound[++i]);
+            if (inbound[i] == "--uvp-open" && i + 1 < inbound.Length)
+            {
+                if (!Enum.TryParse(inbound[++i], true, out open)) files.Add(inbound[i]);
+            }
             else if (inbound[i] == "--uvp-pipeline" && i + 1 < inbound.Length) pipeline = inbound[++i];
             else if (!inbound[i].StartsWith("--", StringComparison.Ordinal)) files.Add(inbound[i]);
         }
         if (files.Count == 0 && pipeline is null) { RestoreSession(); return; }
-        _ = StartupAsync(files, pipeline);
+        _ = StartupAsync(files, pipeline, open);
     }
 
     private bool _startupDone;
 
-    private async Task StartupAsync(List<string> files, string? pipeline)
+    private async Task StartupAsync(List<string> files, string? pipeline, OpenMode open)
     {
+        if (files.Count == 0 && pipeline is not null && CliSource(pipeline) is { } source) files.Add(source);
         await OpenPathsAsync(files.Where(File.Exists).ToList());
         foreach (var missing in files.Where(f => !File.Exists(f)))
             SetTransientStatus(EditT("見つかりません: " + missing, "Not found: " + missing));
-        if (pipeline is not null) RunCliPipeline(pipeline);
+        if (pipeline is not null) RunCliPipeline(pipeline, open);
     }
 
-    /// <summary>Shows what uvg handed over: the query runs as the search once the file is open.</summary>
-    private void RunCliPipeline(string query)
+    /// <summary>The file a handed-over pipeline names ("source"), if it can be read.</summary>
+    private static string? CliSource(string json)
     {
-        if (_vm is null || _vm.ActiveTab is null) return;
-        var parsed = CommandQueryParser.Parse(query, 8);
-        if (!parsed.Ok) { SetTransientStatus(parsed.Error(Ja)); return; }
-        var command = parsed.Query!;
-        _vm.SearchText = command.Stages[0].Stage is GrepStage g ? g.Pattern : query;
-        _pendingCliSkipped = command.Stages.Skip(1).Select(s => s.Stage).ToList();
-        _cliSearchPending = true;
-        _cliAutoClose = true;
-        StartSearch(command);
+        try { return PipelineJson.DeserializeRequest(json).Source; }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException or KeyNotFoundException or InvalidOperationException or FormatException) { return null; }
     }
 
     private void RestoreSession()

@@ -54,16 +54,6 @@ public partial class ProMainView
         then?.Invoke();
     }
 
-    /// <summary>The search uvg handed over has finished: the hand-off state ends (a search without hits says so).</summary>
-    private void EndCliAutoClose()
-    {
-        _cliAutoClose = false;
-        _cliSearchPending = false;
-        _pendingCliSkipped = Array.Empty<SolneRel.Pro.Core.Investigation.PipelineStage>();
-        if (_vm?.ActiveTab?.Session is { SearchHits.Count: 0 })
-            SetTransientStatus(EditT("uvg から渡された検索は見つかりませんでした", "The search from uvg found nothing"));
-    }
-
     /// <summary>Shows the uvg command line that runs the current search (and its stages) on the active file, with Copy.</summary>
     private void OpenCommandLine()
     {

@@ -1,0 +1,235 @@
+/*
+ * The drill-down (Filter Results) window (headless). Through the main view as the program joins
+ * it: a search opens the window listing the hit lines with their numbers, and without a licence
+ * its tools are locked; a pipeline uvg hands over opens its source and runs its search. Behind the
+ * licence check (the window made with proUnlocked: true over a searched session): a drill-down
+ * narrows into a new stage and the command line bar shows it, a tally counts with shares and
+ * exports CSV, a sort orders by the key as numbers, a format template renders records with a CSV
+ * header, and a handed-over request's plan applies its stages (sequence ranges, block grep).
+ */
+using System.Globalization;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using SolneRel.Core;
+using SolneRel.Localization;
+using SolneRel.Pro.App;
+using SolneRel.Pro.App.Views;
+using SolneRel.Pro.Core.Investigation;
+using SolneRel.ViewModels;
+
+namespace SolneRel.Tests;
+
+public class DrillDownTests
+{
+    static DrillDownTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        Localizer.Instance.Culture = CultureInfo.InvariantCulture;
+        ProApp.StartLicense();
+    }
+
+    private static string MakeFile(params string[] lines)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "app.log");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    private static void WaitFor(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static T Wait<T>(Task<T> task)
+    {
+        WaitFor(() => task.IsCompleted);
+        return task.Result;
+    }
+
+    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static T C<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
+
+    /// <summary>The window over a searched session, behind the licence check (as ProMainView makes it when licensed).</summary>
+    private static (DrillDownWindow Window, FilterResultsViewModel Vm) Licensed(string path, SearchOptions search)
+    {
+        var session = DocumentSession.Open(path);
+        var index = session.BuildIndexAsync();
+        WaitFor(() => index.IsCompleted);
+        var searched = session.StartSearchAsync(search);
+        WaitFor(() => searched.IsCompleted && !session.IsSearching);
+        var vm = new FilterResultsViewModel(_ => { }, 64);
+        vm.SetSession(session);
+        var window = new DrillDownWindow(session, vm, proUnlocked: true);
+        window.Show();
+        WaitFor(() => vm.IsComplete);
+        return (window, vm);
+    }
+
+    [AvaloniaFact]
+    public void ASearchListsItsHitLinesWithNumbersAndWithoutALicenceTheToolsAreLocked()
+    {
+        string path = MakeFile("start", "hit one", "plain", "plain", "hit two", "end");
+        ProApp.LaunchFileArgs = [path];
+        var main = new MainWindow();
+        main.Show();
+        var view = main.GetLogicalDescendants().OfType<ProMainView>().Single();
+        var vm = Assert.IsType<MainViewModel>(view.DataContext);
+        WaitFor(() => vm.ActiveTab is { IsLoading: false, Session.IsIndexed: true });
+        vm.SearchText = "hit";
+        Click(view.SearchButton);
+        WaitFor(() => main.OwnedWindows.OfType<DrillDownWindow>().Any());
+        var results = main.OwnedWindows.OfType<DrillDownWindow>().Single();
+        var list = Assert.IsType<ListBox>(C<ContentControl>(results, "StageHost").Content);
+        WaitFor(() => list.ItemCount == 2);
+        var rows = list.Items.Cast<ResultRow>().ToList();
+        Assert.Equal(new[] { ("2", "hit one"), ("5", "hit two") }, rows.Select(r => (r.Label, r.Text)));
+        Assert.False(results.ProUnlocked);
+        Assert.False(C<Border>(results, "DrillBar").IsEnabled);
+        Assert.False(C<Border>(results, "TallyBar").IsEnabled);
+        Assert.False(Wait(results.DrillAsync(new GrepStage("one"))));
+        Assert.Single(results.StageTitles);
+        main.Close();
+    }
+
+    [AvaloniaFact]
+    public void ADrillDownNarrowsIntoANewStageAndTheCommandLineShowsIt()
+    {
+        string path = MakeFile("GET /a 200", "GET /b 404", "POST /a 200", "get /c 200", "HEAD /a 500");
+        var (w, _) = Licensed(path, new SearchOptions("200", false, false));
+        C<AutoCompleteBox>(w, "WordBox").Text = "get";
+        C<CheckBox>(w, "IgnoreCaseBox").IsChecked = true;
+        Click(C<Button>(w, "RunButton"));
+        WaitFor(() => w.StageTitles.Count == 2);
+        var list = (ListBox)C<ContentControl>(w, "StageHost").Content!;
+        Assert.Equal(new[] { "GET /a 200", "get /c 200" }, list.Items.Cast<ResultRow>().Select(r => r.Text));
+        Assert.Equal("+get (2)", w.StageTitles[1]);
+        Assert.Equal($"uvg 200 -grep get -i {path}", C<SelectableTextBlock>(w, "CommandLineText").Text);
+        // Inverted, from the new stage: the lines without "/a".
+        C<AutoCompleteBox>(w, "WordBox").Text = "/a";
+        C<CheckBox>(w, "IgnoreCaseBox").IsChecked = false;
+        C<CheckBox>(w, "InvertBox").IsChecked = true;
+        Click(C<Button>(w, "RunButton"));
+        WaitFor(() => w.StageTitles.Count == 3);
+        Assert.Equal(new[] { "get /c 200" }, ((ListBox)C<ContentControl>(w, "StageHost").Content!).Items.Cast<ResultRow>().Select(r => r.Text));
+        // Back on the search tab, the command line is the search alone.
+        C<TabStrip>(w, "Stages").SelectedIndex = 0;
+        Assert.Equal($"uvg 200 {path}", C<SelectableTextBlock>(w, "CommandLineText").Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ATallyCountsValuesWithSharesAndSavesThemAsCsv()
+    {
+        string path = MakeFile("status=200", "status=200", "x", "status=404", "status=200");
+        var (w, _) = Licensed(path, new SearchOptions("status", false, false));
+        string csv = Path.Combine(Path.GetDirectoryName(path)!, "tally.csv");
+        w.PickSavePath = _ => Task.FromResult<string?>(csv);
+        C<AutoCompleteBox>(w, "TallyBox").Text = "status=(\\d+)";
+        C<NumericUpDown>(w, "TallyTopBox").Value = 1;
+        Click(C<Button>(w, "TallyButton"));
+        WaitFor(() => C<Border>(w, "TallyPanel").IsVisible);
+        var rows = C<ListBox>(w, "TallyList").Items.Cast<TallyRow>().ToList();
+        Assert.Equal(new[] { new TallyRow(1, "200", 3, "75.00%"), new TallyRow(2, "(other)", 1, "25.00%") }, rows);
+        Assert.Equal("status", C<TextBlock>(w, "TallyKeyHeader").Text);
+        Assert.EndsWith("-uniq status=(\\d+) " + path, C<SelectableTextBlock>(w, "CommandLineText").Text);
+        Click(C<Button>(w, "TallyCsvButton"));
+        WaitFor(() => C<TextBlock>(w, "DrillStatus").Text == "Saved: " + csv);
+        Assert.Equal("No,status,count,%\n1,200,3,75.00\n2,(other),1,25.00\n", File.ReadAllText(csv));
+        // Back shows the stage's lines again.
+        Click(C<Button>(w, "TallyBackButton"));
+        Assert.False(C<Border>(w, "TallyPanel").IsVisible);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void SortOrdersTheLinesByTheKeyAsNumbersWithKeylessLinesLast()
+    {
+        string path = MakeFile("n=10 c", "n=9 b", "n= none", "n=100 d", "n=1 a");
+        var (w, _) = Licensed(path, new SearchOptions("n=", false, false));
+        C<AutoCompleteBox>(w, "SortBox").Text = "n=(\\d+)";
+        Click(C<Button>(w, "SortButton"));
+        WaitFor(() => C<Border>(w, "TextPanel").IsVisible);
+        var rows = C<ListBox>(w, "TextList").Items.Cast<TextStageRow>().ToList();
+        Assert.Equal(new[] { "n=1 a", "n=9 b", "n=10 c", "n=100 d", "n= none" }, rows.Select(r => r.Body));
+        Assert.Equal(new[] { "5", "2", "1", "4", "3" }, rows.Select(r => r.StageLabel));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void AFormatTemplateRendersRecordsWithACsvHeaderAndNeedsARegexWithGroups()
+    {
+        string path = MakeFile("user=ann id=1", "user=bob id=22", "other");
+        var (w, _) = Licensed(path, new SearchOptions(@"user=(\w+) id=(?<id>\d+)", true, false));
+        string saved = Path.Combine(Path.GetDirectoryName(path)!, "records.csv");
+        w.PickSavePath = _ => Task.FromResult<string?>(saved);
+        C<TextBox>(w, "FormatBox").Text = "${id},${1},${file}:${line}";
+        C<CheckBox>(w, "FormatCsvCheck").IsChecked = true;
+        C<TextBox>(w, "FormatHeaderBox").Text = "id,user,where";
+        Click(C<Button>(w, "FormatSaveButton"));
+        WaitFor(() => C<TextBlock>(w, "DrillStatus").Text == "Saved: " + saved);
+        Assert.Equal("id,user,where\n1,ann,app.log:1\n22,bob,app.log:2\n", File.ReadAllText(saved));
+        // A group the pattern lacks is refused in the user's language.
+        Assert.False(Wait(w.FormatAsync("$3", false, null)));
+        Assert.Equal("-format: there is no group for $3 (the pattern has 2)", C<TextBlock>(w, "ShapeStatus").Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void AHandedOverPipelineOpensItsSourceAndRunsItsSearch()
+    {
+        string path = MakeFile("a 1", "b 2", "a 3");
+        string json = PipelineJson.Serialize(new GuiRequest(new PipelineSpec([new GrepStage("a"), new UniqStage("(\\d)")]),
+            ResultPath: Path.Combine(Path.GetDirectoryName(path)!, "out.txt"), Source: path));
+        ProApp.LaunchFileArgs = [GuiArguments.Pipeline, json, GuiArguments.Open, nameof(OpenMode.AfterCli)];
+        var main = new MainWindow();
+        main.Show();
+        var view = main.GetLogicalDescendants().OfType<ProMainView>().Single();
+        var vm = Assert.IsType<MainViewModel>(view.DataContext);
+        WaitFor(() => vm.ActiveTab?.Session.ActiveSearch is not null && !vm.ActiveTab.Session.IsSearching
+            && main.OwnedWindows.OfType<DrillDownWindow>().Any());
+        Assert.Equal(path, vm.ActiveTab!.FilePath);
+        Assert.Equal(2, vm.ActiveTab.Session.SearchHits.Count);
+        // Without a licence the results window does not apply the tally, and no result is written.
+        var results = main.OwnedWindows.OfType<DrillDownWindow>().Single();
+        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
+        Assert.False(C<Border>(results, "TallyPanel").IsVisible);
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(path)!, "out.txt")));
+        main.Close();
+    }
+
+    [AvaloniaFact]
+    public void AHandedOverPlanAppliesItsStagesSequenceRangesThenBlockGrep()
+    {
+        string path = MakeFile("start job", "x", "step", "end job", "start job", "fail", "end job", "start", "end");
+        var request = PipelineJson.DeserializeRequest(PipelineJson.Serialize(
+            new GuiRequest(new PipelineSpec([new GrepStage("job"), new SeqStage(["start", "end"]), new RangeStage()]))));
+        var (plan, _, _) = GuiReplayPlan.For(request);
+        Assert.Equal(PipelineShape.Blocks, plan!.Shape);
+        Assert.Equal("job", plan.Search.Pattern);
+        var (w, _) = Licensed(path, new SearchOptions(plan.Search.Pattern, false, false));
+        Assert.True(Wait(w.ApplyStagesAsync(plan.Search, plan.Stages)));
+        var rows = C<ListBox>(w, "TextList").Items.Cast<TextStageRow>().ToList();
+        Assert.Equal(new[] { "start job\nx\nstep\nend job", "start job\nfail\nend job" }, rows.Select(r => r.Body));
+        Assert.Equal("#1  1–4", rows[0].StageLabel);
+        Assert.True(C<Border>(w, "BlockBar").IsVisible);
+        C<TextBox>(w, "BlockGrepBox").Text = "fail";
+        C<CheckBox>(w, "BlockInvertCheck").IsChecked = true;
+        Click(C<Button>(w, "BlockGrepButton"));
+        Assert.Equal("start job\nx\nstep\nend job", Assert.Single(C<ListBox>(w, "TextList").Items.Cast<TextStageRow>()).Body);
+        Assert.Equal("start job\nx\nstep\nend job\n", Wait(w.ResultTextAsync()));
+        Assert.Equal($"uvg job -seq start,end -range {path}", w.CommandLine);
+        w.Close();
+    }
+}
