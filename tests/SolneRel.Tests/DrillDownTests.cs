@@ -126,6 +126,12 @@ public class DrillDownTests
         // Back on the search tab, the command line is the search alone.
         C<TabStrip>(w, "Stages").SelectedIndex = 0;
         Assert.Equal($"uvg 200 {path}", C<SelectableTextBlock>(w, "CommandLineText").Text);
+        // In Sequence mode the words narrow to the lines of each sequence (the last "/a" before "/c").
+        C<ComboBox>(w, "ModeBox").SelectedIndex = (int)DrillMode.Sequence;
+        C<AutoCompleteBox>(w, "WordBox").Text = "/a,/c";
+        Click(C<Button>(w, "RunButton"));
+        WaitFor(() => w.StageTitles.Count == 2 && w.StageTitles[1].StartsWith("seq"));
+        Assert.Equal(new[] { "POST /a 200", "get /c 200" }, ((ListBox)C<ContentControl>(w, "StageHost").Content!).Items.Cast<ResultRow>().Select(r => r.Text));
         w.Close();
     }
 
