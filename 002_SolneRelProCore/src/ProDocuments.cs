@@ -357,9 +357,9 @@ public static partial class ProDocuments
                 var result = await SidecarBuilder.BuildAsync(
                     source, session.Document.BomLength, session.Newline, session.Document.BlockLines,
                     progress: progress, ct: ct, partial: state.BuildPartial, encoding: session.Document.Encoding);
-                await Task.Run(() => ExtraSections.AfterCreate(built, pending, ct), ct);
-                // 作るのにかかった時間から読み速度を出して、分割数を決める。
+                // 作るのにかかった時間から読み速度を出して、分割数を決める（追加セクションの時間は含めない）。
                 state.SearchShardCount = PickShardCount(result.SourceLength / Math.Max(0.001, buildTimer.Elapsed.TotalSeconds));
+                await Task.Run(() => ExtraSections.AfterCreate(built, pending, ct), ct);
                 OnUi(() =>
                 {
                     var persisted = PersistedLineIndex.TryLoad(SidecarFiles.CompressedCachePathFor(source), source);

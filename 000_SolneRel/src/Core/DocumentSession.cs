@@ -146,6 +146,8 @@ public partial class DocumentSession : IAsyncDisposable
             CancelIndex();
             Document.Redecode(encoding, LineSeparator.For(_detectedNewline, encoding));
             IndexProgressChanged?.Invoke(this, EventArgs.Empty);
+            // Line breaks in other bytes (8-bit ↔ UTF-16) need the index made again.
+            if (!IsIndexed) _ = BuildIndexAsync();
         }
     }
 

@@ -96,10 +96,11 @@ public sealed class LineDocument
         if (extend) ScanInto(now, null, CancellationToken.None);
     }
 
-    /// <summary>Changes the encoding the text is decoded with; the line index starts again.</summary>
+    /// <summary>Changes the encoding the text is decoded with; the line index starts again when the line breaks are other bytes.</summary>
     internal void Redecode(Encoding encoding, LineSeparator separator)
     {
         Encoding = encoding;
+        if (separator == Separator) return;
         Separator = separator;
         ResetIndex();
     }
