@@ -62,6 +62,18 @@ public static partial class ProDocuments
         // left half-written.
         if (!partial.CanResume || partial.SourcePath is not { } source)
         {
+            // 止めた時にはもう書き終わって置かれていたなら、それを使う。
+            if (partial.TmpPath.Length == 0 && partial.NextBlock >= partial.BlockCount && partial.SourcePath is not null)
+            {
+                AdoptFinishedSidecar(session, partial);
+                return;
+            }
+            // 書き始める前に止めたなら、最初から作る。
+            if (partial.TmpPath.Length == 0 && partial.SourcePath is null && !state.Closing)
+            {
+                StartIndexingAsync(session);
+                return;
+            }
             partial.Discard();
             _ = session.BuildIndexAsync();      // 続けられないならメモリ上で索引を作る
             return;

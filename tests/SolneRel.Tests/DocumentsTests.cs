@@ -16,10 +16,14 @@ public sealed class DocumentsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("uvg-docs-").FullName;
     private readonly long _threshold = ProDocuments.MinSidecarBytes;
+    private readonly long _finishBytes = ProDocuments.FinishIndexMaxBytes;
+    private readonly double _finishFraction = ProDocuments.FinishIndexFraction;
 
     public void Dispose()
     {
         ProDocuments.MinSidecarBytes = _threshold;
+        ProDocuments.FinishIndexMaxBytes = _finishBytes;
+        ProDocuments.FinishIndexFraction = _finishFraction;
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -130,6 +134,27 @@ public sealed class DocumentsTests : IDisposable
         await Check(raw);                               // indexed: one scan of the .uwvz
         Assert.NotNull(ProDocuments.ScanForCurrentSearch(raw));
         await ProDocuments.CleanupAsync(raw);
+    }
+
+    [Fact]
+    public async Task SearchDuringTheBuild_StopsIt_AndTheSidecarStillComesIntoUse()
+    {
+        var lines = LogLines(400_000);
+        var path = Write("p2.log", Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n"));
+        ProDocuments.MinSidecarBytes = 1;
+        // Stop the build and append the rest from the search's bytes (P2) whatever the size.
+        ProDocuments.FinishIndexMaxBytes = 0;
+        ProDocuments.FinishIndexFraction = 2.0;
+        await using var s = ProDocuments.Open(path)!;
+        _ = ProDocuments.StartIndexingAsync(s);
+        await ProDocuments.StartSearchAsync(s, new SearchOptions("ERROR", false, false));
+        Assert.Equal(lines.Count(l => l.Contains("ERROR")), s.SearchHits.Count);
+        // The sidecar is finished by the search or by the resumed build, never dropped.
+        for (int i = 0; i < 300 && !(s.IsIndexed && ProDocuments.GetState(s).SearchSource is not null); i++) await Task.Delay(50);
+        Assert.True(s.IsIndexed);
+        Assert.NotNull(ProDocuments.GetState(s).SearchSource);
+        Assert.Equal(lines[333_333], s.Document.GetLine(333_333));
+        await ProDocuments.CleanupAsync(s);
     }
 
     private string Gzip(string name, byte[] text)
