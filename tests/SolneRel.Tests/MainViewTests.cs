@@ -145,4 +145,43 @@ public class MainViewTests
         }
         finally { ProMainView.ConfirmForTests = null; }
     }
+
+    private sealed class BytesBlockSource(byte[] bytes) : SolneRel.Pro.Core.IBlockSource
+    {
+        public long Length => bytes.Length;
+        public void ReadBlock(long offset, Span<byte> dest) => bytes.AsSpan((int)offset, dest.Length).CopyTo(dest);
+    }
+
+    [AvaloniaFact]
+    public async Task AMergedUwvzNumbersPerFileAndOpensASourceInItsOwnTab()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "two.log"), "b1\nb2\n");
+        string uwvz = Path.Combine(dir, "m.uwvz");
+        var text = System.Text.Encoding.UTF8.GetBytes("a1\na2\na3\nb1\nb2\n");
+        var sources = new SolneRel.Pro.Core.SidecarMetadata([
+            new SolneRel.Pro.Core.SidecarSource("plain", "one.log", 9, LogicalOffset: 0, LogicalLength: 9, FirstLine: 0),
+            new SolneRel.Pro.Core.SidecarSource("plain", "two.log", 6, LogicalOffset: 9, LogicalLength: 6, FirstLine: 3)]);
+        await SolneRel.Pro.Core.SidecarBuilder.BuildAsync(new BytesBlockSource(text), uwvz, 0, 0, NewlineStyle.Lf, carriedMetadata: sources);
+
+        var (window, view, vm) = Start(uwvz);
+        Assert.True(view.MergedFilesButton.IsVisible);
+        Assert.Equal("two.log:2", view.TextView.LineLabel!(5));
+
+        Click(view.MergedFilesButton);
+        var popup = Assert.Single(window.OwnedWindows.OfType<FileListPopup>());
+        var list = popup.GetLogicalDescendants().OfType<ListBox>().Single();
+        var openInTab = popup.GetLogicalDescendants().OfType<Button>().First();
+        list.SelectedIndex = 1;
+        Click(openInTab);
+        WaitFor(() => vm.Tabs.Count == 2 && !vm.Tabs[1].IsLoading);
+        Assert.Equal("two.log", vm.ActiveTab!.Title);
+        // Asking again switches to the tab already open.
+        vm.ActiveTab = vm.Tabs[0];
+        Click(openInTab);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, vm.Tabs.Count);
+        Assert.Equal("two.log", vm.ActiveTab!.Title);
+        window.Close();
+    }
 }
