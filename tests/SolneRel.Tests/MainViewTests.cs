@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using SolneRel.Controls;
 using SolneRel.Core;
@@ -182,6 +183,88 @@ public class MainViewTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(2, vm.Tabs.Count);
         Assert.Equal("two.log", vm.ActiveTab!.Title);
+        window.Close();
+    }
+
+    // ---- search (issue 8) ----
+
+    private static string MakeHitFile()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.log");
+        File.WriteAllLines(path, Enumerable.Range(1, 20).Select(i => i is 3 or 7 or 12 ? $"line {i} hit" : $"line {i}"));
+        return path;
+    }
+
+    private static void Search(ProMainView view, MainViewModel vm, string text, bool regex = false)
+    {
+        vm.SearchText = text;
+        vm.SearchIsRegex = regex;
+        Click(view.SearchButton);
+        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false } s && (s.ActiveSearch is not null || regex));
+    }
+
+    [AvaloniaFact]
+    public void SearchCountsHitsAndNextPreviousStepBetweenThem()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        var loc = LineLocator.For(vm.ActiveTab!.Session);
+        Search(view, vm, "hit");
+        Assert.Equal("3 hits", vm.SearchInfo);
+        Assert.Equal("hit", ProApp.Settings.SearchHistory[0]);
+        Click(view.NextHitButton);
+        Assert.Equal(loc.StartOfLine(2), view.TextView.CurrentOffset);
+        Click(view.NextHitButton);
+        Assert.Equal(loc.StartOfLine(6), view.TextView.CurrentOffset);
+        Assert.Equal("2 / 3 hits", vm.SearchInfo);
+        Click(view.PrevHitButton);
+        Assert.Equal(loc.StartOfLine(2), view.TextView.CurrentOffset);
+        // A bad regex is refused before anything runs; the last search stays.
+        Search(view, vm, "(", regex: true);
+        Assert.Equal("hit", vm.ActiveTab.Session.ActiveSearch!.Pattern);
+        Assert.StartsWith("Invalid regular expression", vm.StatusText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void APredefinedFilterWithAPlaceholderSelectsItForTyping()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        var filter = vm.PredefinedFilters.First(f => f.Pattern.Contains("{word:text}"));
+        view.PredefinedCombo.SelectedItem = filter;
+        Dispatcher.UIThread.RunJobs();
+        var box = view.SearchBox.GetVisualDescendants().OfType<TextBox>().Single();
+        Assert.Equal(filter.Pattern, vm.SearchText);
+        Assert.Equal("{word:text}", box.SelectedText);
+        Assert.Null(vm.ActiveTab!.Session.ActiveSearch);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ACommandQueryRunsItsFirstStageAndGivesTheRestToTheResults()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        Search(view, vm, "hit -grep 7 -v");
+        Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
+        Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
+        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        WaitFor(() => results.Title!.EndsWith("(2)"));
+        Assert.StartsWith("-grep 7 -v", results.Title);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AHighlighterRuleColoursMatchesInTheView()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        Click(view.HighlighterButton);
+        var hl = Assert.Single(window.OwnedWindows.OfType<SolneRel.Views.HighlighterWindow>());
+        var model = Assert.IsType<SolneRel.ViewModels.HighlighterViewModel>(hl.DataContext);
+        model.NewPattern = "hit";
+        model.AddRule();
+        // The view previews the rule at once.
+        Assert.Equal((7, 3), view.TextView.Highlighter!.Spans("line 3 hit").Select(x => (x.Start, x.Length)).Single());
+        Click(hl.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Apply"));
+        Assert.Equal(model.SelectedSet!.Id, vm.ActiveTab!.HighlighterSetId);
         window.Close();
     }
 }

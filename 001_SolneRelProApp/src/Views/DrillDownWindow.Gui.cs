@@ -98,7 +98,7 @@ public partial class DrillDownWindow : Window
         }
         var list = rows.ToList();
         _list.ItemsSource = list;
-        Title = string.Join(" ", stages.Select(s => s.Describe())) + $"  ({list.Count:N0})"
+        Title = string.Join(" ", stages.Select(s => s is GrepStage ? "-grep " + s.Describe() : s.Describe())) + $"  ({list.Count:N0})"
             + (skipped.Count > 0 ? "  [" + string.Join(", ", skipped) + "]" : "");
     }
 
