@@ -186,6 +186,40 @@ public class MainViewTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task KeyboardSelectionIsCopied()
+    {
+        var (window, view, vm) = Start(MakeFile("k.log", 5));
+        var tv = view.TextView;
+        void Key(Avalonia.Input.Key key, Avalonia.Input.KeyModifiers mods = Avalonia.Input.KeyModifiers.None) =>
+            tv.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = key, KeyModifiers = mods });
+        Key(Avalonia.Input.Key.Down);
+        Key(Avalonia.Input.Key.Down, Avalonia.Input.KeyModifiers.Shift);
+        Key(Avalonia.Input.Key.End, Avalonia.Input.KeyModifiers.Shift);
+        Assert.Equal("line 2 of k.log\nline 3 of k.log", tv.SelectedText());
+        Key(Avalonia.Input.Key.C, Avalonia.Input.KeyModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("line 2 of k.log\nline 3 of k.log", await window.Clipboard!.GetTextAsync());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheSavedSessionOpensAgainAtTheSavedLine()
+    {
+        var (window, view, vm) = Start(MakeFile("r1.log", 10), MakeFile("r2.log", 100));
+        view.JumpTo("50");
+        ProApp.RequestSaveSession!();
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        var (again, view2, vm2) = Start();
+        WaitFor(() => vm2.Tabs.Count == 2 && vm2.Tabs.All(t => t.Session.IsIndexed));
+        Assert.Equal(new[] { "r1.log", "r2.log" }, vm2.Tabs.Select(t => t.Title));
+        Assert.Equal("r2.log", vm2.ActiveTab!.Title);
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
+        again.Close();
+    }
+
     // ---- search (issue 8) ----
 
     private static string MakeHitFile()
