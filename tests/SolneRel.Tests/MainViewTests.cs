@@ -200,6 +200,12 @@ public class MainViewTests
         Key(Avalonia.Input.Key.C, Avalonia.Input.KeyModifiers.Control);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("line 2 of k.log\nline 3 of k.log", await window.Clipboard!.GetTextAsync());
+        // A rectangle takes the same columns of each line.
+        tv.RectangleMode = true;
+        Key(Avalonia.Input.Key.Home, Avalonia.Input.KeyModifiers.Control);
+        Key(Avalonia.Input.Key.Down, Avalonia.Input.KeyModifiers.Shift);
+        for (int i = 0; i < 4; i++) Key(Avalonia.Input.Key.Right, Avalonia.Input.KeyModifiers.Shift);
+        Assert.Equal("line\nline", tv.SelectedText());
         window.Close();
     }
 
@@ -218,6 +224,21 @@ public class MainViewTests
         Assert.Equal("r2.log", vm2.ActiveTab!.Title);
         Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
         again.Close();
+    }
+
+    [AvaloniaFact]
+    public void ChoosingAnEncodingDecodesTheTabAgain()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "l1.log");
+        File.WriteAllBytes(path, [(byte)'c', (byte)'a', (byte)'f', 0xE9, (byte)'\n', (byte)'x', (byte)'\n']);
+        var (window, view, vm) = Start(path);
+        var session = vm.ActiveTab!.Session;
+        view.EncodingCombo.SelectedItem = vm.EncodingOptions.Single(o => o.Value == TextDecoding.Latin1);
+        WaitFor(() => session.IsIndexed && !vm.ActiveTab.IsLoading);
+        Assert.Equal(TextDecoding.Latin1, session.Decoding);
+        Assert.Equal("café", LineLocator.For(session).Read(0, 1)[0].Text);
+        Assert.StartsWith("ISO-8859-1", vm.EncodingInfo);
+        window.Close();
     }
 
     // ---- search (issue 8) ----

@@ -70,12 +70,13 @@ public partial class ProMainView
         return tab;
     }
 
-    private async Task IndexAsync(DocumentTabViewModel tab)
+    /// <summary>Indexes the tab's file; <paramref name="inMemory"/> builds the line index in memory only (after a new decoding, which the file's .uwvz does not describe).</summary>
+    private async Task IndexAsync(DocumentTabViewModel tab, bool inMemory = false)
     {
         tab.IsLoading = true;
         try
         {
-            await ProDocuments.StartIndexingAsync(tab.Session);
+            await (inMemory ? tab.Session.BuildIndexAsync() : ProDocuments.StartIndexingAsync(tab.Session));
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)

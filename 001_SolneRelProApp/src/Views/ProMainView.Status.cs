@@ -96,7 +96,7 @@ public partial class ProMainView
         if (_suppressEncodingApply || _vm?.ActiveTab is not { } tab || _vm.SelectedEncoding is not { } option) return;
         // The session decodes again and starts its line index over, so the index is built anew.
         tab.Session.Decoding = option.Value;
-        _ = IndexAsync(tab);
+        _ = IndexAsync(tab, inMemory: true);
         TextView.Refresh();
         ActiveFilterVm?.Rebuild();
         UpdateEncodingInfo();
