@@ -153,8 +153,8 @@ public class MainViewTests
         public void ReadBlock(long offset, Span<byte> dest) => bytes.AsSpan((int)offset, dest.Length).CopyTo(dest);
     }
 
-    [AvaloniaFact]
-    public async Task AMergedUwvzNumbersPerFileAndOpensASourceInItsOwnTab()
+    /// <summary>A merged .uwvz of one.log (3 lines) and two.log (2 lines), with two.log itself beside it.</summary>
+    private static async Task<string> MakeMergedAsync()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(dir, "two.log"), "b1\nb2\n");
@@ -164,7 +164,37 @@ public class MainViewTests
             new SolneRel.Pro.Core.SidecarSource("plain", "one.log", 9, LogicalOffset: 0, LogicalLength: 9, FirstLine: 0),
             new SolneRel.Pro.Core.SidecarSource("plain", "two.log", 6, LogicalOffset: 9, LogicalLength: 6, FirstLine: 3)]);
         await SolneRel.Pro.Core.SidecarBuilder.BuildAsync(new BytesBlockSource(text), uwvz, 0, 0, NewlineStyle.Lf, carriedMetadata: sources);
+        return uwvz;
+    }
 
+    private sealed class FixedOpener(params string[] paths) : DocumentOpener
+    {
+        public override Task<IReadOnlyList<string>> PickPathsAsync(TopLevel top) => Task.FromResult<IReadOnlyList<string>>(paths);
+    }
+
+    [AvaloniaFact]
+    public async Task ABundlePickedWithOtherFilesOpensAlone()
+    {
+        string uwvz = await MakeMergedAsync();
+        ProApp.Settings.SessionTabs.Clear();          // nothing to restore: the view starts empty
+        var (window, view, vm) = Start();
+        var opener = ProApp.DocumentOpener;
+        ProApp.DocumentOpener = new FixedOpener(MakeFile("p.log", 2), uwvz);
+        ProMainView.ConfirmForTests = _ => Task.FromResult(true);
+        try
+        {
+            Click(view.OpenButton);
+            WaitFor(() => vm.Tabs.Count > 0 && vm.Tabs.All(t => t.Session.IsIndexed));
+            Assert.Equal("m.uwvz", Assert.Single(vm.Tabs).Title);
+        }
+        finally { ProApp.DocumentOpener = opener; ProMainView.ConfirmForTests = null; }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AMergedUwvzNumbersPerFileAndOpensASourceInItsOwnTab()
+    {
+        string uwvz = await MakeMergedAsync();
         var (window, view, vm) = Start(uwvz);
         Assert.True(view.MergedFilesButton.IsVisible);
         Assert.Equal("two.log:2", view.TextView.LineLabel!(5));

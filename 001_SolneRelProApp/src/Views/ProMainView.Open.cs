@@ -100,18 +100,26 @@ public partial class ProMainView
     }
 
     /// <summary>
-    /// A picked .uwvz among several files is a bundle: it is offered to open on its own; true when it did.
+    /// A bundle (a .uwvz holding several files) picked with other files is offered to open on its own; true
+    /// when it did.
     /// </summary>
     private async Task<bool> OfferBundleAsync(IReadOnlyList<string> paths)
     {
         if (paths.Count < 2) return false;
-        var bundle = paths.FirstOrDefault(p => p.EndsWith(".uwvz", StringComparison.OrdinalIgnoreCase));
+        var bundle = paths.FirstOrDefault(IsBundle);
         if (bundle is null) return false;
         var ask = EditT($"{Path.GetFileName(bundle)} はまとめたファイルです。これだけを開きますか？",
                         $"{Path.GetFileName(bundle)} is a bundle. Open it alone?");
         if (!await ConfirmAsync(ask)) return false;
         await OpenPathsAsync(new[] { bundle });
         return true;
+    }
+
+    private static bool IsBundle(string path)
+    {
+        if (!path.EndsWith(".uwvz", StringComparison.OrdinalIgnoreCase)) return false;
+        try { return SidecarMetadata.Read(path)?.Sources is { Count: > 1 }; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>
