@@ -64,6 +64,13 @@ public static class CommandQueryParser
         return new Result(new CommandQuery(stages), null, null);
     }
 
+    /// <summary>A query over pipeline stages that start with a search; null when the first is no grep stage.</summary>
+    public static CommandQuery? FromStages(IReadOnlyList<PipelineStage> stages)
+    {
+        if (stages.Count == 0 || stages[0] is not GrepStage) return null;
+        return new CommandQuery(stages.Select(s => s is GrepStage g ? FromGrep(g) : Plain(s)).ToList());
+    }
+
     /// <summary>The query in uvg's option form, for the status line.</summary>
     public static string Describe(CommandQuery query, bool ja) =>
         (ja ? "コマンド: " : "Command: ") + OptionText(query);
@@ -119,9 +126,13 @@ public static class CommandQueryParser
             }
         }
         if (pattern.Count == 0) return null;
-        var p = string.Join(' ', pattern);
+        return FromGrep(new GrepStage(string.Join(' ', pattern), i, e, w, v, context));
+    }
+
+    private static CommandStage FromGrep(GrepStage g)
+    {
         // A whole-word search runs as a regex with word bounds around the (escaped) text.
-        var rx = w ? @"\b" + (e ? p : System.Text.RegularExpressions.Regex.Escape(p)) + @"\b" : p;
-        return new CommandStage(new GrepStage(p, i, e, w, v, context), new SearchOptions(rx, e || w, i), v);
+        var rx = g.Word ? @"\b" + (g.Regex ? g.Pattern : System.Text.RegularExpressions.Regex.Escape(g.Pattern)) + @"\b" : g.Pattern;
+        return new CommandStage(g, new SearchOptions(rx, g.Regex || g.Word, g.IgnoreCase), g.Invert);
     }
 }

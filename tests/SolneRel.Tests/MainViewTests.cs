@@ -50,7 +50,7 @@ public class MainViewTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The main window as the program makes it, opened with <paramref name="files"/> as launch arguments.</summary>
+    /// <summary>The main window as the program makes it, with <paramref name="files"/> (and options) as launch arguments.</summary>
     private static (MainWindow Window, ProMainView View, MainViewModel Vm) Start(params string[] files)
     {
         ProApp.LaunchFileArgs = files;
@@ -58,7 +58,7 @@ public class MainViewTests
         window.Show();
         var view = window.GetLogicalDescendants().OfType<ProMainView>().Single();
         var vm = Assert.IsType<MainViewModel>(view.DataContext);
-        WaitFor(() => vm.Tabs.Count == files.Length && vm.Tabs.All(t => !t.IsLoading && t.Session.IsIndexed));
+        WaitFor(() => vm.Tabs.Count == files.Count(File.Exists) && vm.Tabs.All(t => !t.IsLoading && t.Session.IsIndexed));
         return (window, view, vm);
     }
 
@@ -307,6 +307,19 @@ public class MainViewTests
         Search(view, vm, "(", regex: true);
         Assert.Equal("hit", vm.ActiveTab.Session.ActiveSearch!.Pattern);
         Assert.StartsWith("Invalid regular expression", vm.StatusText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void APipelineHandedOverByUvgRunsItsSearchAndStages()
+    {
+        const string json = """{"version":1,"stages":[{"type":"grep","pattern":"HIT","ignoreCase":true,"regex":false,"word":false,"invert":false,"context":0},{"type":"head","count":2}]}""";
+        var (window, view, vm) = Start(MakeHitFile(), "--uvp-pipeline", json);
+        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
+        Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
+        Assert.True(vm.SearchIgnoreCase);
+        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        WaitFor(() => results.Title!.EndsWith("(2)"));
         window.Close();
     }
 

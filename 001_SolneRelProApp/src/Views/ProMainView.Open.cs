@@ -220,18 +220,72 @@ public partial class ProMainView
         if (pipeline is not null) RunCliPipeline(pipeline);
     }
 
-    /// <summary>Shows what uvg handed over: the query runs as the search once the file is open.</summary>
-    private void RunCliPipeline(string query)
+    /// <summary>
+    /// Shows what uvg handed over, once the file is open: its pipeline (uvg's JSON hand-off, or a command
+    /// query as typed in Command Mode) runs its search here, and its later stages go to the results window.
+    /// </summary>
+    private void RunCliPipeline(string handoff)
     {
         if (_vm is null || _vm.ActiveTab is null) return;
-        var parsed = CommandQueryParser.Parse(query, 8);
-        if (!parsed.Ok) { SetTransientStatus(parsed.Error(Ja)); return; }
-        var command = parsed.Query!;
-        _vm.SearchText = command.Stages[0].Stage is GrepStage g ? g.Pattern : query;
-        _pendingCliSkipped = command.Stages.Skip(1).Select(s => s.Stage).ToList();
+        CommandQuery? command;
+        if (handoff.TrimStart().StartsWith('{'))
+        {
+            try { command = CommandQueryParser.FromStages(HandoffStages(handoff)); }
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
+            {
+                SetTransientStatus(EditT("uvg から渡された内容を読めません: ", "Cannot read what uvg handed over: ") + ex.Message);
+                return;
+            }
+            if (command is null) { SetTransientStatus(EditT("uvg から渡された検索がありません", "uvg handed over no search")); return; }
+        }
+        else
+        {
+            var parsed = CommandQueryParser.Parse(handoff, 8);
+            if (!parsed.Ok) { SetTransientStatus(parsed.Error(Ja)); return; }
+            command = parsed.Query!;
+        }
+        _vm.SearchText = ((GrepStage)command.Stages[0].Stage).Pattern;
+        _vm.SearchIsRegex = command.Stages[0].Options.UseRegex;
+        _vm.SearchIgnoreCase = command.Stages[0].Options.IgnoreCase;
         _cliSearchPending = true;
         _cliAutoClose = true;
         StartSearch(command);
+    }
+
+    /// <summary>
+    /// The stages of uvg's JSON hand-off (the layout PipelineJson writes) that the window replays: grep,
+    /// head, tail, uniq, sort and seq; the CSV choice is kept for the results. Other stages are named in
+    /// the status line as not shown here.
+    /// </summary>
+    private List<PipelineStage> HandoffStages(string json)
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        var root = doc.RootElement;
+        _pendingCliCsv = root.TryGetProperty("csv", out var csv) && csv.ValueKind == System.Text.Json.JsonValueKind.True;
+        _pendingCliHeader = root.TryGetProperty("csvHeader", out var header) && header.ValueKind == System.Text.Json.JsonValueKind.String ? header.GetString() : null;
+        var stages = new List<PipelineStage>();
+        var skipped = new List<string>();
+        foreach (var st in root.GetProperty("stages").EnumerateArray())
+        {
+            string type = st.GetProperty("type").GetString() ?? "";
+            PipelineStage? stage = type switch
+            {
+                "grep" => new GrepStage(st.GetProperty("pattern").GetString() ?? "", st.GetProperty("ignoreCase").GetBoolean(),
+                    st.GetProperty("regex").GetBoolean(), st.GetProperty("word").GetBoolean(), st.GetProperty("invert").GetBoolean(),
+                    st.GetProperty("context").GetInt32()),
+                "head" => new HeadStage(st.GetProperty("count").GetInt32()),
+                "tail" => new TailStage(st.GetProperty("count").GetInt32()),
+                "uniq" => new UniqStage(st.GetProperty("key").GetString() ?? ""),
+                "sort" => new SortStage(st.GetProperty("key").GetString() ?? ""),
+                "seq" => new SeqStage(st.GetProperty("words").EnumerateArray().Select(w => w.GetString() ?? "").ToList()),
+                _ => null,
+            };
+            if (stage is null) skipped.Add(type);
+            else stages.Add(stage);
+        }
+        if (skipped.Count > 0)
+            SetTransientStatus(EditT("この画面では扱わない段: ", "Stages not shown here: ") + string.Join(", ", skipped));
+        return stages;
     }
 
     private void RestoreSession()
