@@ -334,6 +334,16 @@ public class MainViewTests
         Assert.Equal(filter.Pattern, vm.SearchText);
         Assert.Equal("{word:text}", box.SelectedText);
         Assert.Null(vm.ActiveTab!.Session.ActiveSearch);
+
+        // The current search is saved as a filter; the × of its row in the drop-down deletes it.
+        vm.SearchText = "line 7";
+        Click(view.SaveFilterButton);
+        var saved = Assert.Single(vm.PredefinedFilters, f => f.Name == "line 7");
+        var row = (Panel)view.PredefinedCombo.ItemTemplate!.Build(saved)!;
+        row.DataContext = saved;
+        Click(row.Children.OfType<Button>().Single());
+        Assert.DoesNotContain(vm.PredefinedFilters, f => f.Name == "line 7");
+        Assert.DoesNotContain(ProApp.Settings.PredefinedFilters, f => f.Name == "line 7");
         window.Close();
     }
 
