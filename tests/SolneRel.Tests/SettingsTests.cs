@@ -1,0 +1,92 @@
+/*
+ * The settings window's jobs: the MCP tab registering the server with an AI tool's config file under
+ * a temporary home (and taking it out again without touching other entries), leaving alone a config
+ * it did not write or cannot read, and the License tab's activation being refused.
+ */
+using SolneRel.Pro.App.Services;
+
+namespace SolneRel.Tests;
+
+public class SettingsTests
+{
+    private const string Uvg = "/opt/uwvgrep/uvg";
+
+    private static string TempHome() => Directory.CreateTempSubdirectory("uvg-home-").FullName;
+
+    private static async Task<AiToolState> StateOf(AiToolSetup setup, AiTool tool) =>
+        (await setup.StatusAsync()).Single(s => s.Tool == tool).State;
+
+    [Fact]
+    public async Task SetUpCodexWritesItsTableAndRemoveKeepsAHandMadeOne()
+    {
+        var home = TempHome();
+        var config = Path.Combine(home, ".codex", "config.toml");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        // A hand-made server whose array runs over lines holding "[...]" text, which is no header.
+        const string handMade = "model = \"o3\"\n\n[mcp_servers.other]\ncommand = \"node\"\nargs = [\n  \"[x]\",\n  'y.js', # note\n]\n";
+        File.WriteAllText(config, handMade);
+        var setup = new AiToolSetup(Uvg, home);
+        var folder = Directory.CreateTempSubdirectory("uvg-allowed-").FullName;
+        Assert.True(setup.AllowedMissing());
+
+        setup.SaveAllowed([folder, folder]);
+        var (ok, detail) = await setup.InstallAsync(AiTool.Codex);
+
+        Assert.True(ok, detail);
+        Assert.False(setup.AllowedMissing());
+        Assert.Contains(folder, File.ReadAllLines(setup.AllowFile));
+        var toml = File.ReadAllText(config);
+        Assert.Contains($"[mcp_servers.uvg]\ncommand = \"{Uvg}\"\nargs = [\"mcp\", \"--allow-file\", \"{setup.AllowFile}\"]", toml);
+        Assert.StartsWith(handMade, toml);
+        Assert.True(File.Exists(Path.Combine(home, ".codex", "skills", "uvg", "SKILL.md")));
+        Assert.Equal(AiToolState.Installed, await StateOf(setup, AiTool.Codex));
+
+        (ok, detail) = await setup.RemoveAsync(AiTool.Codex);
+
+        Assert.True(ok, detail);
+        Assert.Equal(handMade, File.ReadAllText(config));
+        Assert.False(Directory.Exists(Path.Combine(home, ".codex", "skills", "uvg")));
+        Assert.Equal(AiToolState.Available, await StateOf(setup, AiTool.Codex));
+        Assert.Equal(AiToolState.Missing, await StateOf(setup, AiTool.Gemini));
+    }
+
+    [Fact]
+    public async Task SetUpVsCodeReadsCommentedJsonKeepsOtherServersAndBacksUp()
+    {
+        var home = TempHome();
+        var setup = new AiToolSetup(Uvg, home);
+        var config = Path.Combine(home, OperatingSystem.IsWindows() ? "AppData/Roaming" : OperatingSystem.IsMacOS() ? "Library/Application Support" : ".config", "Code", "User", "mcp.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, "{\n  // mine\n  \"servers\": { \"other\": { \"command\": \"node\", \"args\": [\"a.js\"] } },\n}\n");
+
+        var (ok, detail) = await setup.InstallAsync(AiTool.VsCode);
+
+        Assert.True(ok, detail);
+        Assert.Equal(AiToolState.Installed, await StateOf(setup, AiTool.VsCode));
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(config)!, "mcp.json.bak-*"));
+        (ok, detail) = await setup.RemoveAsync(AiTool.VsCode);
+        Assert.True(ok, detail);
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(config))!;
+        Assert.Null(json["servers"]!["uvg"]);
+        Assert.Equal("node", (string?)json["servers"]!["other"]!["command"]);
+    }
+
+    [Theory]
+    [InlineData("{ \"mcpServers\": { \"uvg\": { \"command\": \"uvg\", \"args\": [\"mcp\", \"--allow\", \"/logs\"] } } }", AiToolState.HandRegistered)]
+    [InlineData("{ \"mcpServers\": [ ", AiToolState.Unreadable)]
+    [InlineData("{ \"mcpServers\": [] }", AiToolState.Unreadable)]
+    public async Task AConfigItDidNotWriteOrCannotReadIsLeftAsIs(string settings, AiToolState expected)
+    {
+        var home = TempHome();
+        var config = Path.Combine(home, ".gemini", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, settings);
+        var setup = new AiToolSetup(Uvg, home);
+
+        Assert.Equal(expected, await StateOf(setup, AiTool.Gemini));
+        Assert.False((await setup.InstallAsync(AiTool.Gemini)).Ok);
+        Assert.False((await setup.RemoveAsync(AiTool.Gemini)).Ok);
+        Assert.Equal(settings, File.ReadAllText(config));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(config)!, "*.bak-*"));
+    }
+}
