@@ -3,7 +3,12 @@
  * a temporary home (and taking it out again without touching other entries), leaving alone a config
  * it did not write or cannot read, and the License tab's activation being refused.
  */
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using SolneRel.Pro.App.Services;
+using SolneRel.Pro.App.Views;
 
 namespace SolneRel.Tests;
 
@@ -88,5 +93,42 @@ public class SettingsTests
         Assert.False((await setup.RemoveAsync(AiTool.Gemini)).Ok);
         Assert.Equal(settings, File.ReadAllText(config));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(config)!, "*.bak-*"));
+    }
+
+    /// <summary>Lets the UI thread run until the condition holds (5 s at most).</summary>
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 250 && !done(); i++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    [AvaloniaFact]
+    public async Task McpTabShowsEachToolsStateAndSetsUpTheCheckedOnes()
+    {
+        var home = TempHome();
+        Directory.CreateDirectory(Path.Combine(home, ".codex"));
+        var setup = new AiToolSetup(Uvg, home);
+        setup.SaveAllowed([home]);
+        var panel = new McpSetupPanel(setup, (_, en) => en, "UwVGrep", "");
+        var window = new Window { Content = panel };
+        window.Show();
+
+        // Shown: the states load, a tool on this PC is checked, a missing one cannot be.
+        await Until(() => panel._states[AiTool.Codex].Text == "Not set up");
+        Assert.True(panel._checks[AiTool.Codex].IsChecked);
+        Assert.False(panel._checks[AiTool.Gemini].IsEnabled);
+        Assert.Equal("Not found on this PC", panel._states[AiTool.Gemini].Text);
+        Assert.Equal([home], panel._folders.ItemsSource!.Cast<string>());
+
+        panel._install.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        await Until(() => panel._states[AiTool.Codex].Text == "Set up");
+        Assert.Contains("[Codex] OK", panel._log.Text);
+        Assert.Contains("[mcp_servers.uvg]", File.ReadAllText(Path.Combine(home, ".codex", "config.toml")));
+        window.Close();
     }
 }

@@ -1,6 +1,6 @@
 /*
- * The main window: a menu whose items call the ProApp hooks that the main view sets, and the main
- * view below it. Closing asks the view to settle edited tabs first and saves the session.
+ * The main window: a menu whose items call the ProApp hooks that the main view sets (Settings opens
+ * the settings window), and the main view below it. Closing asks the view to settle edited tabs first and saves the session.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -30,7 +30,8 @@ public sealed class MainWindow : Window
             Item(T("元に戻す", "_Undo"), () => ProApp.RequestUndo?.Invoke(), null, () => ProApp.CanUndo?.Invoke() ?? false),
             Item(T("やり直す", "_Redo"), () => ProApp.RequestRedo?.Invoke(), null, () => ProApp.CanRedo?.Invoke() ?? false)));
         menu.Items.Add(Top(T("ツール", "_Tools"),
-            Item(T("コマンドライン", "_Command line"), () => ProApp.RequestCommandLine?.Invoke())));
+            Item(T("コマンドライン", "_Command line"), () => ProApp.RequestCommandLine?.Invoke()),
+            Item(T("設定...", "_Settings..."), () => SettingsWindow.Open(this, SettingsWindow.LicenseTab))));
 
         var root = new DockPanel();
         DockPanel.SetDock(menu, Dock.Top);
