@@ -29,7 +29,7 @@ public sealed class LicensePage : UserControl
     /// <summary>The outcome of the last action: the service's message when it was refused.</summary>
     internal readonly SelectableTextBlock _message = new() { TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _howTo = new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.8 };
-    private readonly Button _trial = new(), _buyView = new(), _buyEdit = new(), _site = new(), _support = new();
+    private readonly Button _buyView = new(), _buyEdit = new(), _site = new(), _support = new();
     private bool _running;
 
     public LicensePage(LicenseService license, Func<string, string, string> t)
@@ -54,9 +54,7 @@ public sealed class LicensePage : UserControl
         _deactivateAll.Click += async (_, _) => await RunAsync(() => _license.DeactivateAsync(), T("解除しました", "Deactivated"));
 
         // The 7-day trial is one of the choices on the View purchase page.
-        _trial.Content = T("試用を始める（購入ページで 7 日試用を選ぶ）", "Start a Trial (choose the 7-day trial on the purchase page)");
-        _trial.Click += (_, _) => Open(UvgLicenseIds.ViewCheckoutUrl);
-        _buyView.Content = T("View License を買う", "Buy a View License");
+        _buyView.Content = T("View License を買う・7 日試用を始める", "Buy a View License or Start the 7-Day Trial");
         _buyView.Click += (_, _) => Open(UvgLicenseIds.ViewCheckoutUrl);
         _buyEdit.Content = T("Edit Upgrade を買う", "Buy the Edit Upgrade");
         _buyEdit.Click += (_, _) => Open(UvgLicenseIds.EditUpgradeCheckoutUrl);
@@ -82,11 +80,11 @@ public sealed class LicensePage : UserControl
                     _message,
                     Header(T("キーを手に入れる", "Get a Key")),
                     _howTo,
-                    new WrapPanel { Orientation = Orientation.Horizontal, Children = { _trial, _buyView, _buyEdit, _site, _support } },
+                    new WrapPanel { Orientation = Orientation.Horizontal, Children = { _buyView, _buyEdit, _site, _support } },
                 },
             },
         };
-        foreach (var b in new[] { _trial, _buyView, _buyEdit, _site, _support }) b.Margin = new(0, 0, 8, 8);
+        foreach (var b in new[] { _buyView, _buyEdit, _site, _support }) b.Margin = new(0, 0, 8, 8);
 
         // Changed may come from a background revalidation, so the redraw is posted to the UI thread.
         EventHandler changed = (_, _) => Dispatcher.UIThread.Post(Refresh);
@@ -127,7 +125,6 @@ public sealed class LicensePage : UserControl
         _howTo.Text = viewBought
             ? T(UvgLicenseIds.HowToGetEditJa, UvgLicenseIds.HowToGetEditEn)
             : T(UvgLicenseIds.HowToGetViewJa, UvgLicenseIds.HowToGetViewEn);
-        _trial.IsVisible = _license.Entries.Count == 0;
         _buyView.IsVisible = !viewBought;
         _buyEdit.IsVisible = !_license.PurchasedFeatures.CanEdit;
         _deactivateAll.IsEnabled = !_running && _license.Entries.Count > 0;
