@@ -9,6 +9,9 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using SolneRel.Pro.App.Services;
 using SolneRel.Pro.App.Views;
+using SolneRel.Pro.Core;
+using SolneRel.Services;
+using SolneRel.Stubs;
 
 namespace SolneRel.Tests;
 
@@ -130,5 +133,47 @@ public class SettingsTests
         Assert.Contains("[Codex] OK", panel._log.Text);
         Assert.Contains("[mcp_servers.uvg]", File.ReadAllText(Path.Combine(home, ".codex", "config.toml")));
         window.Close();
+    }
+}
+
+/// <summary>The License tab, with the per-user folders and the licence server pointed at temp ones.</summary>
+[Collection("Licence")]
+public sealed class SettingsLicensePageTests : IDisposable
+{
+    private static readonly string[] Vars = ["XDG_CONFIG_HOME", "XDG_DATA_HOME", UvgLicenseIds.ServerVariable];
+    private readonly Dictionary<string, string?> _saved = Vars.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly string _root = Directory.CreateTempSubdirectory("uvg-settings-").FullName;
+    private readonly RefusingLicenseServer _server = RefusingLicenseServer.Start();
+
+    public SettingsLicensePageTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
+        Environment.SetEnvironmentVariable(UvgLicenseIds.ServerVariable, _server.BaseUrl);
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [AvaloniaFact]
+    public async Task ActivationOnTheLicensePageIsRefusedByTheStandInServer()
+    {
+        var service = new LicenseService(new AppSettings());
+        var page = new LicensePage(service, (_, en) => en);
+        page._key.Text = "UVP-1234-5678";
+
+        await page.ActivateAsync();
+
+        Assert.True(_server.Requests > 0);
+        Assert.Contains(RefusingLicenseServer.Detail, page._message.Text);
+        Assert.Empty(service.Entries);
+        Assert.False(service.Features.CanView);
+        Assert.Equal("UVP-1234-5678", page._key.Text);
+        Assert.Equal(service.StatusLabel(false), page._status.Text);
+        Assert.True(page._activate.IsEnabled);
     }
 }
