@@ -134,6 +134,20 @@ public class SettingsTests
         Assert.Contains("[mcp_servers.uvg]", File.ReadAllText(Path.Combine(home, ".codex", "config.toml")));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ManualSetUpGivesPasteReadyTextInEachForm()
+    {
+        const string folder = "C:\\logs \"a\"";
+        var window = new McpManualWindow(Uvg, "UwVGrep", [folder], (_, en) => en);
+
+        var json = System.Text.Json.Nodes.JsonNode.Parse(window._text.Text!)!;
+        Assert.Equal(Uvg, (string?)json["mcpServers"]!["uvg"]!["command"]);
+        Assert.Equal(["mcp", "--allow", folder], json["mcpServers"]!["uvg"]!["args"]!.AsArray().Select(a => (string)a!));
+        window._format.SelectedIndex = 2;
+        var defs = TomlView.Parse(window._text.Text!);
+        Assert.Equal(["mcp", "--allow", folder], TomlView.ReadStringArray(defs.Single(d => d.Path.SequenceEqual(["mcp_servers", "uvg", "args"])).Value)!);
+    }
 }
 
 /// <summary>The License tab, with the per-user folders and the licence server pointed at temp ones.</summary>

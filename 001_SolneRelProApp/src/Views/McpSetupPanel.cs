@@ -148,9 +148,9 @@ public sealed class McpSetupPanel : UserControl
         ToolTip.SetTip(_folders, foldersToolTip);
         _add.Click += async (_, _) => await AddFoldersAsync();
         _drop.Click += (_, _) => DropFolders();
-        // Remove follows the selection here, and UpdateEnabled also turns it off while work is
+        // Remove follows the selection through UpdateEnabled, which also keeps it off while work is
         // running.
-        _folders.SelectionChanged += (_, _) => _drop.IsEnabled = _folders.SelectedItems?.Count > 0;
+        _folders.SelectionChanged += (_, _) => UpdateEnabled();
         var addRow = new StackPanel { Orientation = Orientation.Vertical, Spacing = 6, Children = { _add, _drop } };
         // DockPanel fills the remaining space with its last child, so the list takes the width
         // left beside the right-docked buttons.
@@ -468,10 +468,10 @@ public sealed class McpSetupPanel : UserControl
         // nothing.
         if (TopLevel.GetTopLevel(this) is not { } top) return;
         var picked = await top.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { AllowMultiple = true, Title = T("読んでよいフォルダを選ぶ", "Choose folders it may read") });
-        // Picks without a local path are dropped, and trailing separators are trimmed. For
-        // example, "C:\" becomes "C:", while "/" becomes empty and is filtered out.
+        // Picks without a local path are dropped, and trailing separators are trimmed except on a
+        // root: "C:\" and "/" stay as they are ("C:" alone would mean the current folder on C:).
         var paths = picked.Select(p => p.TryGetLocalPath()).OfType<string>()
-                          .Select(p => p.TrimEnd('/', '\\')).Where(p => p.Length > 0).ToList();
+                          .Select(p => Path.TrimEndingDirectorySeparator(p)).Where(p => p.Length > 0).ToList();
         if (paths.Count == 0) return;
         // The new paths are added to the list read again from storage rather than to the list on
         // screen, so the saved state is what gets extended.
