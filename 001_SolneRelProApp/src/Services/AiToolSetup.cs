@@ -248,9 +248,10 @@ public sealed class AiToolSetup
             }
             return (ok, string.Join("\n", log));
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
-            log.Add(T("書けませんでした: ", "Could not write: ") + e.Message);
+            // A file that could not be written, or a claude command that could not be started.
+            log.Add(T("できませんでした: ", "Failed: ") + e.Message);
             return (false, string.Join("\n", log));
         }
     }
