@@ -5,7 +5,6 @@
  * writes the result file the request names; with --uvp-open None the viewer only served uvg and
  * closes once the file is written.
  */
-using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using SolneRel.Core;
 using SolneRel.Pro.Core;
@@ -63,34 +62,43 @@ public partial class ProMainView
         }
     }
 
-    /// <summary>Shows what uvg handed over: the plan's search runs once the file is open, its other stages
-    /// go to the results window.</summary>
-    private void RunCliPipeline(string json, OpenMode open)
+    /// <summary>
+    /// Shows what uvg handed over, once the file is open: its pipeline (uvg's JSON hand-off, or a command query as
+    /// typed in Command Mode) runs its search here, and its later stages go to the results window.
+    /// </summary>
+    private void RunCliPipeline(string handoff, OpenMode open)
     {
         if (_vm is null || _vm.ActiveTab is null) return;
-        GuiRequest request;
-        try { request = PipelineJson.DeserializeRequest(json); }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException or KeyNotFoundException or InvalidOperationException or FormatException)
+        CommandQuery command;
+        GuiReplayPlan? plan = null;
+        if (handoff.TrimStart().StartsWith('{'))
         {
-            SetTransientStatus(EditT("uvg から渡された段が読めません: ", "Cannot read the stages from uvg: ") + ex.Message);
-            return;
+            GuiRequest request;
+            try { request = PipelineJson.DeserializeRequest(handoff); }
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException or KeyNotFoundException or InvalidOperationException or FormatException)
+            {
+                SetTransientStatus(EditT("uvg から渡された内容を読めません: ", "Cannot read what uvg handed over: ") + ex.Message);
+                return;
+            }
+            (plan, var ja, var en) = GuiReplayPlan.For(request);
+            if (plan is null) { SetTransientStatus(EditT(ja!, en!)); return; }
+            command = CommandQueryParser.FromStages(plan.Stages.Prepend(plan.Search).ToList())!;
         }
-        var (plan, ja, en) = GuiReplayPlan.For(request);
-        if (plan is null) { SetTransientStatus(EditT(ja!, en!)); return; }
-        var g = plan.Search;
-        // A whole-word search runs as a regex with word bounds around the (escaped) text.
-        var rx = g.Word ? @"\b" + (g.Regex ? g.Pattern : Regex.Escape(g.Pattern)) + @"\b" : g.Pattern;
-        var command = new CommandQuery(plan.Stages.Prepend(g)
-            .Select(s => s == g ? new CommandStage(g, new SearchOptions(RegexDialect.Normalize(rx), g.Regex || g.Word, g.IgnoreCase), g.Invert)
-                                : new CommandStage(s, new SearchOptions("", false, false), false))
-            .ToList());
-        _vm.SearchText = g.Pattern;
+        else
+        {
+            var parsed = CommandQueryParser.Parse(handoff, 8);
+            if (!parsed.Ok) { SetTransientStatus(parsed.Error(Ja)); return; }
+            command = parsed.Query!;
+        }
+        _vm.SearchText = ((GrepStage)command.Stages[0].Stage).Pattern;
+        _vm.SearchIsRegex = command.Stages[0].Options.UseRegex;
+        _vm.SearchIgnoreCase = command.Stages[0].Options.IgnoreCase;
         _pendingCliShape = plan;
-        _pendingCliTally = plan.Stages.OfType<UniqStage>().FirstOrDefault()?.KeyPattern;
-        _pendingCliText = plan.Stages.LastOrDefault(s => s is SortStage or SeqStage or RangeStage or FormatStage)!;
+        _pendingCliTally = command.Stages.Select(s => s.Stage).OfType<UniqStage>().FirstOrDefault()?.KeyPattern;
+        _pendingCliText = command.Stages.Select(s => s.Stage).LastOrDefault(s => s is SortStage or SeqStage or RangeStage or FormatStage)!;
         _pendingCliSkipped = command.Stages.Skip(1).Select(s => s.Stage).ToList();
-        _pendingCliCsv = request.Csv;
-        _pendingCliHeader = request.CsvHeader;
+        _pendingCliCsv = plan?.Request.Csv ?? false;
+        _pendingCliHeader = plan?.Request.CsvHeader;
         _pendingCliOpen = open;
         _cliSearchPending = true;
         _cliAutoClose = true;
