@@ -294,12 +294,8 @@ public partial class ProMainView
     private async void OnCloseTabRequested(object? sender, DocumentTabViewModel tab)
     {
         if (_vm is null || !_vm.Tabs.Contains(tab)) return;
-        if (_editors.TryGetValue(tab, out var editor) && editor.HasUnsavedEdits)
-        {
-            var choice = await AskSaveAsync(tab);
-            if (choice == SaveChoice.Cancel) return;
-            if (choice == SaveChoice.Save && !await SaveEditorAsync(tab, editor)) return;
-        }
+        // An edited tab asks about unsaved edits first (Cancel keeps it open); its viewer closes with it.
+        if (_editors.ContainsKey(tab) && !await ReleaseEditorAsync(tab, restoreViewer: false, reopen: false)) return;
         int index = _vm.Tabs.IndexOf(tab);
         CloseFilterResults(tab.Session);
         foreach (var g in _mergedGroups.Values) g.Remove(tab);
@@ -310,8 +306,6 @@ public partial class ProMainView
         _vm.Tabs.Remove(tab);
         if (_vm.ActiveTab == tab || _vm.ActiveTab is null)
             _vm.ActiveTab = _vm.Tabs.Count == 0 ? null : _vm.Tabs[Math.Min(index, _vm.Tabs.Count - 1)];
-        if (_editors.Remove(tab, out var ed)) await ed.DisposeAsync();
-        _viewerOf.Remove(tab);
         await ProDocuments.CleanupAsync(tab.Session);
         await tab.Session.DisposeAsync();
         _fileListWindow?.Refresh();
