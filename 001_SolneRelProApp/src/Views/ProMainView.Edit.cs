@@ -242,6 +242,8 @@ public partial class ProMainView
         if (PersistedLineIndex.TryLoad(sidecar, path) is not null) return sidecar;
 
         bool transcode = SidecarEncoding.FileNeedsTranscoding(path);
+        // A record of edits made on an older sidecar cannot apply to the one made now.
+        DeleteEditCopy(File.Exists(sidecar) ? sidecar : null);
         var cts = _editOpCts = new CancellationTokenSource();
         double fraction = 0;
         var s = tab.Session;
@@ -309,6 +311,8 @@ public partial class ProMainView
         _viewerOf.Remove(tab);
         _transcodedEditors.Remove(editor);
         bool saved = _savedEditors.Remove(editor);
+        // A text saved from its sidecar leaves that sidecar keyed to the text as it was: it goes, with its record.
+        var stale = saved && !viewer.FilePath.EndsWith(".uwvz", StringComparison.OrdinalIgnoreCase) ? editor.Session.UwvzPath : null;
         if (_typingOwner == editor) { _typing = null; _typingOwner = null; }
         if (_vm is { } vm && restoreViewer && vm.Tabs.IndexOf(tab) is var i and >= 0)
         {
@@ -318,6 +322,7 @@ public partial class ProMainView
                 vm.Tabs.RemoveAt(i);
                 await DropViewerAsync(viewer);
                 await DisposeEditorAsync(editor, discard);
+                DeleteEditCopy(stale);
                 if (OpenTab(viewer.FilePath) is { } fresh) vm.Tabs.Move(vm.Tabs.IndexOf(fresh), Math.Min(i, vm.Tabs.Count - 1));
                 UpdateEditUi();
                 return true;
@@ -327,6 +332,7 @@ public partial class ProMainView
         }
         else await DropViewerAsync(viewer);
         await DisposeEditorAsync(editor, discard);
+        DeleteEditCopy(stale);
         OperationLog.Add("編集終了: " + viewer.Title, "Edit ended: " + viewer.Title);
         UpdateEditUi();
         return true;
@@ -338,6 +344,17 @@ public partial class ProMainView
         // Discarding deletes the record of the edits; the display goes with it.
         await editor.DiscardAsync();
         await editor.Display.DisposeAsync();
+    }
+
+    /// <summary>Deletes a .uwvz made for editing and the record of its edits (null: nothing).</summary>
+    private static void DeleteEditCopy(string? uwvz)
+    {
+        if (uwvz is null) return;
+        foreach (var file in new[] { EwvzFile.PathFor(uwvz), uwvz })
+        {
+            try { File.Delete(file); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
     }
 
     private async Task DropViewerAsync(DocumentTabViewModel viewer)
@@ -674,7 +691,7 @@ public partial class ProMainView
         try
         {
             await editor.UndoRedoAsync(redo, new ThreadSafeDetail(p =>
-                _progressWindow?.Report(p.Total > 0 ? (double)p.Done / p.Total : 0, $"{N(p.Done)} / {N(p.Total)}")));
+                (_progressFinished ? null : _progressWindow)?.Report(p.Total > 0 ? (double)p.Done / p.Total : 0, $"{N(p.Done)} / {N(p.Total)}")));
         }
         finally
         {
