@@ -3,12 +3,15 @@
  * why, and the edit toggle does nothing. The licensed paths start behind the licence check: the
  * test starts the editor with the engine (EditModeController.StartAsync over the .uwvz the view
  * prepares) and hands it to the view, then drives the view's own members: typing, undo, redo,
- * save (the text file holds the edit), save as .uwvz (read back), and the close prompt's Cancel.
+ * replace, save (the text file holds the edit), save as .uwvz (read back), and the close prompt's
+ * Cancel.
  * Settings and licence records go to a temporary folder.
  */
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -76,6 +79,27 @@ public class EditModeTests
         return view.AttachEditor(viewer, editor);
     }
 
+    /// <summary>Closes the window, answering "Don't save" for edited tabs.</summary>
+    private static void CloseDiscarding(Window window)
+    {
+        ProMainView.ConfirmForTests = _ => Task.FromResult(false);
+        try
+        {
+            window.Close();
+            WaitFor(() => !window.IsVisible);
+        }
+        finally { ProMainView.ConfirmForTests = null; }
+    }
+
+    /// <summary>Answers Cancel in the save question the window shows.</summary>
+    private static void AnswerCancel(Window window)
+    {
+        WaitFor(() => window.OwnedWindows.Count == 1);
+        var cancel = window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Single(b => b.IsCancel);
+        cancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        WaitFor(() => window.OwnedWindows.Count == 0);
+    }
+
     private static string Line(DocumentTabViewModel tab, long line) => tab.Session.Document.GetLine(line);
 
     [AvaloniaFact]
@@ -104,8 +128,11 @@ public class EditModeTests
         Assert.Same(tab, vm.ActiveTab);
         Assert.Same(tab.Session, view.TextView.Session);
         view.TextView.PlaceCaret(LineLocator.For(tab.Session).StartOfLine(1));
-        view.TypeText("new ");
-        view.TypeText("b");
+        // Keys typed in the text view, as a person types them.
+        view.TextView.Focus();
+        window.KeyTextInput("new ");
+        window.KeyTextInput("bx");
+        window.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
         Assert.Equal("new bbeta", Line(tab, 1));
         Assert.EndsWith("* [edit]", tab.Title);
 
@@ -124,6 +151,24 @@ public class EditModeTests
         WaitFor(() => vm.ActiveTab is { } t && !t.Title.Contains("[edit]") && t.Session.IsIndexed);
         Assert.Equal("new bbeta", Line(vm.ActiveTab!, 1));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ReplaceSearchesThenReplacesEveryMatchAsOneStep()
+    {
+        var (window, view, vm, _) = Start("a1\nb\na2 a3\n");
+        var tab = Edit(view, vm);
+        vm.SearchText = "a";
+        view.ReplaceBox.Text = "Q";
+        view.StartReplace();
+        WaitFor(() => Line(tab, 2) == "Q2 Q3");
+        Assert.Equal("Q1", Line(tab, 0));
+        Assert.Equal("b", Line(tab, 1));
+        Assert.Equal("Q", Assert.Single((IEnumerable<object>)view.ReplaceBox.ItemsSource!));
+        Await(view.UndoRedoAsync(redo: false));
+        Assert.Equal("a2 a3", Line(tab, 2));
+        Assert.Equal("a1", Line(tab, 0));
+        CloseDiscarding(window);
     }
 
     [AvaloniaFact]
@@ -146,19 +191,20 @@ public class EditModeTests
     }
 
     [AvaloniaFact]
-    public void CancelInTheCloseQuestionKeepsTheEditedTab()
+    public void CancelInTheCloseQuestionKeepsTheEditedTabAndTheWindow()
     {
         var (window, view, vm, path) = Start("a\nb\n");
         var tab = Edit(view, vm);
         view.TypeText("Z");
         vm.RequestClose(tab);
-        WaitFor(() => window.OwnedWindows.Count == 1);
-        var dialog = window.OwnedWindows[0];
-        var cancel = dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.IsCancel);
-        cancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        WaitFor(() => window.OwnedWindows.Count == 0);
+        AnswerCancel(window);
         Assert.Contains(tab, vm.Tabs);
         Assert.Equal("Za", Line(tab, 0));
+        // Closing the window asks the same; Cancel keeps the window and the tab.
+        window.Close();
+        AnswerCancel(window);
+        Assert.True(window.IsVisible);
+        Assert.Contains(tab, vm.Tabs);
 
         // Don't save: the tab closes, the file and its record of edits stay as they were.
         ProMainView.ConfirmForTests = _ => Task.FromResult(false);

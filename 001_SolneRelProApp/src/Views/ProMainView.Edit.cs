@@ -608,7 +608,7 @@ public partial class ProMainView
     // ---- replace ----
 
     /// <summary>Replace: searches the search box's text in the edited tab, then replaces every hit with the replace box's text.</summary>
-    private void StartReplace()
+    internal void StartReplace()
     {
         if (ActiveEditor is not { } editor || _editBusy || _vm?.ActiveTab is not { } tab) return;
         var pattern = (_vm.SearchText ?? "").Trim();
