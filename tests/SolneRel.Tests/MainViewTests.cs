@@ -2,7 +2,8 @@
  * The main view as the program shows it (headless): the window holds ProMainView over a
  * MainViewModel; a file given at launch opens in a tab and the text view shows its lines; tabs
  * switch and close (the last close leaves the start screen); jump to a line; bookmarks next and
- * previous. The settings go to a temporary folder.
+ * previous; search, filters, command queries and the highlighter. The settings and licence records
+ * go to a temporary folder and the licence server is the refusing stand-in.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -20,12 +21,20 @@ using SolneRel.ViewModels;
 
 namespace SolneRel.Tests;
 
+/// <summary>In the licence tests' collection: they point the same per-user folders elsewhere while they run.</summary>
+[Collection("Licence")]
 public class MainViewTests
 {
+    /// <summary>The licence server the window's licence service would call: the stand-in that refuses.</summary>
+    private static readonly SolneRel.Stubs.RefusingLicenseServer Server = SolneRel.Stubs.RefusingLicenseServer.Start();
+
     static MainViewTests()
     {
         // Settings and licence records are written under a temporary folder, not the user's own.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        string root = Directory.CreateTempSubdirectory("uvg-mainview-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        Environment.SetEnvironmentVariable(SolneRel.Pro.Core.UvgLicenseIds.ServerVariable, Server.BaseUrl);
         Localizer.Instance.Culture = CultureInfo.InvariantCulture;
         ProApp.StartLicense();
     }
@@ -269,6 +278,26 @@ public class MainViewTests
         Assert.Equal("café", LineLocator.For(session).Read(0, 1)[0].Text);
         Assert.StartsWith("ISO-8859-1", vm.EncodingInfo);
         window.Close();
+    }
+
+    [Fact]
+    public void TheViewsSettingsComeBackFromTheSettingsFile()
+    {
+        var s = new SolneRel.Services.AppSettings();
+        s.PushRecent("/logs/a.log");
+        s.PushSearchHistory("timeout");
+        s.SessionTabs.Add(new SolneRel.Services.SessionTab { Path = "/logs/a.log", Line = 41 });
+        s.PredefinedFilters.Add(new SolneRel.Services.PredefinedFilter { Name = "n", Pattern = "{word:text}", IsRegex = true });
+        s.Highlighters.Sets.Add(new SolneRel.Services.HlSet("id1", "Set", [new SolneRel.Services.HlRule("db", "#FFCC80")]));
+        s.Highlighters.ActiveSetId = "id1";
+        s.Save();
+        var back = SolneRel.Services.AppSettings.Load();
+        Assert.Equal(["/logs/a.log"], back.RecentFiles);
+        Assert.Equal("timeout", back.SearchHistory[0]);
+        Assert.Equal(41, Assert.Single(back.SessionTabs).Line);
+        Assert.Equal("{word:text}", back.PredefinedFilters.Single(f => f.Name == "n").Pattern);
+        Assert.Equal("db", back.Highlighters.Sets.Single(x => x.Id == "id1").Rules.Single().Pattern);
+        Assert.Equal("id1", back.Highlighters.ActiveSetId);
     }
 
     // ---- search (issue 8) ----

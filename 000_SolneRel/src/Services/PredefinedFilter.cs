@@ -3,6 +3,7 @@
  * placeholders written {name:type}; picking such a filter selects the first placeholder in the
  * search box for the user to type over. The templates are added once to the settings.
  */
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace SolneRel.Services;
@@ -16,8 +17,8 @@ public sealed class PredefinedFilter
     /// <summary>A short group name shown under the name (empty for the user's own filters).</summary>
     public string Category { get; set; } = "";
 
-    public string PredefinedName => Name;
-    public string PredefinedCategory => Category;
+    [JsonIgnore] public string PredefinedName => Name;
+    [JsonIgnore] public string PredefinedCategory => Category;
 }
 
 public static partial class PredefinedTemplates
