@@ -347,6 +347,8 @@ public class MainViewTests
         WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
         Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
         Assert.True(vm.SearchIgnoreCase);
+        Assert.Equal("HIT", vm.SearchText);
+        Assert.Equal("HIT", view.SearchBox.Text);
         var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
         WaitFor(() => results.Title!.EndsWith("(2)"));
         window.Close();
@@ -385,7 +387,7 @@ public class MainViewTests
         Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
         var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
         WaitFor(() => results.Title!.EndsWith("(2)"));
-        Assert.StartsWith("-grep 7 -v", results.Title);
+        Assert.Contains("-grep 7 -v", results.Title);
         window.Close();
     }
 

@@ -23,8 +23,10 @@ public static class HistoryBox
         {
             if (e.Key == Key.Enter && box.IsDropDownOpen) box.IsDropDownOpen = false;
         }, RoutingStrategies.Tunnel);
-        box.GotFocus += (_, _) =>
+        box.GotFocus += (_, e) =>
         {
+            // Only when the user moved the focus here (click or Tab), not when code focused the box.
+            if (e.NavigationMethod is not (NavigationMethod.Pointer or NavigationMethod.Tab)) return;
             // Posted, so the box has finished taking the focus before its drop-down opens.
             Dispatcher.UIThread.Post(() =>
             {

@@ -58,20 +58,31 @@ public class Minimap : Control
         double len = Math.Max(1, _session.Source.Length);
         double h = b.Height;
         var hits = _session.SearchHits;
-        int count = hits.Count;
-        // At most one tick per pixel row: step over hits that would fall on a row already drawn.
-        double lastY = -1;
-        for (int i = 0; i < count; i++)
+        // One tick per pixel row that holds a hit: each row looks up the first hit at or after its
+        // start, so millions of hits cost a search per row, not a step per hit.
+        int at = 0;
+        for (int row = 0; row < h && at < hits.Count; row++)
         {
-            double y = Math.Floor(hits[i] / len * h);
-            if (y == lastY) continue;
-            lastY = y;
-            dc.FillRectangle(HitBrush, new Rect(2, y, b.Width - 4, 2));
+            long rowEnd = (long)((row + 1) / h * len);
+            at = FirstAtOrAfter(hits, at, (long)(row / h * len));
+            if (at < hits.Count && hits[at] < rowEnd) dc.FillRectangle(HitBrush, new Rect(2, row, b.Width - 4, 2));
         }
         foreach (var m in _session.Bookmarks)
             dc.FillRectangle(MarkBrush, new Rect(0, Math.Floor(m / len * h), b.Width, 2));
         double vy = _viewOffset / len * h;
         dc.FillRectangle(ViewBrush, new Rect(0, Math.Max(0, vy - 1), b.Width, 6));
+    }
+
+    /// <summary>The index of the first of the ascending <paramref name="hits"/> (from <paramref name="lo"/>) at or after <paramref name="offset"/>.</summary>
+    private static int FirstAtOrAfter(IReadOnlyList<long> hits, int lo, long offset)
+    {
+        int hi = hits.Count;
+        while (lo < hi)
+        {
+            int mid = lo + (hi - lo) / 2;
+            if (hits[mid] < offset) lo = mid + 1; else hi = mid;
+        }
+        return lo;
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)

@@ -20,6 +20,7 @@ public partial class DrillDownWindow : Window
 {
     private readonly FilterResultsViewModel _results;
     private readonly ListBox _list;
+    private readonly string _title;
 
     public DrillDownWindow(DocumentSession session, FilterResultsViewModel vm, bool proUnlocked)
     {
@@ -28,7 +29,7 @@ public partial class DrillDownWindow : Window
         ProUnlocked = proUnlocked;
         DataContext = vm;
         bool ja = SolneRel.Localization.Localizer.Instance.IsJapanese;
-        Title = ja ? "検索結果" : "Filter Results";
+        Title = _title = ja ? "検索結果" : "Filter Results";
         Width = 880;
         Height = 580;
         var summary = new TextBlock { Margin = new Thickness(8, 6) };
@@ -98,7 +99,7 @@ public partial class DrillDownWindow : Window
         }
         var list = rows.ToList();
         _list.ItemsSource = list;
-        Title = string.Join(" ", stages.Select(s => s is GrepStage ? "-grep " + s.Describe() : s.Describe())) + $"  ({list.Count:N0})"
+        Title = _title + " - " + string.Join(" ", stages.Select(s => s is GrepStage ? "-grep " + s.Describe() : s.Describe())) + $"  ({list.Count:N0})"
             + (skipped.Count > 0 ? "  [" + string.Join(", ", skipped) + "]" : "");
     }
 

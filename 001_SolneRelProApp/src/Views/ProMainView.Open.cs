@@ -217,7 +217,9 @@ public partial class ProMainView
         await OpenPathsAsync(files.Where(File.Exists).ToList());
         foreach (var missing in files.Where(f => !File.Exists(f)))
             SetTransientStatus(EditT("見つかりません: " + missing, "Not found: " + missing));
-        if (pipeline is not null) RunCliPipeline(pipeline);
+        // Posted behind the view's own start-up work (the search box takes its first text from its
+        // template then), so the handed-over pattern is not wiped from the box.
+        if (pipeline is not null) Dispatcher.UIThread.Post(() => RunCliPipeline(pipeline), DispatcherPriority.Background);
     }
 
     /// <summary>
