@@ -85,6 +85,15 @@ public class MainViewTests
         Assert.False(vm.ShowStart);
         Assert.StartsWith("3 lines", vm.StatusText);
         Assert.Equal("line 2 of a.log", LineLocator.For(tab.Session).Read(LineLocator.For(tab.Session).StartOfLine(1), 1)[0].Text);
+        // A change of language re-reads the markup's texts and the status.
+        Localizer.Instance.Culture = new CultureInfo("ja-JP");
+        try
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("開く...", view.OpenButton.Content);
+            Assert.StartsWith("3 行", vm.StatusText);
+        }
+        finally { Localizer.Instance.Culture = CultureInfo.InvariantCulture; }
         window.Close();
     }
 

@@ -5,6 +5,7 @@
  */
 using Avalonia;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
 namespace SolneRel.Localization;
@@ -21,7 +22,16 @@ public sealed class LocalizeExtension : MarkupExtension
     {
         var target = serviceProvider?.GetService(typeof(IProvideValueTarget)) as IProvideValueTarget;
         if (target?.TargetProperty is AvaloniaProperty)
-            return new Binding($"[{Key}]") { Source = Localizer.Instance, Mode = BindingMode.OneWay };
+        {
+            // Bound to the culture, so each change of language reads the key's text again.
+            string key = Key;
+            return new Binding(nameof(Localizer.Culture))
+            {
+                Source = Localizer.Instance,
+                Mode = BindingMode.OneWay,
+                Converter = new FuncValueConverter<object?, string>(_ => Localizer.Instance[key]),
+            };
+        }
         return Localizer.Instance[Key];
     }
 }
