@@ -189,8 +189,9 @@ public partial class ProMainView
     }
 
     /// <summary>
-    /// The launch arguments: files to open, "--uvp-open PATH" from uvg, and "--uvp-pipeline JSON" (a
-    /// uvg pipeline to show: its first stage runs as the search, the rest go to the results window).
+    /// The launch arguments: files to open, "--uvp-open MODE" from uvg (a path there is opened too), and
+    /// "--uvp-pipeline JSON" (a uvg pipeline to show: its first grep runs as the search, the rest go to the
+    /// results window; its source is opened when no file is given).
     /// With no file given, the tabs of the last session open again.
     /// </summary>
     private void RunStartup(string[] inbound)
@@ -200,92 +201,36 @@ public partial class ProMainView
         _startupDone = true;
         var files = new List<string>();
         string? pipeline = null;
+        var open = OpenMode.None;
         for (int i = 0; i < inbound.Length; i++)
         {
-            if (inbound[i] == "--uvp-open" && i + 1 < inbound.Length) files.Add(inbound[++i]);
+            if (inbound[i] == "--uvp-open" && i + 1 < inbound.Length)
+            {
+                if (!Enum.TryParse(inbound[++i], true, out open)) files.Add(inbound[i]);
+            }
             else if (inbound[i] == "--uvp-pipeline" && i + 1 < inbound.Length) pipeline = inbound[++i];
             else if (!inbound[i].StartsWith("--", StringComparison.Ordinal)) files.Add(inbound[i]);
         }
         if (files.Count == 0 && pipeline is null) { RestoreSession(); return; }
-        _ = StartupAsync(files, pipeline);
+        _ = StartupAsync(files, pipeline, open);
     }
 
     private bool _startupDone;
 
-    private async Task StartupAsync(List<string> files, string? pipeline)
+    private async Task StartupAsync(List<string> files, string? pipeline, OpenMode open)
     {
+        if (files.Count == 0 && pipeline is not null && CliSource(pipeline) is { } source) files.Add(source);
         await OpenPathsAsync(files.Where(File.Exists).ToList());
         foreach (var missing in files.Where(f => !File.Exists(f)))
             SetTransientStatus(EditT("見つかりません: " + missing, "Not found: " + missing));
-        if (pipeline is not null) RunCliPipeline(pipeline);
+        if (pipeline is not null) RunCliPipeline(pipeline, open);
     }
 
-    /// <summary>
-    /// Shows what uvg handed over, once the file is open: its pipeline (uvg's JSON hand-off, or a command
-    /// query as typed in Command Mode) runs its search here, and its later stages go to the results window.
-    /// </summary>
-    private void RunCliPipeline(string handoff)
+    /// <summary>The file a handed-over pipeline names ("source"), if it can be read.</summary>
+    private static string? CliSource(string json)
     {
-        if (_vm is null || _vm.ActiveTab is null) return;
-        CommandQuery? command;
-        if (handoff.TrimStart().StartsWith('{'))
-        {
-            try { command = CommandQueryParser.FromStages(HandoffStages(handoff)); }
-            catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
-            {
-                SetTransientStatus(EditT("uvg から渡された内容を読めません: ", "Cannot read what uvg handed over: ") + ex.Message);
-                return;
-            }
-            if (command is null) { SetTransientStatus(EditT("uvg から渡された検索がありません", "uvg handed over no search")); return; }
-        }
-        else
-        {
-            var parsed = CommandQueryParser.Parse(handoff, 8);
-            if (!parsed.Ok) { SetTransientStatus(parsed.Error(Ja)); return; }
-            command = parsed.Query!;
-        }
-        _vm.SearchText = ((GrepStage)command.Stages[0].Stage).Pattern;
-        _vm.SearchIsRegex = command.Stages[0].Options.UseRegex;
-        _vm.SearchIgnoreCase = command.Stages[0].Options.IgnoreCase;
-        _cliSearchPending = true;
-        _cliAutoClose = true;
-        StartSearch(command);
-    }
-
-    /// <summary>
-    /// The stages of uvg's JSON hand-off (the layout PipelineJson writes) that the window replays: grep,
-    /// head, tail, uniq, sort and seq; the CSV choice is kept for the results. Other stages are named in
-    /// the status line as not shown here.
-    /// </summary>
-    private List<PipelineStage> HandoffStages(string json)
-    {
-        using var doc = System.Text.Json.JsonDocument.Parse(json);
-        var root = doc.RootElement;
-        _pendingCliCsv = root.TryGetProperty("csv", out var csv) && csv.ValueKind == System.Text.Json.JsonValueKind.True;
-        _pendingCliHeader = root.TryGetProperty("csvHeader", out var header) && header.ValueKind == System.Text.Json.JsonValueKind.String ? header.GetString() : null;
-        var stages = new List<PipelineStage>();
-        var skipped = new List<string>();
-        foreach (var st in root.GetProperty("stages").EnumerateArray())
-        {
-            string type = st.GetProperty("type").GetString() ?? "";
-            PipelineStage? stage = type switch
-            {
-                "grep" => new GrepStage(st.GetProperty("pattern").GetString() ?? "", st.GetProperty("ignoreCase").GetBoolean(),
-                    st.GetProperty("regex").GetBoolean(), st.GetProperty("word").GetBoolean(), st.GetProperty("invert").GetBoolean(),
-                    st.GetProperty("context").GetInt32()),
-                "head" => new HeadStage(st.GetProperty("count").GetInt32()),
-                "tail" => new TailStage(st.GetProperty("count").GetInt32()),
-                "uniq" => new UniqStage(st.GetProperty("key").GetString() ?? ""),
-                "sort" => new SortStage(st.GetProperty("key").GetString() ?? ""),
-                "seq" => new SeqStage(st.GetProperty("words").EnumerateArray().Select(w => w.GetString() ?? "").ToList()),
-                _ => null,
-            };
-            if (stage is null) skipped.Add(type);
-            else stages.Add(stage);
-        }
-        if (skipped.Count > 0)
-            SetTransientStatus(EditT("この画面では扱わない段: ", "Stages not shown here: ") + string.Join(", ", skipped));
-        return stages;
+        try { return PipelineJson.DeserializeRequest(json).Source; }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException or KeyNotFoundException or InvalidOperationException or FormatException) { return null; }
     }
 
     private void RestoreSession()
