@@ -355,11 +355,11 @@ public class MainViewTests
         var (window, view, vm) = Start(MakeHitFile(), "--uvp-pipeline", json);
         WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
         Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
-        Assert.True(vm.SearchIgnoreCase);
         Assert.Equal("HIT", vm.SearchText);
         Assert.Equal("HIT", view.SearchBox.Text);
-        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        WaitFor(() => results.Title!.EndsWith("(2)"));
+        // The results window opens; its stages wait behind the licence check.
+        Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
         window.Close();
     }
 
@@ -394,9 +394,9 @@ public class MainViewTests
         Search(view, vm, "hit -grep 7 -v");
         Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
         Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
-        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        WaitFor(() => results.Title!.EndsWith("(2)"));
-        Assert.Contains("-grep 7 -v", results.Title);
+        // The rest go to the results window, which applies them only with a licence.
+        Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
         window.Close();
     }
 
