@@ -64,13 +64,6 @@ public static class CommandQueryParser
         return new Result(new CommandQuery(stages), null, null);
     }
 
-    /// <summary>A query over pipeline stages that start with a search; null when the first is no grep stage.</summary>
-    public static CommandQuery? FromStages(IReadOnlyList<PipelineStage> stages)
-    {
-        if (stages.Count == 0 || stages[0] is not GrepStage) return null;
-        return new CommandQuery(stages.Select(s => s is GrepStage g ? FromGrep(g) : Plain(s)).ToList());
-    }
-
     /// <summary>The query in uvg's option form, for the status line.</summary>
     public static string Describe(CommandQuery query, bool ja) =>
         (ja ? "コマンド: " : "Command: ") + OptionText(query);
