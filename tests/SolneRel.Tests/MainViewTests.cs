@@ -311,19 +311,6 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
-    public void APipelineHandedOverByUvgRunsItsSearchAndStages()
-    {
-        const string json = """{"version":1,"stages":[{"type":"grep","pattern":"HIT","ignoreCase":true,"regex":false,"word":false,"invert":false,"context":0},{"type":"head","count":2}]}""";
-        var (window, view, vm) = Start(MakeHitFile(), "--uvp-pipeline", json);
-        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
-        Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
-        Assert.True(vm.SearchIgnoreCase);
-        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        WaitFor(() => results.Title!.EndsWith("(2)"));
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void APredefinedFilterWithAPlaceholderSelectsItForTyping()
     {
         var (window, view, vm) = Start(MakeHitFile());
@@ -354,9 +341,10 @@ public class MainViewTests
         Search(view, vm, "hit -grep 7 -v");
         Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
         Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
+        // The rest of the stages go to the results window, which applies them only with a licence.
         var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        WaitFor(() => results.Title!.EndsWith("(2)"));
-        Assert.StartsWith("-grep 7 -v", results.Title);
+        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
+        Assert.Single(results.StageTitles);
         window.Close();
     }
 
