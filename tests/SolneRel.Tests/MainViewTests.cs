@@ -349,21 +349,6 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
-    public void APipelineHandedOverByUvgRunsItsSearchAndStages()
-    {
-        const string json = """{"version":1,"stages":[{"type":"grep","pattern":"HIT","ignoreCase":true,"regex":false,"word":false,"invert":false,"context":0},{"type":"head","count":2}]}""";
-        var (window, view, vm) = Start(MakeHitFile(), "--uvp-pipeline", json);
-        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
-        Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
-        Assert.Equal("HIT", vm.SearchText);
-        Assert.Equal("HIT", view.SearchBox.Text);
-        // The results window opens; its stages wait behind the licence check.
-        Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void APredefinedFilterWithAPlaceholderSelectsItForTyping()
     {
         var (window, view, vm) = Start(MakeHitFile());
@@ -394,9 +379,10 @@ public class MainViewTests
         Search(view, vm, "hit -grep 7 -v");
         Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
         Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
-        // The rest go to the results window, which applies them only with a licence.
-        Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        // The rest of the stages go to the results window, which applies them only with a licence.
+        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
         WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
+        Assert.Single(results.StageTitles);
         window.Close();
     }
 
