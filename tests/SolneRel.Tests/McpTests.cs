@@ -104,6 +104,12 @@ public class McpTests
         var gone = Tool(argv, Locked, "uvg_sources", new JsonObject())["sources"]![0]!;
         Assert.Null(gone["stale"]);
         Assert.NotNull(gone["staleNote"]);
+
+        // An unreadable .uwvz is listed, but nothing about its original was checked.
+        File.WriteAllText(Path.Combine(dir, "broken.uwvz"), "not a uwvz");
+        var broken = Tool(argv, Locked, "uvg_sources", new JsonObject { ["folder"] = dir })["sources"]![1]!;
+        Assert.False((bool)broken["readable"]!);
+        Assert.Null(broken["stale"]);
     }
 
     [Fact]
