@@ -13,6 +13,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SolneRel.Pro.Core;
+using SolneRel.Pro.Core.Mcp;
 
 namespace SolneRel.Pro.App.Services;
 
@@ -81,12 +82,12 @@ public sealed class AiToolSetup
     private string T(string ja, string en) => English ? en : ja;
 
     /// <summary>The arguments every registration carries after the command ("mcp --allow-file AllowFile").</summary>
-    private string[] ServerArgs => ["mcp", "--allow-file", AllowFile];
+    private string[] ServerArgs => [UvgMcpServer.Command, McpAllowFile.Option, AllowFile];
 
     // ---------------------------------------------------------------- allowed folders
 
-    /// <summary>uvg mcp が使えるフォルダが 1 つも無いとき true（uvg mcp と同じく、今は無いフォルダは数えない）。</summary>
-    public bool AllowedMissing() => !LoadAllowed().Any(Directory.Exists);
+    /// <summary>uvg mcp が使えるフォルダが 1 つも無いとき true（uvg mcp と同じ読み方。今は無いフォルダは数えない）。</summary>
+    public bool AllowedMissing() => McpAllowFile.Read(AllowFile).Count == 0;
 
     /// <summary>書いてあるフォルダ（今は無い物も。外せるように）。ファイルが無ければ空。</summary>
     public List<string> LoadAllowed()
