@@ -1,0 +1,25 @@
+/*
+ * The Avalonia application the view tests ([AvaloniaFact]) run in, on the headless platform: the
+ * program's theme and named resources (App.AddResources), without the program's start-up (which
+ * would read the user's own settings and licence records), so windows and controls are built as the
+ * program builds them without a display.
+ */
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(SolneRel.Tests.HeadlessApp))]
+
+namespace SolneRel.Tests;
+
+public sealed class HeadlessApp : Application
+{
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        SolneRel.Pro.App.App.AddResources(Resources);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
