@@ -14,6 +14,9 @@ public sealed class EditorTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("editor-tests-").FullName;
 
+    // A view built by an earlier test points the yield at its UI thread; the engine runs without one.
+    public EditorTests() => EditModeController.YieldToUi = async () => await Task.Yield();
+
     public void Dispose()
     {
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
