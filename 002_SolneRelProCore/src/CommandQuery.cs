@@ -119,9 +119,13 @@ public static class CommandQueryParser
             }
         }
         if (pattern.Count == 0) return null;
-        var p = string.Join(' ', pattern);
+        return FromGrep(new GrepStage(string.Join(' ', pattern), i, e, w, v, context));
+    }
+
+    private static CommandStage FromGrep(GrepStage g)
+    {
         // A whole-word search runs as a regex with word bounds around the (escaped) text.
-        var rx = w ? @"\b" + (e ? p : System.Text.RegularExpressions.Regex.Escape(p)) + @"\b" : p;
-        return new CommandStage(new GrepStage(p, i, e, w, v, context), new SearchOptions(rx, e || w, i), v);
+        var rx = g.Word ? @"\b" + (g.Regex ? g.Pattern : System.Text.RegularExpressions.Regex.Escape(g.Pattern)) + @"\b" : g.Pattern;
+        return new CommandStage(g, new SearchOptions(rx, g.Regex || g.Word, g.IgnoreCase), g.Invert);
     }
 }

@@ -183,7 +183,7 @@ public sealed class UvgTools
             new McpTool("uvg_sources", "調べられる .uwvz の一覧",
                 $"許可フォルダの中（と同梱のサンプル）にある .uwvz を一覧する。.uwvz ごとに、パス・" +
                 "収録ファイル（名前・大きさ・行数）・作成日時・stale（元ファイルの方が新しい。元ファイルが" +
-                "許可フォルダの外なら null＝調べていない）・sample（同梱のサンプル）を返す。" +
+                "許可フォルダの外か見つからないなら null＝調べていない）・sample（同梱のサンプル）を返す。" +
                 "使うとき: 最初に、何を調べられるかを知るため／uvg_search・uvg_count に渡す source を決めるため。" +
                 "使わないとき: 行の中身を見たいとき（uvg_search）。" +
                 $"読むだけ・ライセンスが無くても使える。" +
@@ -791,7 +791,7 @@ public sealed class UvgTools
         // Without readable metadata nothing was checked, which is not "fresh".
         item["stale"] = anyNewer ? true : anyUnchecked || sidecar == null ? null : false;
         if (!anyNewer && anyUnchecked)
-            item["staleNote"] = "元ファイルが許可フォルダの外にあるので、.uwvz より新しいかは調べていません";
+            item["staleNote"] = "元ファイルが許可フォルダの外にあるか見つからないので、.uwvz より新しいかは調べていません";
         return (item, returned, filesTrimmed);
     }
 
