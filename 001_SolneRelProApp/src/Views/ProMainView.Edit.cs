@@ -66,15 +66,16 @@ public partial class ProMainView
         ReplaceBox.ItemsSource = _replaceHistory;
         ReplaceBox.IsVisible = true;
 
-        // The edit bar goes beside the replace box; disabled controls still show why in their tips.
+        // The edit bar stands where the replace box is, as one group; disabled controls still show why in their tips.
         if (ReplaceBox.Parent is Panel bar)
         {
             int at = bar.Children.IndexOf(ReplaceBox);
-            bar.Children.Insert(at, EditLockNote);
-            bar.Children.Insert(at, DeleteLinesButton);
-            bar.Children.Insert(at, SaveButton);
-            bar.Children.Insert(at, EditToggle);
-            bar.Children.Add(ReplaceButton);
+            bar.Children.RemoveAt(at);
+            bar.Children.Insert(at, new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Children = { EditToggle, SaveButton, DeleteLinesButton, ReplaceBox, ReplaceButton, EditLockNote },
+            });
         }
         foreach (var c in new Control[] { EditToggle, SaveButton, DeleteLinesButton, ReplaceButton, ReplaceBox })
             ToolTip.SetShowOnDisabled(c, true);
