@@ -325,6 +325,7 @@ public partial class ProMainView
                 await DisposeEditorAsync(editor, discard);
                 DeleteEditCopy(stale);
                 if (OpenTab(viewer.FilePath) is { } fresh) vm.Tabs.Move(vm.Tabs.IndexOf(fresh), Math.Min(i, vm.Tabs.Count - 1));
+                OperationLog.Add("編集終了: " + viewer.Title, "Edit ended: " + viewer.Title);
                 UpdateEditUi();
                 return true;
             }
