@@ -350,9 +350,12 @@ public partial class DocumentSession : IAsyncDisposable
     /// <summary>Uses a persisted checkpoint index; false when it does not fit this document.</summary>
     internal bool TryInjectCheckpoints(Func<int, long> checkpoint, int count, int blockLines, long totalLines, long fileLength)
     {
-        if (!Document.TryInjectCheckpoints(checkpoint, count, blockLines, totalLines, fileLength)) return false;
-        _indexCts?.Cancel();
-        return true;
+        // A running in-memory build stops first (it would scan on under the new index); it goes on when the index does not fit.
+        var running = _indexCts is { IsCancellationRequested: false } cts ? cts : null;
+        running?.Cancel();
+        if (Document.TryInjectCheckpoints(checkpoint, count, blockLines, totalLines, fileLength)) return true;
+        if (running is not null) _ = BuildIndexAsync();
+        return false;
     }
 
     /// <summary>Uses an outside line index (the editor's composed view) with its newline style.</summary>

@@ -34,6 +34,8 @@ public sealed class LineDocument
     private const int ChunkBytes = 1024 * 1024;
 
     private readonly object _gate = new();
+    /// <summary>Held while the index is scanned or replaced, so two scans never count the same bytes.</summary>
+    private readonly object _scanLock = new();
     private List<long> _checkpoints = new();
     private long _scannedTo;
     private long _newlines;
@@ -101,8 +103,11 @@ public sealed class LineDocument
     {
         Encoding = encoding;
         if (separator == Separator) return;
-        Separator = separator;
-        ResetIndex();
+        lock (_scanLock)
+        {
+            Separator = separator;
+            ResetIndex();
+        }
     }
 
     /// <summary>Builds the in-memory index from where it stopped to the end of the source.</summary>
@@ -118,6 +123,11 @@ public sealed class LineDocument
     /// not describe this document.
     /// </summary>
     internal bool TryInjectCheckpoints(Func<int, long> checkpoint, int count, int blockLines, long totalLines, long fileLength)
+    {
+        lock (_scanLock) return InjectCheckpoints(checkpoint, count, blockLines, totalLines, fileLength);
+    }
+
+    private bool InjectCheckpoints(Func<int, long> checkpoint, int count, int blockLines, long totalLines, long fileLength)
     {
         if (blockLines <= 0 || fileLength != Source.Length || count < 0) return false;
         var list = new List<long>(count + 1);
@@ -335,6 +345,11 @@ public sealed class LineDocument
 
     /// <summary>Indexes [_scannedTo, end): counts line breaks and records a checkpoint every BlockLines lines.</summary>
     private void ScanInto(long end, IProgress<double>? progress, CancellationToken ct)
+    {
+        lock (_scanLock) ScanLocked(end, progress, ct);
+    }
+
+    private void ScanLocked(long end, IProgress<double>? progress, CancellationToken ct)
     {
         long from;
         lock (_gate) from = _scannedTo;
