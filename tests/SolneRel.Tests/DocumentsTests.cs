@@ -89,10 +89,24 @@ public sealed class DocumentsTests : IDisposable
             await ProDocuments.CleanupAsync(s);
         }
         // Opened again, the persisted index is there at once.
-        await using var again = ProDocuments.Open(path)!;
-        Assert.True(again.IsIndexed);
-        Assert.Equal(lines[12_345], again.Document.GetLine(12_345));
-        await ProDocuments.CleanupAsync(again);
+        await using (var again = ProDocuments.Open(path)!)
+        {
+            Assert.True(again.IsIndexed);
+            Assert.Equal(lines[12_345], again.Document.GetLine(12_345));
+            await ProDocuments.CleanupAsync(again);
+        }
+        // The .uwvz of a plain file opens its source while there is one, else on its own.
+        await using (var redirected = ProDocuments.Open(path + ".uwvz")!)
+        {
+            Assert.Equal(path, redirected.DisplayName);
+            await ProDocuments.CleanupAsync(redirected);
+        }
+        File.Delete(path);
+        await using var alone = ProDocuments.Open(path + ".uwvz")!;
+        Assert.IsType<CompressedByteSource>(alone.Source);
+        Assert.True(alone.IsIndexed);
+        Assert.Equal(lines[19_999], alone.Document.GetLine(19_999));
+        await ProDocuments.CleanupAsync(alone);
     }
 
     [Fact]
