@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using SolneRel.Controls;
 using SolneRel.Core;
@@ -49,7 +50,7 @@ public class MainViewTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The main window as the program makes it, opened with <paramref name="files"/> as launch arguments.</summary>
+    /// <summary>The main window as the program makes it, with <paramref name="files"/> (and options) as launch arguments.</summary>
     private static (MainWindow Window, ProMainView View, MainViewModel Vm) Start(params string[] files)
     {
         ProApp.LaunchFileArgs = files;
@@ -57,7 +58,7 @@ public class MainViewTests
         window.Show();
         var view = window.GetLogicalDescendants().OfType<ProMainView>().Single();
         var vm = Assert.IsType<MainViewModel>(view.DataContext);
-        WaitFor(() => vm.Tabs.Count == files.Length && vm.Tabs.All(t => !t.IsLoading && t.Session.IsIndexed));
+        WaitFor(() => vm.Tabs.Count == files.Count(File.Exists) && vm.Tabs.All(t => !t.IsLoading && t.Session.IsIndexed));
         return (window, view, vm);
     }
 
@@ -144,5 +145,222 @@ public class MainViewTests
             window.Close();
         }
         finally { ProMainView.ConfirmForTests = null; }
+    }
+
+    private sealed class BytesBlockSource(byte[] bytes) : SolneRel.Pro.Core.IBlockSource
+    {
+        public long Length => bytes.Length;
+        public void ReadBlock(long offset, Span<byte> dest) => bytes.AsSpan((int)offset, dest.Length).CopyTo(dest);
+    }
+
+    /// <summary>A merged .uwvz of one.log (3 lines) and two.log (2 lines), with two.log itself beside it.</summary>
+    private static async Task<string> MakeMergedAsync()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "two.log"), "b1\nb2\n");
+        string uwvz = Path.Combine(dir, "m.uwvz");
+        var text = System.Text.Encoding.UTF8.GetBytes("a1\na2\na3\nb1\nb2\n");
+        var sources = new SolneRel.Pro.Core.SidecarMetadata([
+            new SolneRel.Pro.Core.SidecarSource("plain", "one.log", 9, LogicalOffset: 0, LogicalLength: 9, FirstLine: 0),
+            new SolneRel.Pro.Core.SidecarSource("plain", "two.log", 6, LogicalOffset: 9, LogicalLength: 6, FirstLine: 3)]);
+        await SolneRel.Pro.Core.SidecarBuilder.BuildAsync(new BytesBlockSource(text), uwvz, 0, 0, NewlineStyle.Lf, carriedMetadata: sources);
+        return uwvz;
+    }
+
+    private sealed class FixedOpener(params string[] paths) : DocumentOpener
+    {
+        public override Task<IReadOnlyList<string>> PickPathsAsync(TopLevel top) => Task.FromResult<IReadOnlyList<string>>(paths);
+    }
+
+    [AvaloniaFact]
+    public async Task ABundlePickedWithOtherFilesOpensAlone()
+    {
+        string uwvz = await MakeMergedAsync();
+        ProApp.Settings.SessionTabs.Clear();          // nothing to restore: the view starts empty
+        var (window, view, vm) = Start();
+        var opener = ProApp.DocumentOpener;
+        ProApp.DocumentOpener = new FixedOpener(MakeFile("p.log", 2), uwvz);
+        ProMainView.ConfirmForTests = _ => Task.FromResult(true);
+        try
+        {
+            Click(view.OpenButton);
+            WaitFor(() => vm.Tabs.Count > 0 && vm.Tabs.All(t => t.Session.IsIndexed));
+            Assert.Equal("m.uwvz", Assert.Single(vm.Tabs).Title);
+        }
+        finally { ProApp.DocumentOpener = opener; ProMainView.ConfirmForTests = null; }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AMergedUwvzNumbersPerFileAndOpensASourceInItsOwnTab()
+    {
+        string uwvz = await MakeMergedAsync();
+        var (window, view, vm) = Start(uwvz);
+        Assert.True(view.MergedFilesButton.IsVisible);
+        Assert.Equal("two.log:2", view.TextView.LineLabel!(5));
+
+        Click(view.MergedFilesButton);
+        var popup = Assert.Single(window.OwnedWindows.OfType<FileListPopup>());
+        var list = popup.GetLogicalDescendants().OfType<ListBox>().Single();
+        var openInTab = popup.GetLogicalDescendants().OfType<Button>().First();
+        list.SelectedIndex = 1;
+        Click(openInTab);
+        WaitFor(() => vm.Tabs.Count == 2 && !vm.Tabs[1].IsLoading);
+        Assert.Equal("two.log", vm.ActiveTab!.Title);
+        // Asking again switches to the tab already open.
+        vm.ActiveTab = vm.Tabs[0];
+        Click(openInTab);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, vm.Tabs.Count);
+        Assert.Equal("two.log", vm.ActiveTab!.Title);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task KeyboardSelectionIsCopied()
+    {
+        var (window, view, vm) = Start(MakeFile("k.log", 5));
+        var tv = view.TextView;
+        void Key(Avalonia.Input.Key key, Avalonia.Input.KeyModifiers mods = Avalonia.Input.KeyModifiers.None) =>
+            tv.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = key, KeyModifiers = mods });
+        Key(Avalonia.Input.Key.Down);
+        Key(Avalonia.Input.Key.Down, Avalonia.Input.KeyModifiers.Shift);
+        Key(Avalonia.Input.Key.End, Avalonia.Input.KeyModifiers.Shift);
+        Assert.Equal("line 2 of k.log\nline 3 of k.log", tv.SelectedText());
+        Key(Avalonia.Input.Key.C, Avalonia.Input.KeyModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("line 2 of k.log\nline 3 of k.log", await window.Clipboard!.GetTextAsync());
+        // A rectangle takes the same columns of each line.
+        tv.RectangleMode = true;
+        Key(Avalonia.Input.Key.Home, Avalonia.Input.KeyModifiers.Control);
+        Key(Avalonia.Input.Key.Down, Avalonia.Input.KeyModifiers.Shift);
+        for (int i = 0; i < 4; i++) Key(Avalonia.Input.Key.Right, Avalonia.Input.KeyModifiers.Shift);
+        Assert.Equal("line\nline", tv.SelectedText());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheSavedSessionOpensAgainAtTheSavedLine()
+    {
+        var (window, view, vm) = Start(MakeFile("r1.log", 10), MakeFile("r2.log", 100));
+        view.JumpTo("50");
+        ProApp.RequestSaveSession!();
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        var (again, view2, vm2) = Start();
+        WaitFor(() => vm2.Tabs.Count == 2 && vm2.Tabs.All(t => t.Session.IsIndexed));
+        Assert.Equal(new[] { "r1.log", "r2.log" }, vm2.Tabs.Select(t => t.Title));
+        Assert.Equal("r2.log", vm2.ActiveTab!.Title);
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
+        again.Close();
+    }
+
+    [AvaloniaFact]
+    public void ChoosingAnEncodingDecodesTheTabAgain()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "l1.log");
+        File.WriteAllBytes(path, [(byte)'c', (byte)'a', (byte)'f', 0xE9, (byte)'\n', (byte)'x', (byte)'\n']);
+        var (window, view, vm) = Start(path);
+        var session = vm.ActiveTab!.Session;
+        view.EncodingCombo.SelectedItem = vm.EncodingOptions.Single(o => o.Value == TextDecoding.Latin1);
+        WaitFor(() => session.IsIndexed && !vm.ActiveTab.IsLoading);
+        Assert.Equal(TextDecoding.Latin1, session.Decoding);
+        Assert.Equal("café", LineLocator.For(session).Read(0, 1)[0].Text);
+        Assert.StartsWith("ISO-8859-1", vm.EncodingInfo);
+        window.Close();
+    }
+
+    // ---- search (issue 8) ----
+
+    private static string MakeHitFile()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.log");
+        File.WriteAllLines(path, Enumerable.Range(1, 20).Select(i => i is 3 or 7 or 12 ? $"line {i} hit" : $"line {i}"));
+        return path;
+    }
+
+    private static void Search(ProMainView view, MainViewModel vm, string text, bool regex = false)
+    {
+        vm.SearchText = text;
+        vm.SearchIsRegex = regex;
+        Click(view.SearchButton);
+        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false } s && (s.ActiveSearch is not null || regex));
+    }
+
+    [AvaloniaFact]
+    public void SearchCountsHitsAndNextPreviousStepBetweenThem()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        var loc = LineLocator.For(vm.ActiveTab!.Session);
+        Search(view, vm, "hit");
+        Assert.Equal("3 hits", vm.SearchInfo);
+        Assert.Equal("hit", ProApp.Settings.SearchHistory[0]);
+        Click(view.NextHitButton);
+        Assert.Equal(loc.StartOfLine(2), view.TextView.CurrentOffset);
+        Click(view.NextHitButton);
+        Assert.Equal(loc.StartOfLine(6), view.TextView.CurrentOffset);
+        Assert.Equal("2 / 3 hits", vm.SearchInfo);
+        Click(view.PrevHitButton);
+        Assert.Equal(loc.StartOfLine(2), view.TextView.CurrentOffset);
+        // A bad regex is refused before anything runs; the last search stays.
+        Search(view, vm, "(", regex: true);
+        Assert.Equal("hit", vm.ActiveTab.Session.ActiveSearch!.Pattern);
+        Assert.StartsWith("Invalid regular expression", vm.StatusText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void APredefinedFilterWithAPlaceholderSelectsItForTyping()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        var filter = vm.PredefinedFilters.First(f => f.Pattern.Contains("{word:text}"));
+        view.PredefinedCombo.SelectedItem = filter;
+        Dispatcher.UIThread.RunJobs();
+        var box = view.SearchBox.GetVisualDescendants().OfType<TextBox>().Single();
+        Assert.Equal(filter.Pattern, vm.SearchText);
+        Assert.Equal("{word:text}", box.SelectedText);
+        Assert.Null(vm.ActiveTab!.Session.ActiveSearch);
+
+        // The current search is saved as a filter; the × of its row in the drop-down deletes it.
+        vm.SearchText = "line 7";
+        Click(view.SaveFilterButton);
+        var saved = Assert.Single(vm.PredefinedFilters, f => f.Name == "line 7");
+        var row = (Panel)view.PredefinedCombo.ItemTemplate!.Build(saved)!;
+        row.DataContext = saved;
+        Click(row.Children.OfType<Button>().Single());
+        Assert.DoesNotContain(vm.PredefinedFilters, f => f.Name == "line 7");
+        Assert.DoesNotContain(ProApp.Settings.PredefinedFilters, f => f.Name == "line 7");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ACommandQueryRunsItsFirstStageAndGivesTheRestToTheResults()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        Search(view, vm, "hit -grep 7 -v");
+        Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
+        Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
+        // The rest of the stages go to the results window, which applies them only with a licence.
+        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
+        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
+        Assert.Single(results.StageTitles);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AHighlighterRuleColoursMatchesInTheView()
+    {
+        var (window, view, vm) = Start(MakeHitFile());
+        Click(view.HighlighterButton);
+        var hl = Assert.Single(window.OwnedWindows.OfType<SolneRel.Views.HighlighterWindow>());
+        var model = Assert.IsType<SolneRel.ViewModels.HighlighterViewModel>(hl.DataContext);
+        model.NewPattern = "hit";
+        model.AddRule();
+        // The view previews the rule at once.
+        Assert.Equal((7, 3), view.TextView.Highlighter!.Spans("line 3 hit").Select(x => (x.Start, x.Length)).Single());
+        Click(hl.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Apply"));
+        Assert.Equal(model.SelectedSet!.Id, vm.ActiveTab!.HighlighterSetId);
+        window.Close();
     }
 }
