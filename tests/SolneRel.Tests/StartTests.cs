@@ -1,5 +1,5 @@
 /*
- * The program's start and the start-up hooks: which first arguments open a window, and the rules
+ * The program's start and the start-up hooks: which first arguments open a window, the mcp route, and the rules
  * the hooks install (the original of a .uwvz, the command line refusing a .uwvz input).
  */
 using SolneRel.Core.Cli;
@@ -19,6 +19,13 @@ public class StartTests
     [InlineData("--help", false)]
     public void StartsScreenOnlyForWindowArguments(string? arg1, bool expected) =>
         Assert.Equal(expected, Program.StartsScreen(arg1));
+
+    [Fact]
+    public void McpRouteAnswersHelpAndRefusesABadOptionBeforeAnyTraffic()
+    {
+        Assert.Equal(0, Program.Main(["mcp", "--help"]));
+        Assert.Equal(2, Program.Main(["mcp", "--no-such-option"]));
+    }
 
     [Fact]
     public void HooksMapUwvzToItsOriginalAndRefuseItAsInput()
