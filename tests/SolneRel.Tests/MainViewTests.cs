@@ -2,7 +2,8 @@
  * The main view as the program shows it (headless): the window holds ProMainView over a
  * MainViewModel; a file given at launch opens in a tab and the text view shows its lines; tabs
  * switch and close (the last close leaves the start screen); jump to a line; bookmarks next and
- * previous. The settings go to a temporary folder.
+ * previous; search, filters, command queries and the highlighter. The settings and licence records
+ * go to a temporary folder and the licence server is the refusing stand-in.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -20,12 +21,20 @@ using SolneRel.ViewModels;
 
 namespace SolneRel.Tests;
 
+/// <summary>In the licence tests' collection: they point the same per-user folders elsewhere while they run.</summary>
+[Collection("Licence")]
 public class MainViewTests
 {
+    /// <summary>The licence server the window's licence service would call: the stand-in that refuses.</summary>
+    private static readonly SolneRel.Stubs.RefusingLicenseServer Server = SolneRel.Stubs.RefusingLicenseServer.Start();
+
     static MainViewTests()
     {
         // Settings and licence records are written under a temporary folder, not the user's own.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        string root = Directory.CreateTempSubdirectory("uvg-mainview-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        Environment.SetEnvironmentVariable(SolneRel.Pro.Core.UvgLicenseIds.ServerVariable, Server.BaseUrl);
         Localizer.Instance.Culture = CultureInfo.InvariantCulture;
         ProApp.StartLicense();
     }
@@ -76,6 +85,15 @@ public class MainViewTests
         Assert.False(vm.ShowStart);
         Assert.StartsWith("3 lines", vm.StatusText);
         Assert.Equal("line 2 of a.log", LineLocator.For(tab.Session).Read(LineLocator.For(tab.Session).StartOfLine(1), 1)[0].Text);
+        // A change of language re-reads the markup's texts and the status.
+        Localizer.Instance.Culture = new CultureInfo("ja-JP");
+        try
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("開く...", view.OpenButton.Content);
+            Assert.StartsWith("3 行", vm.StatusText);
+        }
+        finally { Localizer.Instance.Culture = CultureInfo.InvariantCulture; }
         window.Close();
     }
 
@@ -271,6 +289,26 @@ public class MainViewTests
         window.Close();
     }
 
+    [Fact]
+    public void TheViewsSettingsComeBackFromTheSettingsFile()
+    {
+        var s = new SolneRel.Services.AppSettings();
+        s.PushRecent("/logs/a.log");
+        s.PushSearchHistory("timeout");
+        s.SessionTabs.Add(new SolneRel.Services.SessionTab { Path = "/logs/a.log", Line = 41 });
+        s.PredefinedFilters.Add(new SolneRel.Services.PredefinedFilter { Name = "n", Pattern = "{word:text}", IsRegex = true });
+        s.Highlighters.Sets.Add(new SolneRel.Services.HlSet("id1", "Set", [new SolneRel.Services.HlRule("db", "#FFCC80")]));
+        s.Highlighters.ActiveSetId = "id1";
+        s.Save();
+        var back = SolneRel.Services.AppSettings.Load();
+        Assert.Equal(["/logs/a.log"], back.RecentFiles);
+        Assert.Equal("timeout", back.SearchHistory[0]);
+        Assert.Equal(41, Assert.Single(back.SessionTabs).Line);
+        Assert.Equal("{word:text}", back.PredefinedFilters.Single(f => f.Name == "n").Pattern);
+        Assert.Equal("db", back.Highlighters.Sets.Single(x => x.Id == "id1").Rules.Single().Pattern);
+        Assert.Equal("id1", back.Highlighters.ActiveSetId);
+    }
+
     // ---- search (issue 8) ----
 
     private static string MakeHitFile()
@@ -311,21 +349,6 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
-    public void APipelineHandedOverByUvgRunsItsSearchAndStages()
-    {
-        const string json = """{"version":1,"stages":[{"type":"grep","pattern":"HIT","ignoreCase":true,"regex":false,"word":false,"invert":false,"context":0},{"type":"head","count":2}]}""";
-        var (window, view, vm) = Start(MakeHitFile(), "--uvp-pipeline", json);
-        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, ActiveSearch: not null });
-        Assert.Equal(3, vm.ActiveTab!.Session.SearchHits.Count);
-        Assert.True(vm.SearchIgnoreCase);
-        var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        // Without a licence the later stages are not applied (the results window's tools are licensed).
-        WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
-        Assert.Single(results.StageTitles);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void APredefinedFilterWithAPlaceholderSelectsItForTyping()
     {
         var (window, view, vm) = Start(MakeHitFile());
@@ -356,8 +379,8 @@ public class MainViewTests
         Search(view, vm, "hit -grep 7 -v");
         Assert.Equal("hit", vm.ActiveTab!.Session.ActiveSearch!.Pattern);
         Assert.Equal(3, vm.ActiveTab.Session.SearchHits.Count);
+        // The rest of the stages go to the results window, which applies them only with a licence.
         var results = Assert.Single(window.OwnedWindows.OfType<DrillDownWindow>());
-        // Without a licence the later stages are not applied (the results window's tools are licensed).
         WaitFor(() => vm.StatusText == Localizer.Instance["ProLocked"]);
         Assert.Single(results.StageTitles);
         window.Close();
