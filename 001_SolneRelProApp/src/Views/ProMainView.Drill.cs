@@ -82,7 +82,11 @@ public partial class ProMainView
             }
             (plan, var ja, var en) = GuiReplayPlan.For(request);
             if (plan is null) { SetTransientStatus(EditT(ja!, en!)); return; }
-            command = CommandQueryParser.FromStages(plan.Stages.Prepend(plan.Search).ToList())!;
+            var g = plan.Search;
+            // A whole-word search runs as a regex with word bounds around the (escaped) text.
+            var rx = g.Word ? @"\b" + (g.Regex ? g.Pattern : System.Text.RegularExpressions.Regex.Escape(g.Pattern)) + @"\b" : g.Pattern;
+            command = new CommandQuery(plan.Stages.Select(s => new CommandStage(s, new SearchOptions("", false, false), false))
+                .Prepend(new CommandStage(g, new SearchOptions(rx, g.Regex || g.Word, g.IgnoreCase), g.Invert)).ToList());
         }
         else
         {
