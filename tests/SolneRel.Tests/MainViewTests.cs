@@ -74,6 +74,19 @@ public class MainViewTests
     private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
+    public void TheLicenceStatusButtonOpensTheLicenseTabOfSettings()
+    {
+        var (window, view, _) = Start();
+        Click(view.LicenseStatusButton);
+        Dispatcher.UIThread.RunJobs();
+        var settings = Assert.Single(window.OwnedWindows.OfType<SettingsWindow>());
+        var tabs = Assert.IsType<TabControl>(settings.Content);
+        Assert.Equal(SettingsWindow.LicenseTab, tabs.SelectedIndex);
+        settings.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void LaunchFileOpensInATabAndTheViewShowsItsLines()
     {
         string path = MakeFile("a.log", 3);
