@@ -1,8 +1,9 @@
 /*
  * "uvg convert FILE...": builds FILE.uwvz beside each file (the raw bytes in zstd blocks, the line
- * index and the metadata; SidecarBuilder), so that "uvg mcp" and the window can read it without
- * the file. Wildcards are expanded, files the command line refuses (a .uwvz itself) are reported,
- * and the exit code is CliExit.Found when every file was converted, CliExit.Error otherwise.
+ * index and the metadata; SidecarBuilder; a compressed input is stored as its text), so that
+ * "uvg mcp" and the window can read it without the file. Wildcards are expanded, files the command
+ * line refuses (a .uwvz itself) are reported, and the exit code is CliExit.Found when every file was
+ * converted, CliExit.Error otherwise.
  */
 using SolneRel.Core;
 using SolneRel.Core.Cli;
@@ -37,8 +38,19 @@ internal static class ConvertCommand
             }
             try
             {
-                var result = ConvertAsync(file).GetAwaiter().GetResult();
                 var made = SidecarFiles.CompressedCachePathFor(file);
+                if (CompressedInput.Probe(file).Kind != CompressedKind.None)
+                {
+                    // A compressed input is stored as its text (decoded to UTF-8), as the window opens it.
+                    InvestigationIo.CreateTranscodedSidecarAsync(file, CancellationToken.None).GetAwaiter().GetResult();
+                    var index = PersistedLineIndex.TryLoad(made, null);
+                    long written = new FileInfo(made).Length;
+                    output.WriteLine(ja
+                        ? $"{made}: テキスト {index?.FileLength:N0} バイト, {index?.TotalLines:N0} 行 → {written:N0} バイト"
+                        : $"{made}: {index?.FileLength:N0} bytes of text, {index?.TotalLines:N0} lines -> {written:N0} bytes");
+                    continue;
+                }
+                var result = ConvertAsync(file).GetAwaiter().GetResult();
                 output.WriteLine(ja
                     ? $"{made}: {result.SourceLength:N0} バイト, {result.TotalLines:N0} 行, {result.BlockCount:N0} ブロック → {result.CompressedLength:N0} バイト"
                     : $"{made}: {result.SourceLength:N0} bytes, {result.TotalLines:N0} lines, {result.BlockCount:N0} blocks -> {result.CompressedLength:N0} bytes");

@@ -204,6 +204,16 @@ public sealed class UwvzTests : IDisposable
         Assert.Equal(2, code);
         Assert.Contains(".uwvz", err);
         Assert.False(File.Exists(uwvz + ".uwvz"));
+
+        // A compressed input is stored as its text, not as its compressed bytes.
+        var gz = Path.Combine(_dir, "small.log.gz");
+        using (var f = File.Create(gz))
+        using (var z = new System.IO.Compression.GZipStream(f, System.IO.Compression.CompressionLevel.Optimal))
+            z.Write("x\ny\n"u8);
+        (code, _, _) = Main("convert", gz);
+        Assert.Equal(0, code);
+        var gzIndex = PersistedLineIndex.TryLoad(SidecarFiles.CompressedCachePathFor(gz), null)!;
+        Assert.Equal((4L, 2L), (gzIndex.FileLength, gzIndex.TotalLines));
     }
 
     [Fact]
