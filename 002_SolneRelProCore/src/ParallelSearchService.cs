@@ -148,7 +148,7 @@ public static class ParallelSearchService
             _encoding = encoding;
             _end = source.Length;
             var head = new byte[(int)Math.Min(64 * 1024, Math.Max(0, _end - bom))];
-            int n = ReadFully(source, bom, head);
+            int n = EncodingDetector.ReadFully(source, bom, head);
             _separator = LineSeparator.For(EncodingDetector.DetectNewline(head.AsSpan(0, n), encoding), encoding);
             _regex = SearchService.BuildRegex(options);
             _invert = invert;
@@ -273,17 +273,5 @@ public static class ParallelSearchService
         }
 
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    private static int ReadFully(IByteSource source, long offset, Span<byte> buffer)
-    {
-        int total = 0;
-        while (total < buffer.Length)
-        {
-            int n = source.Read(offset + total, buffer[total..]);
-            if (n <= 0) break;
-            total += n;
-        }
-        return total;
     }
 }
