@@ -1,5 +1,5 @@
 /*
- * Tests of issue 3 (documents): opening through ProDocuments, building the .uwvz in the
+ * Documents: opening through ProDocuments, building the .uwvz in the
  * background and swapping it in, the Pro search on a raw file and on its .uwvz, and a gzip input
  * read through the open flow. The class's tests run one after another (they set ProDocuments'
  * static threshold).

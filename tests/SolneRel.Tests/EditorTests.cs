@@ -1,7 +1,8 @@
 /*
  * The editing engine: edit mode on a made multi-block .uwvz (typing, deleting, pasting, deleting
  * lines, replace all, rectangle cut/paste, undo/redo), save, save as and export read back, crash
- * recovery from the .ewvz journal, and one case for each mended slip (S1-S5, S7, S8).
+ * recovery from the .ewvz journal, and the edge cases of counting lines, a redo replayed after a
+ * reopen, stepping over edits, a document cut short, a replace past the end and a failed open.
  */
 using System.Text;
 using SolneRel.Core;
@@ -86,7 +87,7 @@ public sealed class EditorTests : IDisposable
         await s.DisposeAsync();
     }
 
-    // S1: the original piece took the index's line count as its newline count.
+    // The original piece took the index's line count as its newline count.
     [Fact]
     public async Task OriginalWithoutFinalNewlineCountsNewlinesNotLines()
     {
@@ -96,7 +97,7 @@ public sealed class EditorTests : IDisposable
         Assert.Equal(3, s.Document.OffsetToLineIndex(s.Document.TotalLength));
     }
 
-    // S3: an undone batch redone after a reopen replays in its own order.
+    // An undone batch redone after a reopen replays in its own order.
     [Fact]
     public async Task RedoOfUndoneBatchAfterReopenKeepsOrder()
     {
@@ -112,7 +113,7 @@ public sealed class EditorTests : IDisposable
         Assert.Equal("0123456789abcXYZ", Text(r.Document));
     }
 
-    // S4: next/previous edit step over whole regions, not over the pieces of one.
+    // Next/previous edit step over whole regions, not over the pieces of one.
     [Fact]
     public async Task NextAndPreviousEditStepByRegion()
     {
@@ -125,7 +126,7 @@ public sealed class EditorTests : IDisposable
         Assert.Equal([(10L, 13L), (50L, 51L)], EditRegions.InRange(s.Document, 0, 60));
     }
 
-    // S5: a document cut short of the original's end diverges at its end.
+    // A document cut short of the original's end diverges at its end.
     [Fact]
     public async Task TruncatedDocumentDiverges()
     {
@@ -135,7 +136,7 @@ public sealed class EditorTests : IDisposable
         Assert.Equal(4, s.Document.FirstDivergenceOffset());
     }
 
-    // S7: a replace past the end fails before anything reaches the journal.
+    // A replace past the end fails before anything reaches the journal.
     [Fact]
     public async Task OutOfRangeReplaceIsNotJournaled()
     {
@@ -236,7 +237,7 @@ public sealed class EditorTests : IDisposable
         Assert.Equal(MadeText.Value, ReadAll(c.Document));
     }
 
-    // S2: the last-line test took a newline count for a line count.
+    // The last-line test took a newline count for a line count.
     [Fact]
     public async Task DeletingTheSecondToLastLineKeepsTheLast()
     {
@@ -335,7 +336,7 @@ public sealed class EditorTests : IDisposable
         Assert.False(File.Exists(EwvzFile.PathFor(crashed)));
     }
 
-    // S8: a failed open left the .ewvz open.
+    // A failed open left the .ewvz open.
     [Fact]
     public async Task FailedOpenReleasesTheEwvz()
     {

@@ -322,7 +322,7 @@ public class MainViewTests
         Assert.Equal("id1", back.Highlighters.ActiveSetId);
     }
 
-    // ---- search (issue 8) ----
+    // ---- search ----
 
     private static string MakeHitFile()
     {

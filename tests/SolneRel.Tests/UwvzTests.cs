@@ -1,5 +1,5 @@
 /*
- * Tests of issue 3 jobs 3 and 4: the .uwvz file (built by SidecarBuilder, read back by
+ * The .uwvz file (built by SidecarBuilder, read back by
  * CompressedByteSource, PersistedLineIndex, SidecarMetadata, UwvzLayout) and "uvg convert".
  */
 using System.Text;

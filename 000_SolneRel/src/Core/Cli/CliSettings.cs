@@ -1,14 +1,13 @@
 /*
  * Settings the command line reads from the window's settings file (ui_state.json in the per-user
  * application-data folder named by the app): the search hit ceiling the user set in the window.
- * (Written by the licence area because CliEnvironment needs it; the MCP area owns CliSettings.)
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SolneRel.Core.Cli;
 
-public static partial class CliSettings
+public static class CliSettings
 {
     /// <summary>ウィンドウで設定した検索の最大ヒット数。未設定・読めないときは 0。</summary>
     public static int ReadSearchMaxHits(string appFolder)

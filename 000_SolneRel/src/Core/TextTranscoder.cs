@@ -1,10 +1,9 @@
 /*
  * The byte-order-mark kinds a transcoded source records (SourceEncoding.Bom) and their bytes.
- * Added by the .uwvz area for Utf8Restorer; the document area owns TextTranscoder.
  */
 namespace SolneRel.Core;
 
-public static partial class TextTranscoder
+public static class TextTranscoder
 {
     public const int NoBom = 0;
     public const int BomUtf8 = 1;

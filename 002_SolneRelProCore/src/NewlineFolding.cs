@@ -1,10 +1,9 @@
 /*
- * The fold tag of a recorded line-ending convention (SourceEncoding.Newline). Added by the .uwvz
- * area for Sidecar.cs; the document area owns the class.
+ * The fold tag of a recorded line-ending convention (SourceEncoding.Newline).
  */
 namespace SolneRel.Pro.Core;
 
-public static partial class NewlineFolding
+public static class NewlineFolding
 {
     /// <summary>
     /// The fold of a convention name: "Crlf" and "Cr" fold to themselves; "Lf", "Lfcr", "Mixed"

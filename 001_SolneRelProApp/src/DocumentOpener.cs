@@ -1,19 +1,10 @@
 /*
- * The main view's share of ProApp: the file picker used by Open, and the hook through which other
- * windows add to the search history (the main view sets it). The settings are ProApp.Settings.
+ * The file picker used by Open (ProApp.DocumentOpener); tests put their own in its place.
  */
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 
 namespace SolneRel.Pro.App;
-
-public static partial class ProApp
-{
-    public static DocumentOpener DocumentOpener { get; set; } = new();
-
-    /// <summary>Adds a pattern to the search history (set by the main view).</summary>
-    public static Action<string>? PushSearchHistory { get; set; }
-}
 
 /// <summary>Asks the user for files to open.</summary>
 public class DocumentOpener
