@@ -7,6 +7,7 @@
  */
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -219,6 +220,23 @@ public class MainViewTests
             Assert.Equal("m.uwvz", Assert.Single(vm.Tabs).Title);
         }
         finally { ProApp.DocumentOpener = opener; ProMainView.ConfirmForTests = null; }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void CtrlOOpensWhatThePickerGives()
+    {
+        ProApp.Settings.SessionTabs.Clear();          // nothing to restore: the view starts empty
+        var (window, _, vm) = Start();
+        var opener = ProApp.DocumentOpener;
+        ProApp.DocumentOpener = new FixedOpener(MakeFile("o.log", 2));
+        try
+        {
+            window.KeyPress(Avalonia.Input.Key.O, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.O, null);
+            WaitFor(() => vm.Tabs.Count > 0 && vm.Tabs.All(t => t.Session.IsIndexed));
+            Assert.Equal("o.log", Assert.Single(vm.Tabs).Title);
+        }
+        finally { ProApp.DocumentOpener = opener; }
         window.Close();
     }
 

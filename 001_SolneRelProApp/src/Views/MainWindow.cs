@@ -1,10 +1,11 @@
 /*
  * The main window: a menu whose items call the ProApp hooks that the main view sets (Settings opens
- * the settings window), and the main view (ProMainView over a MainViewModel) below it. Closing asks
- * the view to settle edited tabs first and saves the session.
+ * the settings window; Ctrl+O opens as File > Open does), and the main view (ProMainView over a
+ * MainViewModel) below it. Closing asks the view to settle edited tabs first and saves the session.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using SolneRel.ViewModels;
 
 namespace SolneRel.Pro.App.Views;
@@ -41,6 +42,13 @@ public sealed class MainWindow : Window
         root.Children.Add(new ProMainView { DataContext = new MainViewModel(ProApp.Settings) });
         Content = root;
         Closing += OnClosing;
+        // A menu item only shows its gesture: the key is bound here, seen before any control (as the view binds its keys).
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key != Key.O || !(e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta))) return;
+            ProApp.RequestOpenFile?.Invoke();
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel);
     }
 
     private static MenuItem Top(string header, params MenuItem[] items)
