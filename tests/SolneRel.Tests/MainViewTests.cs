@@ -306,6 +306,26 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
+    public void TheTabActiveAtExitIsActiveAgainAndEachTabShowsItsSavedLine()
+    {
+        var (window, view, vm) = Start(MakeFile("s1.log", 100), MakeFile("s2.log", 100));
+        vm.ActiveTab = vm.Tabs[0];
+        view.JumpTo("50");
+        ProApp.RequestSaveSession!();
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+        ProApp.Settings.SessionTabs[1].Line = 19;     // a line kept from an earlier start, the tab not shown since
+
+        var (again, view2, vm2) = Start();
+        WaitFor(() => vm2.Tabs.Count == 2 && vm2.Tabs.All(t => t.Session.IsIndexed));
+        Assert.Equal("s1.log", vm2.ActiveTab!.Title);
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
+        vm2.ActiveTab = vm2.Tabs[1];
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(19), view2.TextView.CurrentOffset);
+        again.Close();
+    }
+
+    [AvaloniaFact]
     public void ChoosingAnEncodingDecodesTheTabAgain()
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "l1.log");

@@ -49,9 +49,10 @@ public partial class AppSettings
     }
 }
 
-/// <summary>One tab of the saved session: its file and the 0-based line it showed.</summary>
+/// <summary>One tab of the saved session: its file, the 0-based line it showed, and whether it was the active tab.</summary>
 public sealed class SessionTab
 {
     public string Path { get; set; } = "";
     public long Line { get; set; }
+    public bool Active { get; set; }
 }

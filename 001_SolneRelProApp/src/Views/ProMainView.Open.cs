@@ -95,7 +95,6 @@ public partial class ProMainView
         tab.IsLoading = s.IsIndexing;
         if (!s.IsIndexing && _openWatches.Remove(s, out var watch))
             OperationLog.Add($"索引完了: {tab.Title} ({watch.Elapsed.TotalSeconds:0.0} 秒)", $"Indexed: {tab.Title} ({watch.Elapsed.TotalSeconds:0.0} s)");
-        if (_pendingRestoreLine.Remove(tab, out var line) && _vm?.ActiveTab == tab) TextView.JumpToLine(line);
         if (_vm?.ActiveTab == tab) { TextView.Refresh(); UpdateStatus(); }
     }
 
@@ -246,17 +245,20 @@ public partial class ProMainView
     {
         await OpenPathsAsync(saved.Select(t => t.Path).ToList());
         if (_vm is null) return;
+        // The tab active at exit is active again (else the last one opened stays active).
+        if (saved.FirstOrDefault(t => t.Active) is { } active && _vm.Tabs.FirstOrDefault(x => x.FilePath == active.Path) is { } shown)
+            _vm.ActiveTab = shown;
         foreach (var t in saved)
         {
             var tab = _vm.Tabs.FirstOrDefault(x => x.FilePath == t.Path);
             if (tab is null || t.Line <= 0) continue;
-            // The line is shown once the tab is active (now, or when its index reports).
+            // The line is shown once the tab is active (now, or when it is shown).
             if (_vm.ActiveTab == tab) TextView.JumpToLine(t.Line);
             else _pendingRestoreLine[tab] = t.Line;
         }
     }
 
-    /// <summary>Records the open tabs and the line each shows, for the next start.</summary>
+    /// <summary>Records the open tabs, the line each shows and the active one, for the next start.</summary>
     private void SaveSession()
     {
         if (_vm is null) return;
@@ -266,7 +268,7 @@ public partial class ProMainView
             long line = _vm.ActiveTab == t
                 ? SolneRel.Controls.LineLocator.For(t.Session).LineOf(TextView.CurrentOffset)
                 : _pendingRestoreLine.GetValueOrDefault(t);
-            tabs.Add(new SessionTab { Path = t.FilePath, Line = line });
+            tabs.Add(new SessionTab { Path = t.FilePath, Line = line, Active = _vm.ActiveTab == t });
         }
         ProApp.Settings.SessionTabs = tabs;
         ProApp.Settings.Save();

@@ -73,6 +73,8 @@ public partial class ProMainView : UserControl
         }
         TextView.Session = tab?.Session;
         TextView.ResetHScroll();
+        // A restored tab shown for the first time goes to the line it showed at the last exit.
+        if (tab is not null && _pendingRestoreLine.Remove(tab, out var line)) TextView.JumpToLine(line);
         ApplyMergedNumbering(tab);      // merged multi-file logs number their lines per source file
         Minimap.Session = tab?.Session;
         _statusSession = tab?.Session;
