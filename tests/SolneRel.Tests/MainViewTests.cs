@@ -7,6 +7,7 @@
  */
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -223,6 +224,23 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
+    public void CtrlOOpensWhatThePickerGives()
+    {
+        ProApp.Settings.SessionTabs.Clear();          // nothing to restore: the view starts empty
+        var (window, _, vm) = Start();
+        var opener = ProApp.DocumentOpener;
+        ProApp.DocumentOpener = new FixedOpener(MakeFile("o.log", 2));
+        try
+        {
+            window.KeyPress(Avalonia.Input.Key.O, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.O, null);
+            WaitFor(() => vm.Tabs.Count > 0 && vm.Tabs.All(t => t.Session.IsIndexed));
+            Assert.Equal("o.log", Assert.Single(vm.Tabs).Title);
+        }
+        finally { ProApp.DocumentOpener = opener; }
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AMergedUwvzNumbersPerFileAndOpensASourceInItsOwnTab()
     {
         string uwvz = await MakeMergedAsync();
@@ -284,6 +302,26 @@ public class MainViewTests
         Assert.Equal(new[] { "r1.log", "r2.log" }, vm2.Tabs.Select(t => t.Title));
         Assert.Equal("r2.log", vm2.ActiveTab!.Title);
         Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
+        again.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheTabActiveAtExitIsActiveAgainAndEachTabShowsItsSavedLine()
+    {
+        var (window, view, vm) = Start(MakeFile("s1.log", 100), MakeFile("s2.log", 100));
+        vm.ActiveTab = vm.Tabs[0];
+        view.JumpTo("50");
+        ProApp.RequestSaveSession!();
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+        ProApp.Settings.SessionTabs[1].Line = 19;     // a line kept from an earlier start, the tab not shown since
+
+        var (again, view2, vm2) = Start();
+        WaitFor(() => vm2.Tabs.Count == 2 && vm2.Tabs.All(t => t.Session.IsIndexed));
+        Assert.Equal("s1.log", vm2.ActiveTab!.Title);
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(49), view2.TextView.CurrentOffset);
+        vm2.ActiveTab = vm2.Tabs[1];
+        Assert.Equal(LineLocator.For(vm2.ActiveTab.Session).StartOfLine(19), view2.TextView.CurrentOffset);
         again.Close();
     }
 

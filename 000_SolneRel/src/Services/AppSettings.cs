@@ -117,9 +117,10 @@ public sealed class LicenseData
     public string? FirstRunSeal { get; set; }
 }
 
-/// <summary>One tab of the saved session: its file and the 0-based line it showed.</summary>
+/// <summary>One tab of the saved session: its file, the 0-based line it showed, and whether it was the active tab.</summary>
 public sealed class SessionTab
 {
     public string Path { get; set; } = "";
     public long Line { get; set; }
+    public bool Active { get; set; }
 }
