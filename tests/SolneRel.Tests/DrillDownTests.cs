@@ -1,11 +1,13 @@
 /*
  * The drill-down (Filter Results) window (headless). Through the main view as the program joins
  * it: a search opens the window listing the hit lines with their numbers, and without a licence
- * its tools are locked; a pipeline uvg hands over opens its source and runs its search. Behind the
- * licence check (the window made with proUnlocked: true over a searched session): a drill-down
- * narrows into a new stage and the command line bar shows it, a tally counts with shares and
+ * its tools are locked; a new search renews the command line bar, quoted for the shell; a pipeline
+ * uvg hands over opens its source and runs its search. Behind the licence check (the window made
+ * with proUnlocked: true over a searched session): a drill-down narrows into a new stage and the
+ * command line bar shows it, a new search drops the old stages, a tally counts with shares and
  * exports CSV, a sort orders by the key as numbers, a format template renders records with a CSV
- * header, and a handed-over request's plan applies its stages (sequence ranges, block grep).
+ * header, a handed-over request's plan applies its stages (sequence ranges, block grep), and a
+ * second command query stands for the whole plan.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -38,6 +40,11 @@ public class DrillDownTests
         File.WriteAllLines(path, lines);
         return path;
     }
+
+    /// <summary>A 3,000-line log: every fifth line ERROR and the next WARN, four users, three ops, every seventh a timeout.</summary>
+    private static string MakeLog() => MakeFile(Enumerable.Range(0, 3000).Select(i =>
+        $"{i:D5} {(i % 5) switch { 0 => "ERROR", 1 => "WARN", _ => "INFO" }} user={new[] { "ann", "bob", "cat", "dan" }[i % 4]} "
+        + $"op={new[] { "login", "read", "write" }[i % 3]} {(i % 7 == 0 ? "timeout" : "ok")}").ToArray());
 
     private static void WaitFor(Func<bool> done)
     {
@@ -104,6 +111,28 @@ public class DrillDownTests
     }
 
     [AvaloniaFact]
+    public void ANewSearchRenewsTheCommandLineQuotedForTheShell()
+    {
+        string path = MakeLog();
+        ProApp.LaunchFileArgs = [path];
+        var main = new MainWindow();
+        main.Show();
+        var view = main.GetLogicalDescendants().OfType<ProMainView>().Single();
+        var vm = Assert.IsType<MainViewModel>(view.DataContext);
+        WaitFor(() => vm.ActiveTab is { IsLoading: false, Session.IsIndexed: true });
+        vm.SearchText = "login ok";
+        Click(view.SearchButton);
+        WaitFor(() => main.OwnedWindows.OfType<DrillDownWindow>().Any());
+        var results = main.OwnedWindows.OfType<DrillDownWindow>().Single();
+        Assert.Equal($"uvg \"login ok\" {path}", C<SelectableTextBlock>(results, "CommandLineText").Text);
+        vm.SearchText = "timeout";
+        Click(view.SearchButton);
+        WaitFor(() => vm.ActiveTab!.Session is { IsSearching: false, SearchHits.Count: 429 });
+        Assert.Equal($"uvg timeout {path}", C<SelectableTextBlock>(results, "CommandLineText").Text);
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public void ADrillDownNarrowsIntoANewStageAndTheCommandLineShowsIt()
     {
         string path = MakeFile("GET /a 200", "GET /b 404", "POST /a 200", "get /c 200", "HEAD /a 500");
@@ -136,6 +165,23 @@ public class DrillDownTests
     }
 
     [AvaloniaFact]
+    public void ANewSearchDropsTheStagesOfTheOldOne()
+    {
+        string path = MakeLog();
+        var (w, vm) = Licensed(path, new SearchOptions("user=", false, false));
+        Assert.True(Wait(w.ApplyStagesAsync(new GrepStage("user="), [new GrepStage("user=bob")])));
+        Assert.Equal(2, w.StageTitles.Count);
+        var searched = w.Session.StartSearchAsync(new SearchOptions("WARN", false, false));
+        WaitFor(() => searched.IsCompleted && vm.Rows.Count == 600 && vm.IsComplete);
+        Assert.Equal(new[] { "Search (600)" }, w.StageTitles);
+        var rows = ((ListBox)C<ContentControl>(w, "StageHost").Content!).Items.Cast<ResultRow>().ToList();
+        Assert.Equal(600, rows.Count);
+        Assert.All(rows, r => Assert.Contains(" WARN ", r.Text));
+        Assert.Equal($"uvg WARN {path}", w.CommandLine);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void ATallyCountsValuesWithSharesAndSavesThemAsCsv()
     {
         string path = MakeFile("status=200", "status=200", "x", "status=404", "status=200");
@@ -149,7 +195,7 @@ public class DrillDownTests
         var rows = C<ListBox>(w, "TallyList").Items.Cast<TallyRow>().ToList();
         Assert.Equal(new[] { new TallyRow(1, "200", 3, "75.00%"), new TallyRow(2, "(other)", 1, "25.00%") }, rows);
         Assert.Equal("status", C<TextBlock>(w, "TallyKeyHeader").Text);
-        Assert.EndsWith("-uniq status=(\\d+) " + path, C<SelectableTextBlock>(w, "CommandLineText").Text);
+        Assert.EndsWith("-uniq \"status=(\\d+)\" " + path, C<SelectableTextBlock>(w, "CommandLineText").Text);
         Click(C<Button>(w, "TallyCsvButton"));
         WaitFor(() => C<TextBlock>(w, "DrillStatus").Text == "Saved: " + csv);
         Assert.Equal("No,status,count,%\n1,200,3,75.00\n2,(other),1,25.00\n", File.ReadAllText(csv));
@@ -236,6 +282,26 @@ public class DrillDownTests
         Assert.Equal("start job\nx\nstep\nend job", Assert.Single(C<ListBox>(w, "TextList").Items.Cast<TextStageRow>()).Body);
         Assert.Equal("start job\nx\nstep\nend job\n", Wait(w.ResultTextAsync()));
         Assert.Equal($"uvg job -seq start,end -range {path}", w.CommandLine);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ASecondCommandQueryStandsForTheWholePlan()
+    {
+        string path = MakeLog();
+        var (w, _) = Licensed(path, new SearchOptions("user=", false, false));
+        Task<bool> Apply(string query)
+        {
+            var stages = SolneRel.Pro.Core.CommandQueryParser.Parse(query, 8).Query!.Stages.Select(s => s.Stage).ToList();
+            return w.ApplyStagesAsync(stages[0], stages.Skip(1).ToList());
+        }
+        Assert.True(Wait(Apply(@"user= -grep user=bob -uniq op=(\w+)")));
+        Assert.Equal(new[] { "login", "read", "write" }, C<ListBox>(w, "TallyList").Items.Cast<TallyRow>().Select(r => r.Expression).Order());
+        Assert.True(Wait(Apply("user= -grep ERROR -head 5")));
+        Assert.Equal(new[] { "Search (3,000)", "+ERROR (600)", "-head 5 (5)" }, w.StageTitles);
+        var rows = ((ListBox)C<ContentControl>(w, "StageHost").Content!).Items.Cast<ResultRow>();
+        Assert.Equal(new[] { "1", "6", "11", "16", "21" }, rows.Select(r => r.Label));
+        Assert.Equal($"uvg user= -grep ERROR -head 5 {path}", C<SelectableTextBlock>(w, "CommandLineText").Text);
         w.Close();
     }
 }

@@ -97,8 +97,9 @@ public partial class ProMainView
         return parsed.Ok ? parsed.Query : null;
     }
 
-    private static string Quote(string s) =>
-        s.Length > 0 && !s.Any(c => char.IsWhiteSpace(c) || c is '"' or '\'' or '|' or '&' or '$' or '*' or '?' or ';') ? s : "\"" + s.Replace("\"", "\\\"") + "\"";
+    /// <summary>A word as the shell reads it back: in double quotes unless it has only letters, digits and - _ . / = : , + @ %.</summary>
+    internal static string Quote(string s) =>
+        s.Length > 0 && s.All(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.' or '/' or '=' or ':' or ',' or '+' or '@' or '%') ? s : "\"" + s.Replace("\"", "\\\"") + "\"";
 
     /// <summary>The view's colour label: the selected text gets a rule in the tab's highlighter set.</summary>
     private void OnColorLabelRequested(object? sender, ColorLabelEventArgs e)
