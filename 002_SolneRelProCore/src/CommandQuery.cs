@@ -1,8 +1,10 @@
 /*
  * Command Mode in the main view's search box: a query written as uvg's command line is, without
  * the file. The first stage is the search ("PATTERN [-i] [-E] [-w] [-v]"), the others are uvg's
- * stage options: -grep PATTERN [flags], -head N, -tail N, -uniq KEY, -sort KEY, -seq A,B.
- * The first stage runs as the view's search; the rest go to the results window.
+ * stage options: -grep PATTERN [flags], -head N, -tail N, -uniq KEY, -sort KEY, -seq A,B,
+ * -range [--range-max N], -format TEMPLATE, -mask PATTERN TEXT. The first stage runs as the view's
+ * search; the rest go to the results window. uvg's own command line is read by the same rules,
+ * each pattern, key or template being one argument, with the files after the stages.
  */
 using SolneRel.Core;
 using SolneRel.Pro.Core.Investigation;
@@ -23,7 +25,7 @@ public static class CommandQueryParser
         public string Error(bool ja) => (ja ? ErrorJa : ErrorEn) ?? "";
     }
 
-    private static readonly string[] StageOptions = { "-grep", "-head", "-tail", "-uniq", "-sort", "-seq" };
+    private static readonly string[] StageOptions = { "-grep", "-head", "-tail", "-uniq", "-sort", "-seq", "-range", "-format", "-mask" };
 
     /// <summary>True when the text holds one of uvg's stage options after the search.</summary>
     public static bool LooksLikeCommand(string text) =>
@@ -33,12 +35,38 @@ public static class CommandQueryParser
     /// Reads "PATTERN [-i] [-E] [-w] [-v] [-C N] [-grep P [flags]] [-head N] ..." (uvg's syntax without
     /// the file); a quoted word may hold spaces.
     /// </summary>
-    public static Result Parse(string text, int maxStages)
+    public static Result Parse(string text, int maxStages) => Parse(Tokens(text), maxStages);
+
+    /// <summary>
+    /// Reads uvg's command line as the shell split it: "PATTERN [flags] [stages] FILE...", each pattern,
+    /// key or template one argument. The files begin at the first argument that no stage takes.
+    /// </summary>
+    public static (Result Result, IReadOnlyList<string> Files) ParseArguments(IReadOnlyList<string> args, int maxStages)
+    {
+        int k = 1;
+        while (k < args.Count)
+        {
+            int take = args[k] switch
+            {
+                "-i" or "-E" or "-w" or "-v" or "-range" => 1,
+                "-mask" => 3,
+                "-C" or "--range-max" => 2,
+                var t when StageOptions.Contains(t) => 2,
+                _ => 0,
+            };
+            if (take == 0) break;
+            k = Math.Min(k + take, args.Count);
+        }
+        return (Parse(args.Take(k).ToList(), maxStages), args.Skip(k).ToList());
+    }
+
+    private static Result Parse(IReadOnlyList<string> tokens, int maxStages)
     {
         var groups = new List<List<string>> { new() { "-grep" } };
-        foreach (var t in Tokens(text))
+        foreach (var t in tokens)
         {
-            if (StageOptions.Contains(t) && groups[^1].Count > 1) groups.Add(new() { t });
+            // -range may stand without words, so the option after it starts the next stage.
+            if (StageOptions.Contains(t) && (groups[^1].Count > 1 || groups[^1][0] == "-range")) groups.Add(new() { t });
             else groups[^1].Add(t);
         }
         if (groups.Count > maxStages)
@@ -55,6 +83,10 @@ public static class CommandQueryParser
                 "-uniq" when words.Count > 0 => Plain(new UniqStage(string.Join(' ', words))),
                 "-sort" when words.Count == 1 => Plain(new SortStage(words[0])),
                 "-seq" when words.Count == 1 => Plain(new SeqStage(words[0].Split(',', StringSplitOptions.RemoveEmptyEntries))),
+                "-range" when words.Count == 0 => Plain(new RangeStage()),
+                "-range" when words.Count == 2 && words[0] == "--range-max" && Count([words[1]]) is int n => Plain(new RangeStage(n)),
+                "-format" when words.Count > 0 => Plain(new FormatStage(string.Join(' ', words), false)),
+                "-mask" when words.Count == 2 => Plain(new MaskStage(words[0], words[1])),
                 _ => null,
             };
             string shown = string.Join(' ', g);
