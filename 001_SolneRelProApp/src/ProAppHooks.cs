@@ -73,7 +73,7 @@ public static class ProAppHooks
             string? arg1 = argv.Length > 1 ? argv[1] : null;
 
             // GUI を起動しうるとき限定で判定する
-            if (Program.StartsScreen(arg1))
+            if (Program.StartsScreen(arg1) && !Program.IsSearch(argv[1..]))
             {
                 int? code = SolneRel.Core.Cli.LinuxStartCheck.Run(
                     "UwVGrep",

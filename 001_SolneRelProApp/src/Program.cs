@@ -1,9 +1,11 @@
 /*
  * The program's start. "uvg mcp ..." runs the MCP server over standard input and output,
- * "uvg convert FILE..." builds each file's .uwvz index, "--help" prints the commands; anything
- * else (no argument, files to open, or the --uvp-open / --uvp-pipeline hand-off) opens the window.
- * StartsScreen and Japanese are read by ProAppHooks' module initializer before Main runs, so they
- * depend on nothing that Main sets up.
+ * "uvg convert FILE..." builds each file's .uwvz index, "--help" prints the commands, and
+ * "uvg PATTERN [STAGE...] FILE..." (a first argument that is no file, command or option, then at
+ * least one more) searches the files; anything else (no argument, files to open, or the
+ * --uvp-open / --uvp-pipeline hand-off) opens the window. StartsScreen, IsSearch and Japanese are
+ * read by ProAppHooks' module initializer before Main runs, so they depend on nothing that Main
+ * sets up.
  */
 using System.Globalization;
 using Avalonia;
@@ -25,6 +27,13 @@ public static class Program
     public static bool StartsScreen(string? arg1) =>
         arg1 is not ("mcp" or "convert" or "--help" or "-h" or "help");
 
+    /// <summary>
+    /// True when this command line is a search: its first argument is no command, no option and no
+    /// file to open, and at least one argument (a file) follows it.
+    /// </summary>
+    public static bool IsSearch(IReadOnlyList<string> args) =>
+        args.Count >= 2 && StartsScreen(args[0]) && !args[0].StartsWith("--", StringComparison.Ordinal) && !File.Exists(args[0]);
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -39,6 +48,7 @@ public static class Program
                 _ => Help(Console.Out),
             };
         }
+        if (IsSearch(args)) return RunSearch(args);
         ProApp.LaunchFileArgs = args;
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
@@ -60,12 +70,18 @@ public static class Program
 
     private static int RunConvert(string[] files) => ConvertCommand.Run(files, Console.Out, Console.Error);
 
+    /// <summary>"uvg PATTERN [STAGE...] FILE...": the search, with the licence and hit ceiling of <see cref="CliEnvironment"/>.</summary>
+    private static int RunSearch(string[] args) =>
+        SearchCommand.Run(args, new CliEnvironment { StdOut = Console.OpenStandardOutput(), StdErr = Console.Error });
+
     private static int Help(TextWriter o)
     {
         bool ja = Japanese;
         o.WriteLine(ja ? "使い方:" : "Usage:");
         o.WriteLine(ja ? "  uvg [ファイル...]                 ウィンドウで開く" : "  uvg [FILE...]                    open the files in the window");
         o.WriteLine(ja ? "  uvg convert ファイル...           ファイル.uwvz を作る" : "  uvg convert FILE...              build FILE.uwvz for each file");
+        o.WriteLine(ja ? "  uvg 検索語 [-i -E -w -v] [段...] ファイル...  ファイルを検索する（段: -grep 語 [-i -E -w -v], -head N, -tail N, -uniq キー, -sort キー, -seq A,B, -range [--range-max N], -format 雛形, -mask 式 文字列）"
+            : "  uvg PATTERN [-i -E -w -v] [STAGE...] FILE...  search the files (STAGE: -grep P [-i -E -w -v], -head N, -tail N, -uniq KEY, -sort KEY, -seq A,B, -range [--range-max N], -format TEMPLATE, -mask RX TEXT)");
         o.WriteLine(ja ? "  uvg mcp --allow フォルダ [...]    AI ツール向け MCP サーバー" : "  uvg mcp --allow DIR [...]        the MCP server for AI tools");
         string rules = CliHelpTopics.FileRulesText(ja);
         if (rules.Length > 0) o.WriteLine(rules);
