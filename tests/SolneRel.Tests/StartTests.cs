@@ -36,7 +36,7 @@ public class StartTests
     {
         string log = Log("user=bob op=login login ok", "user=amy op=read read OK", "user=bob op=read read failed", "user=bob op=read read ok");
         Assert.False(Program.IsSearch([log, log]));
-        string[] plain = ["login ok", "-i", log], plan = ["user=", "-grep", "user=bob", "-uniq", @"op=(\w+)", log];
+        string[] plain = ["login ok", log], plan = ["user=", "-grep", "user=bob", "-uniq", @"op=(\w+)", log];
         Assert.True(Program.IsSearch(plain) && Program.IsSearch(plan));
         Assert.Equal((0, "1:user=bob op=login login ok\n", ""), Search(plain, new LicenseFeatures(true, false)));
         Assert.Equal((0, "No,op,count,%\n1,read,2,66.67\n2,login,1,33.33\n", ""), Search(plan, new LicenseFeatures(true, false)));
