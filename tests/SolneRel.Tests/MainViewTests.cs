@@ -111,6 +111,18 @@ public class MainViewTests
     }
 
     [AvaloniaFact]
+    public async Task ALogWithItsUwvzBesideItShowsAllItsLinesAtOnce()
+    {
+        string path = MakeFile("side.log", 40);
+        Assert.Equal(0, await Task.Run(() => ConvertCommand.Run([path], TextWriter.Null, TextWriter.Null)));
+        var (window, view, vm) = Start(path);
+        Dispatcher.UIThread.RunJobs();
+        // The bar's thumb covers the 40 lines on screen: every byte but the last line break.
+        Assert.Equal(new FileInfo(path).Length - 1, view.VScroll.ViewportSize);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void SwitchingTabsRebindsTheViewAndClosingTheLastShowsTheStartScreen()
     {
         var (window, view, vm) = Start(MakeFile("a.log", 3), MakeFile("b.log", 5));
