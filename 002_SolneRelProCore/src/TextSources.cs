@@ -48,13 +48,16 @@ public class CompressedTextSource : ISequentialTextSource
     private readonly Channel<(byte[] Buffer, int Length)>? _ahead;
     private readonly Task? _pump;
     private readonly CancellationTokenSource _stop = new();
+    private readonly CompressedKind _kind;
     private (byte[] Buffer, int Length, int At) _current;
     private Exception? _failure;
 
     protected CompressedTextSource(string path, CompressedKind kind, int threads)
     {
         _file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, FileOptions.SequentialScan);
+        _kind = kind;
         try { _decoded = Decoder(_file, kind); }
+        catch (Exception e) when (IsDecoderError(kind, e)) { _file.Dispose(); throw new InvalidDataException(e.Message, e); }
         catch { _file.Dispose(); throw; }
         CompressedLength = _file.Length;
         Source = SidecarSource.FromFile(SidecarSource.KindOf(kind), path, Path.GetFileNameWithoutExtension(path));
@@ -90,6 +93,13 @@ public class CompressedTextSource : ISequentialTextSource
         return new SharpCompress.Compressors.LZMA.LzmaStream(header[..5], input, input.Length - 13, outLength);
     }
 
+    /// <summary>
+    /// True for damaged data found by the xz or bzip2 decoder (SharpCompress), which reports it with its own
+    /// exception types (DataErrorException, InvalidFormatException, InvalidOperationException, ...).
+    /// </summary>
+    private static bool IsDecoderError(CompressedKind kind, Exception e)
+        => kind is CompressedKind.Xz or CompressedKind.Bzip2 && e is not (IOException or OperationCanceledException);
+
     public long CompressedLength { get; }
     public long CompressedPosition => _file.CanSeek ? _file.Position : CompressedLength;
     public SidecarSource? Source { get; }
@@ -97,7 +107,11 @@ public class CompressedTextSource : ISequentialTextSource
 
     public int ReadBlock(Span<byte> dest)
     {
-        if (_ahead is null) return _decoded.ReadAtLeast(dest, dest.Length, throwOnEndOfStream: false);
+        if (_ahead is null)
+        {
+            try { return _decoded.ReadAtLeast(dest, dest.Length, throwOnEndOfStream: false); }
+            catch (Exception e) when (IsDecoderError(_kind, e)) { throw new InvalidDataException(e.Message, e); }
+        }
         int done = 0;
         while (done < dest.Length)
         {
@@ -136,7 +150,7 @@ public class CompressedTextSource : ISequentialTextSource
             }
         }
         catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
-        catch (Exception e) { _failure = e; }
+        catch (Exception e) { _failure = IsDecoderError(_kind, e) ? new InvalidDataException(e.Message, e) : e; }
         finally { _ahead!.Writer.TryComplete(); }
     }
 

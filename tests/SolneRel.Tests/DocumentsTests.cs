@@ -207,4 +207,22 @@ public sealed class DocumentsTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => InvestigationIo.CreateTranscodedSidecarAsync(cut, default));
         Assert.False(File.Exists(cut + ".uwvz"));
     }
+
+    [Fact]
+    public void ConvertCommand_XzAndBzip2CutShort_ReportedAndTheRestConverted()
+    {
+        // The first half of an xz file of 80 lines (made with the xz tool).
+        var xz = Write("cut.log.xz", Convert.FromBase64String(
+            "/Td6WFoAAATm1rRGAgAhARYAAAB0L+Wj4AJ2AGxdADYaSh8IoCtv/pTGQdMBWdXgQJCCtKMCOYt6s0Ljd6CGR2C45eR7MxQbdWRj+Im1HION3MxNt8s="));
+        using var packed = new MemoryStream();
+        using (var bz = new SharpCompress.Compressors.BZip2.BZip2Stream(packed, SharpCompress.Compressors.CompressionMode.Compress, false))
+            bz.Write(Encoding.UTF8.GetBytes(string.Join("\n", LogLines(3000))));
+        var whole = packed.ToArray();
+        var bz2 = Write("cut.log.bz2", whole[..(whole.Length / 2)]);
+        var notes = Write("notes.txt", "notes\n"u8.ToArray());
+        var error = new StringWriter();
+        Assert.Equal(CliExit.Error, SolneRel.Pro.App.ConvertCommand.Run([xz, bz2, notes], TextWriter.Null, error));
+        Assert.Equal(2, error.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+        Assert.True(File.Exists(notes + ".uwvz"));
+    }
 }
