@@ -41,7 +41,7 @@ public sealed class SettingsWindow : Window
         if (s_open == null)
         {
             var ja = Program.Japanese;
-            s_open = new SettingsWindow(ProApp.License, new AiToolSetup(CommandPath()), (jaText, en) => ja ? jaText : en);
+            s_open = new SettingsWindow(ProApp.License, new AiToolSetup(CommandPath()) { English = !ja }, (jaText, en) => ja ? jaText : en);
             s_open.Closed += (_, _) => s_open = null;
             if (owner != null) s_open.Show(owner);
             else s_open.Show();
