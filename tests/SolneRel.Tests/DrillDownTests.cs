@@ -84,20 +84,25 @@ public class DrillDownTests
         return (window, vm);
     }
 
-    [AvaloniaFact]
-    public void ASearchListsItsHitLinesWithNumbersAndWithoutALicenceTheToolsAreLocked()
+    /// <summary>The program's main window on <paramref name="path"/>, searched for <paramref name="text"/>, and the results window it opens.</summary>
+    private static (MainWindow, ProMainView, MainViewModel, DrillDownWindow) SearchInMainWindow(string path, string text)
     {
-        string path = MakeFile("start", "hit one", "plain", "plain", "hit two", "end");
         ProApp.LaunchFileArgs = [path];
         var main = new MainWindow();
         main.Show();
         var view = main.GetLogicalDescendants().OfType<ProMainView>().Single();
         var vm = Assert.IsType<MainViewModel>(view.DataContext);
         WaitFor(() => vm.ActiveTab is { IsLoading: false, Session.IsIndexed: true });
-        vm.SearchText = "hit";
+        vm.SearchText = text;
         Click(view.SearchButton);
         WaitFor(() => main.OwnedWindows.OfType<DrillDownWindow>().Any());
-        var results = main.OwnedWindows.OfType<DrillDownWindow>().Single();
+        return (main, view, vm, main.OwnedWindows.OfType<DrillDownWindow>().Single());
+    }
+
+    [AvaloniaFact]
+    public void ASearchListsItsHitLinesWithNumbersAndWithoutALicenceTheToolsAreLocked()
+    {
+        var (main, _, _, results) = SearchInMainWindow(MakeFile("start", "hit one", "plain", "plain", "hit two", "end"), "hit");
         var list = Assert.IsType<ListBox>(C<ContentControl>(results, "StageHost").Content);
         WaitFor(() => list.ItemCount == 2);
         var rows = list.Items.Cast<ResultRow>().ToList();
@@ -114,16 +119,7 @@ public class DrillDownTests
     public void ANewSearchRenewsTheCommandLineQuotedForTheShell()
     {
         string path = MakeLog();
-        ProApp.LaunchFileArgs = [path];
-        var main = new MainWindow();
-        main.Show();
-        var view = main.GetLogicalDescendants().OfType<ProMainView>().Single();
-        var vm = Assert.IsType<MainViewModel>(view.DataContext);
-        WaitFor(() => vm.ActiveTab is { IsLoading: false, Session.IsIndexed: true });
-        vm.SearchText = "login ok";
-        Click(view.SearchButton);
-        WaitFor(() => main.OwnedWindows.OfType<DrillDownWindow>().Any());
-        var results = main.OwnedWindows.OfType<DrillDownWindow>().Single();
+        var (main, view, vm, results) = SearchInMainWindow(path, "login ok");
         Assert.Equal($"uvg \"login ok\" {path}", C<SelectableTextBlock>(results, "CommandLineText").Text);
         vm.SearchText = "timeout";
         Click(view.SearchButton);
