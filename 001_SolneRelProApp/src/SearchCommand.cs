@@ -7,8 +7,9 @@
  * ceiling. Standard output gets the kept lines as "LINE:TEXT" (sequences and blocks separated by
  * "--"), the tally table of a -uniq as its CSV (Tally.ToCsv), or the records of a -format, with the
  * masks applied; with several files each line starts with "FILE:". Nothing is written beside the
- * files. The exit code is CliExit.Found when something was found, NotFound when nothing was, and
- * Error on a usage error, a refused licence or a file that could not be searched.
+ * files: a compressed file with no .uwvz converted from it is reported and not searched. The exit
+ * code is CliExit.Found when something was found, NotFound when nothing was, and Error on a usage
+ * error, a refused licence or a file that could not be searched.
  */
 using System.Text;
 using SolneRel.Core.Cli;
@@ -55,6 +56,10 @@ internal static class SearchCommand
             try
             {
                 if (!File.Exists(file)) throw new FileNotFoundException(ja ? "ファイルがありません" : "no such file");
+                // A compressed file is searched through the .uwvz that uvg convert makes from it, never as it is.
+                if (SolneRel.Core.CompressedInput.Probe(file).Kind != SolneRel.Core.CompressedKind.None && ProDocuments.ConvertedFor(file) is null)
+                    throw new InvalidDataException(ja ? $"圧縮されています。先に uvg convert {file} で .uwvz を作ってください"
+                        : $"compressed; make its .uwvz first: uvg convert {file}");
                 found |= SearchAsync(file, files.Count > 1 ? file + ":" : "", spec, env, output).GetAwaiter().GetResult();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)

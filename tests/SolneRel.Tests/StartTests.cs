@@ -1,7 +1,8 @@
 /*
  * The program's start and the start-up hooks: which first arguments open a window, the mcp route, the search
- * route (behind the licence check with a licence of its own, and its refusal without one), and the rules the
- * hooks install (the original of a .uwvz, the command line refusing a .uwvz input).
+ * route (behind the licence check with a licence of its own, and its refusal without one; a compressed file is
+ * searched only through its converted .uwvz), and the rules the hooks install (the original of a .uwvz, the
+ * command line refusing a .uwvz input).
  */
 using System.Text;
 using SolneRel.Core.Cli;
@@ -49,6 +50,20 @@ public class StartTests
         Assert.Equal(2, exit);
         Assert.Equal("", output);
         Assert.Contains(UvgLicenseIds.HowToGetViewEn, error);
+    }
+
+    [Fact]
+    public void SearchReportsACompressedFileWithNoUwvzAndGoesOnWithTheRest()
+    {
+        string log = Log("ERROR one", "ok", "ERROR two"), gz = log + ".gz";
+        using (var zip = new System.IO.Compression.GZipStream(File.Create(gz), System.IO.Compression.CompressionLevel.Fastest))
+            zip.Write(File.ReadAllBytes(log));
+        var (exit, output, error) = Search(["ERROR", gz, log], new LicenseFeatures(true, false));
+        Assert.Equal(2, exit);
+        Assert.Equal($"{log}:1:ERROR one\n{log}:3:ERROR two\n", output);
+        Assert.Contains($"uvg convert {gz}", error);
+        Assert.Equal(0, ConvertCommand.Run([gz], TextWriter.Null, TextWriter.Null));
+        Assert.Equal((0, "1:ERROR one\n3:ERROR two\n", ""), Search(["ERROR", gz], new LicenseFeatures(true, false)));
     }
 
     private static string Log(params string[] lines)
