@@ -1,9 +1,10 @@
 /*
  * The main view as the program shows it (headless): the window holds ProMainView over a
  * MainViewModel; a file given at launch opens in a tab and the text view shows its lines; tabs
- * switch and close (the last close leaves the start screen); jump to a line; bookmarks next and
- * previous; search, filters, command queries and the highlighter. The settings and licence records
- * go to a temporary folder and the licence server is the refusing stand-in.
+ * switch and close (the last close leaves the start screen), and a tab shown again keeps its line;
+ * jump to a line; bookmarks next and previous; search, filters, command queries and the
+ * highlighter. The settings and licence records go to a temporary folder and the licence server is
+ * the refusing stand-in.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -145,6 +146,21 @@ public class MainViewTests
         Assert.Null(view.TextView.Session);
         Assert.True(vm.ShowStart);
         Assert.Equal(TextDecoding.Auto, vm.SelectedEncoding.Value);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ATabLeftForAnotherComesBackAtItsLineAndIsSavedAtIt()
+    {
+        var (window, view, vm) = Start(MakeFile("t1.log", 200), MakeFile("t2.log", 10));
+        vm.ActiveTab = vm.Tabs[0];
+        view.JumpTo("120");
+        vm.ActiveTab = vm.Tabs[1];
+        vm.ActiveTab = vm.Tabs[0];
+        Assert.Equal(LineLocator.For(vm.Tabs[0].Session).StartOfLine(119), view.TextView.CurrentOffset);
+        vm.ActiveTab = vm.Tabs[1];
+        ProApp.RequestSaveSession!();
+        Assert.Equal(119, ProApp.Settings.SessionTabs[0].Line);
         window.Close();
     }
 

@@ -71,9 +71,12 @@ public partial class ProMainView : UserControl
             // on attach keeps attach and detach paired.
             if (_statusSession.Source is INotifyDataArrived na) na.DataArrived -= OnDataArrived;
         }
+        // The tab being left comes back at the line it shows now (in this run and after a restart).
+        if (_vm?.Tabs.FirstOrDefault(t => t != tab && t.Session == TextView.Session) is { } left)
+            _pendingRestoreLine[left] = SolneRel.Controls.LineLocator.For(left.Session).LineOf(TextView.CurrentOffset);
         TextView.Session = tab?.Session;
         TextView.ResetHScroll();
-        // A restored tab shown for the first time goes to the line it showed at the last exit.
+        // A tab shown again (or a restored one shown for the first time) goes to the line it showed last.
         if (tab is not null && _pendingRestoreLine.Remove(tab, out var line)) TextView.JumpToLine(line);
         ApplyMergedNumbering(tab);      // merged multi-file logs number their lines per source file
         Minimap.Session = tab?.Session;
