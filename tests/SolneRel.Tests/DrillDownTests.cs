@@ -6,8 +6,8 @@
  * with proUnlocked: true over a searched session): a drill-down narrows into a new stage and the
  * command line bar shows it, a new search drops the old stages, a tally counts with shares and
  * exports CSV, a sort orders by the key as numbers, a format template renders records with a CSV
- * header, a handed-over request's plan applies its stages (sequence ranges, block grep), and a
- * second command query stands for the whole plan.
+ * header, a handed-over request's plan applies its stages (sequence ranges, block grep), ranges over
+ * the cap are left out as uvg leaves them, and a second command query stands for the whole plan.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -278,6 +278,17 @@ public class DrillDownTests
         Assert.Equal("start job\nx\nstep\nend job", Assert.Single(C<ListBox>(w, "TextList").Items.Cast<TextStageRow>()).Body);
         Assert.Equal("start job\nx\nstep\nend job\n", Wait(w.ResultTextAsync()));
         Assert.Equal($"uvg job -seq start,end -range {path}", w.CommandLine);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void RangesLongerThanTheCapAreLeftOutAndCountedAsUvgDoes()
+    {
+        string path = MakeFile("job start", "a", "job end", "job start", "b", "c", "job end");
+        var (w, _) = Licensed(path, new SearchOptions("job", false, false));
+        Assert.True(Wait(w.SequencesAsync(["start", "end"], new RangeStage(3))));
+        Assert.Equal("job start\na\njob end", Assert.Single(C<ListBox>(w, "TextList").Items.Cast<TextStageRow>()).Body);
+        Assert.Equal("1 ranges (1 blocks longer than the range cap (3 lines) were left out)", C<TextBlock>(w, "TextSummary").Text);
         w.Close();
     }
 
