@@ -132,6 +132,13 @@ public class SettingsTests
         await Until(() => panel._states[AiTool.Codex].Text == "Set up");
         Assert.Contains("[Codex] OK", panel._log.Text);
         Assert.Contains("[mcp_servers.uvg]", File.ReadAllText(Path.Combine(home, ".codex", "config.toml")));
+
+        // A folder list another program holds open can't be read: Remove logs it and keeps the list.
+        panel._folders.SelectedItem = home;
+        using (new FileStream(setup.AllowFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            panel._drop.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => panel._log.Text!.Contains("Could not read allowed folders"));
+        Assert.Equal([home], setup.LoadAllowed());
         window.Close();
     }
 

@@ -474,8 +474,9 @@ public sealed class McpSetupPanel : UserControl
                           .Select(p => Path.TrimEndingDirectorySeparator(p)).Where(p => p.Length > 0).ToList();
         if (paths.Count == 0) return;
         // The new paths are added to the list read again from storage rather than to the list on
-        // screen, so the saved state is what gets extended.
-        SaveFolders(_setup.LoadAllowed().Concat(paths));
+        // screen, so the saved state is what gets extended. A list that can't be read is logged.
+        try { SaveFolders(_setup.LoadAllowed().Concat(paths)); }
+        catch (Exception e) { Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + e.Message); return; }
         Append(T("許可フォルダを足しました（AI ツールで MCP を起動し直すと効きます）: ", "Added allowed folders (restart MCP in the AI tool to apply): ") + string.Join(", ", paths));
     }
 
@@ -486,8 +487,9 @@ public sealed class McpSetupPanel : UserControl
         var drop = _folders.SelectedItems?.OfType<string>().ToHashSet() ?? new HashSet<string>();
         if (drop.Count == 0) return;
         // Every stored entry equal to a selected path is removed from the freshly loaded list
-        // before it is saved.
-        SaveFolders(_setup.LoadAllowed().Where(f => !drop.Contains(f)));
+        // before it is saved. A list that can't be read is logged.
+        try { SaveFolders(_setup.LoadAllowed().Where(f => !drop.Contains(f))); }
+        catch (Exception e) { Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + e.Message); return; }
         Append(T("許可フォルダを外しました: ", "Removed allowed folders: ") + string.Join(", ", drop));
     }
 
