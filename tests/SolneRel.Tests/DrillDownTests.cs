@@ -5,9 +5,10 @@
  * uvg hands over opens its source and runs its search. Behind the licence check (the window made
  * with proUnlocked: true over a searched session): a drill-down narrows into a new stage and the
  * command line bar shows it, a new search drops the old stages, a tally counts with shares and
- * exports CSV, a sort orders by the key as numbers, a format template renders records with a CSV
- * header, a handed-over request's plan applies its stages (sequence ranges, block grep), ranges over
- * the cap are left out as uvg leaves them, and a second command query stands for the whole plan.
+ * exports CSV, a sort orders by the key as numbers (numbers before other keys), a format template
+ * renders records with a CSV header, a handed-over request's plan applies its stages (sequence
+ * ranges, block grep), ranges over the cap are left out as uvg leaves them, and a second command
+ * query stands for the whole plan.
  */
 using System.Globalization;
 using Avalonia.Controls;
@@ -212,6 +213,14 @@ public class DrillDownTests
         var rows = C<ListBox>(w, "TextList").Items.Cast<TextStageRow>().ToList();
         Assert.Equal(new[] { "n=1 a", "n=9 b", "n=10 c", "n=100 d", "n= none" }, rows.Select(r => r.Body));
         Assert.Equal(new[] { "5", "2", "1", "4", "3" }, rows.Select(r => r.StageLabel));
+        w.Close();
+
+        // Keys mixing numbers and text: numbers first by value, then the rest.
+        (w, _) = Licensed(MakeFile("n=9 a", "n=1a b", "n=10 c"), new SearchOptions("n=", false, false));
+        C<AutoCompleteBox>(w, "SortBox").Text = "n=(\\w+)";
+        Click(C<Button>(w, "SortButton"));
+        WaitFor(() => C<Border>(w, "TextPanel").IsVisible);
+        Assert.Equal(new[] { "n=9 a", "n=10 c", "n=1a b" }, C<ListBox>(w, "TextList").Items.Cast<TextStageRow>().Select(r => r.Body));
         w.Close();
     }
 

@@ -85,8 +85,8 @@ public static class TextStages {
   }
 
   /// <summary>
-  /// Compares numerically only when both keys parse as invariant-culture decimals, so "10" sorts
-  /// after "9"; otherwise ordinal, so "10" sorts before "9" if either side is non-numeric.
+  /// Keys that parse as invariant-culture decimals compare numerically, so "10" sorts after "9",
+  /// and come before every other key; two other keys compare ordinally.
   /// </summary>
-  public static int CompareKeys(string a, string b) => decimal.TryParse(a, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal x) && decimal.TryParse(b, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal y) ? x.CompareTo(y) : StringComparer.Ordinal.Compare(a, b);
+  public static int CompareKeys(string a, string b) => (decimal.TryParse(a, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal x), decimal.TryParse(b, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal y)) switch { (true, true) => x.CompareTo(y), (true, false) => -1, (false, true) => 1, _ => StringComparer.Ordinal.Compare(a, b) };
 }
