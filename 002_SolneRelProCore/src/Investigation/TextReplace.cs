@@ -330,42 +330,56 @@ public static class TextReplace
     }
 
     /// <summary>
-    /// The whole-buffer path, for text the viewer only decodes rather than writes.
+    /// The line-by-line path, for text the viewer only decodes rather than writes.
     /// <paramref name="input"/> must splice back byte-for-byte, which decoding it to
     /// UTF-8 would not.
     /// </summary>
     private static Piece ReplaceDecoded(byte[] input, Plan plan)
     {
-        // The whole chunk is decoded at once, since a newline in this encoding need not be a
-        // single byte.
-        string text = plan.Encoding.GetString(input);
-        var output = new StringBuilder(text.Length + 1024);
+        // Lines are cut at the encoded newline, compared only at aligned positions as in
+        // NextBoundary, and each line is decoded on its own; only a matching line is re-encoded,
+        // so every other byte, decodable or not, is copied verbatim.
+        var data = input.AsSpan();
+        int nlLen = plan.Newline.Length, crLen = plan.Encoding.GetByteCount("\r");
+        ArrayBufferWriter<byte>? output = null;
+        var replacedLine = new StringBuilder();
         int copied = 0, scan = 0;
         long replaced = 0, lines = 0;
-        while (scan < text.Length)
+        while (scan < data.Length)
         {
-            int nl = text.IndexOf('\n', scan);
-            var end = nl < 0 ? text.Length : nl;
-            int len = end - scan;
-            if (len > 0 && text[end - 1] == '\r')
+            int end = scan;
+            while (end + nlLen <= data.Length && !data.Slice(end, nlLen).SequenceEqual(plan.Newline))
+                end += nlLen;
+            if (end + nlLen > data.Length)
+                end = data.Length;
+            string text = plan.Encoding.GetString(data[scan..end]);
+            int len = text.Length, bytes = end - scan;
+            if (len > 0 && text[len - 1] == '\r')
+            {
                 len--; // match on the line only, never its terminator
-            var line = text.AsSpan(scan, len);
+                bytes -= crLen;
+            }
+            var line = text.AsSpan(0, len);
             if (plan.Regex == null ?
                 line.IndexOf(plan.Pattern, StringComparison.Ordinal) >= 0 :
                 plan.Regex.IsMatch(line))
             {
-                output.Append(text, copied, scan - copied);
-                lines += ReplaceInto(line, plan, output);
+                replacedLine.Clear();
+                lines += ReplaceInto(line, plan, replacedLine);
                 replaced++;
+                output ??= new ArrayBufferWriter<byte>(input.Length + 1024);
+                output.Write(data[copied..scan]);
+                output.Write(plan.Encoding.GetBytes(replacedLine.ToString()));
                 // Copying resumes at the line's \r or \n, so terminators pass through untouched.
-                copied = scan + len;
+                copied = scan + bytes;
             }
-            scan = end + 1;
+            scan = end + nlLen;
         }
-        output.Append(text, copied, text.Length - copied);
-        // Re-encoding in the source encoding keeps the chunk in that encoding; unmatched text goes
-        // back through the same encoder.
-        return new Piece(plan.Encoding.GetBytes(output.ToString()), lines, replaced);
+        // With no matching line the original buffer is returned unchanged, with no copy.
+        if (output == null)
+            return new Piece(input, 0, 0);
+        output.Write(data[copied..]);
+        return new Piece(output.WrittenMemory, lines, replaced);
     }
 
     /// <summary>
