@@ -485,9 +485,17 @@ public sealed class UvgTools
         ct.ThrowIfCancellationRequested();
         ExtraSections.SkipCreate = true;
         var input = InvestigationIo.OpenUwvzOnly(path);
-        string singleName = SidecarMetadata.Read(path)?.PrimarySource?.Name is { Length: > 0 } primary
-            ? primary : Path.GetFileName(path);
-        return Task.FromResult(new Opened(input, singleName));
+        try
+        {
+            string singleName = SidecarMetadata.Read(path)?.PrimarySource?.Name is { Length: > 0 } primary
+                ? primary : Path.GetFileName(path);
+            return Task.FromResult(new Opened(input, singleName));
+        }
+        catch
+        {
+            input.Session.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            throw;
+        }
     }
 
     /// <summary>
