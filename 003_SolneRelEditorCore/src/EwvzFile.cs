@@ -183,8 +183,9 @@ public sealed class EwvzFile : IDisposable
             if (!ApplyRecord(kind, payload, pos, ref footerCount)) { Recovered = true; break; }
             pos = recEnd;
         }
-        // If the loop stopped early, or fewer than 8 bytes remain, the tail is unusable.
-        if (pos < end) Recovered = true;           // 末尾に読めない痕跡がある
+        // If the loop stopped early, or fewer than 8 bytes remain, the tail is unusable. It is cut
+        // off, so the next append follows the valid records instead of the unreadable bytes.
+        if (pos < end) { Recovered = true; _fs.SetLength(pos); }   // 末尾に読めない痕跡がある
         if (footerCount >= 0 && footerCount != _journal.Count) Recovered = true;  // journal 件数が footer と一致しない
         // A file with no footer was never flushed since its last append, so it is always treated
         // as recovered.

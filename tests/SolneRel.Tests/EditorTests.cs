@@ -84,6 +84,9 @@ public sealed class EditorTests : IDisposable
             Assert.Equal(original, Text(r.Document));
             Assert.False(r.CanUndo);
         }
+        // The undos made after the recovery are read back on the next open.
+        await using (var again = EditSession.OpenWith(new MemSource(B(original)), image, Key))
+            Assert.Equal(original, Text(again.Document));
         await s.DisposeAsync();
     }
 
