@@ -58,12 +58,14 @@ public static class EditRegions
         // pieces.
         // An edit piece that starts at or before the end of the edit pieces already seen belongs
         // to their region (or was seen in the previous window), so only a region's first piece counts.
-        long editEnd = -1;
-        for (var from = offset; from < total; from = Math.Min(total, from + window))
+        // A window with more pieces than PiecesInRange returns goes on after the last piece seen.
+        long editEnd = -1, seen = offset;
+        for (var from = offset; from < total; from = Math.Min(total, Math.Min(seen, from + window)))
         {
             var to = Math.Min(total, from + window);
             foreach (var (cursor, piece) in doc.PiecesInRange(from, to))
             {
+                seen = cursor + piece.Length;
                 if (piece.Src != PieceSource.Edit) continue;
                 if (cursor > offset && cursor > editEnd)
                     return cursor;
@@ -80,21 +82,23 @@ public static class EditRegions
     public static long? PreviousBefore(EditDocument doc, long offset, long window = 64L << 20)
     {
         long? found = null;
-        long editEnd = -1;
+        long editEnd = -1, seen = 0;
         // The scan always starts at 0, so the cost grows with offset rather than with the distance
-        // to the previous edit.
+        // to the previous edit. A window with more pieces than PiecesInRange returns goes on after
+        // the last piece seen.
         for (long from = 0; from < offset; )
         {
             var to = Math.Min(offset, from + window);
             foreach (var (cursor, piece) in doc.PiecesInRange(from, to))
             {
+                seen = cursor + piece.Length;
                 if (piece.Src != PieceSource.Edit || cursor >= offset) continue;
                 // A piece joined to the edit pieces before it continues their region.
                 if (cursor > editEnd)
                     found = cursor; // 最後に見つかった値が最大の開始位置
                 editEnd = Math.Max(editEnd, cursor + piece.Length);
             }
-            from = to;
+            from = Math.Min(to, seen);
         }
         return found;
     }

@@ -127,6 +127,13 @@ public sealed class EditorTests : IDisposable
         Assert.Equal(10, EditRegions.PreviousBefore(s.Document, 50));
         Assert.Null(EditRegions.NextAfter(s.Document, 50));
         Assert.Equal([(10L, 13L), (50L, 51L)], EditRegions.InRange(s.Document, 0, 60));
+
+        // An edit behind more pieces than one lookup returns is still found.
+        await using var m = OpenMem(new string('.', 10_000), "many.ewvz");
+        m.DeleteAll(Enumerable.Range(0, 4200).Select(i => (i * 2L, 1L)));
+        m.Replace(5000, 1, B("x"));
+        Assert.Equal(5000, EditRegions.NextAfter(m.Document, 0));
+        Assert.Equal(5000, EditRegions.PreviousBefore(m.Document, 5800));
     }
 
     // A document cut short of the original's end diverges at its end.
