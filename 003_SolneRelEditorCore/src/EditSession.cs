@@ -131,7 +131,9 @@ public sealed class EditSession : IAsyncDisposable
         long originalLines = -1)
     {
         var ewvz = EwvzFile.OpenOrCreate(ewvzPath, key);
-        return new EditSession(ewvz, original, originalLines: originalLines, owned: null);
+        // A failed restore closes the .ewvz, as Open does.
+        try { return new EditSession(ewvz, original, originalLines: originalLines, owned: null); }
+        catch { ewvz.Dispose(); throw; }
     }
 
     private void Restore(System.Threading.CancellationToken ct = default)

@@ -357,5 +357,12 @@ public sealed class EditorTests : IDisposable
         cts.Cancel();
         Assert.Throws<OperationCanceledException>(() => EditSession.Open(uwvz, cts.Token));
         using var exclusive = new FileStream(EwvzFile.PathFor(uwvz), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+        // OpenWith also closes the record when its replay fails (a record made on a longer original).
+        await using var s = OpenMem("abcdef", "short.ewvz");
+        s.Delete(4, 2);
+        string image = CrashImage("short.ewvz");
+        Assert.Throws<ArgumentOutOfRangeException>(() => EditSession.OpenWith(new MemSource(B("ab")), image, Key));
+        using var imageExclusive = new FileStream(image, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
     }
 }
