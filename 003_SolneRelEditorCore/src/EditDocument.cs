@@ -150,7 +150,7 @@ public sealed class EditDocument
     internal void InsertExisting(long offset, PieceSource src, long srcOffset, long length)
     {
         if (length <= 0) return;
-        _tree.InsertPiece(offset, new Piece(src, srcOffset, length, -1));
+        WriteLocked(() => _tree.InsertPiece(offset, new Piece(src, srcOffset, length, -1)));
     }
 
     /// <summary>[offset, offset+length) を bytes で置き換える。</summary>
@@ -219,13 +219,13 @@ public sealed class EditDocument
     public IEnumerable<ReadOnlyMemory<byte>> ReadSequential(int bufferSize = 1 << 20)
     {
         // One buffer is reused for every chunk, so each yielded memory is valid only until the
-        // next step of the loop. This walk takes no read lock.
+        // next step of the loop. The pieces and their sources are taken under the read lock, as
+        // PiecesInRange does, so an edit or a ResetTo between chunks does not change what is read.
         var buf = new byte[bufferSize];
-        foreach (var (_, p) in _tree.EnumerateFrom(0))
+        foreach (var (p, src) in ReadLocked(() => _tree.EnumerateFrom(0).Select(e => (e.Piece, SourceOf(e.Piece))).ToList()))
         {
             long remain = p.Length;
             long at = p.SrcOffset;
-            var src = SourceOf(p);
             while (remain > 0)
             {
                 int want = (int)Math.Min(buf.Length, remain);
