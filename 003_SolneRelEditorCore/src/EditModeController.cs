@@ -63,8 +63,10 @@ public sealed class EditModeController : System.IAsyncDisposable
         NewlineStyle newline, bool discardExistingEdits = false,
         CancellationToken ct = default, System.IProgress<StartPhase> phase = null)
     {
+        // A record that cannot be deleted fails the start, so the edits asked to be discarded are
+        // not restored.
         if (discardExistingEdits)
-            { try { System.IO.File.Delete(EwvzFile.PathFor(uwvzPath)); } catch (System.IO.IOException) { } }
+            System.IO.File.Delete(EwvzFile.PathFor(uwvzPath));
 
         // 編集モードの立ち上げが遅れると表示コンパネが「読み込み中」のまま出ない
         // -> 利用者は OPEN まで固まったように見える。局面ごとの時間を出し、所在を割り出す。
