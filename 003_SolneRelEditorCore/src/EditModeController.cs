@@ -84,11 +84,12 @@ public sealed class EditModeController : System.IAsyncDisposable
         // honour cancellation.
         var session = await Task.Run(() => EditSession.Open(uwvzPath, ct), ct);
         mark("ewvz 読み込み", ref swPhase);
+        DocumentSession? display = null;
         try
         {
             phase?.Report(StartPhase.View);
             var view = new EditDocumentByteSource(session.Document);
-            var display = await DocumentSession.CreateAsync(displayName, view, ct);
+            display = await DocumentSession.CreateAsync(displayName, view, ct);
             mark("表示準備", ref swPhase);
             phase?.Report(StartPhase.Lines);
             // 索引は「巻いた時点までのファイルの本文」と開いた時の表示とを結んで作る。
@@ -129,6 +130,7 @@ public sealed class EditModeController : System.IAsyncDisposable
         }
         catch
         {
+            if (display != null) await display.DisposeAsync();
             await session.DisposeAsync();
             throw;
         }
