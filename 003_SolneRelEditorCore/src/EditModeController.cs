@@ -360,9 +360,8 @@ public sealed class EditModeController : System.IAsyncDisposable
     public async Task DiscardAsync()
     {
         string uwvz = _session.UwvzPath;
-        // The flag is set first, so a later DisposeAsync does nothing. That call would otherwise
-        // dispose the session a second time, and the display is not disposed on this path.
-        _disposed = true;
+        // The display is not disposed on this path. A later DisposeAsync still disposes it; the
+        // session's own DisposeAsync does nothing the second time.
         _session.EditApplied -= OnEditApplied;
         await _session.DisposeAsync();
         // A missing path skips deletion. An IOException while deleting is ignored, so discarding
