@@ -710,6 +710,9 @@ public sealed class EditSession : IAsyncDisposable
         _originalLines = newOriginal.TotalLines;
         OriginalNewlines = NewlineCountOf(newOriginal, newOriginal.TotalLines);
         _lineDelta = 0;
+        // The edits restored at open belong to the old original.
+        _restored = null;
+        RestoredEditsMapped = true;
         _undoStack.Clear();
         _redoStack.Clear();
         // Zero matches the empty journal of the newly created sidecar.
