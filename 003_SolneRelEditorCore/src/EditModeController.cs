@@ -63,8 +63,10 @@ public sealed class EditModeController : System.IAsyncDisposable
         NewlineStyle newline, bool discardExistingEdits = false,
         CancellationToken ct = default, System.IProgress<StartPhase> phase = null)
     {
+        // A record that cannot be deleted fails the start, so the edits asked to be discarded are
+        // not restored.
         if (discardExistingEdits)
-            { try { System.IO.File.Delete(EwvzFile.PathFor(uwvzPath)); } catch (System.IO.IOException) { } }
+            System.IO.File.Delete(EwvzFile.PathFor(uwvzPath));
 
         // 編集モードの立ち上げが遅れると表示コンパネが「読み込み中」のまま出ない
         // -> 利用者は OPEN まで固まったように見える。局面ごとの時間を出し、所在を割り出す。
@@ -82,11 +84,12 @@ public sealed class EditModeController : System.IAsyncDisposable
         // honour cancellation.
         var session = await Task.Run(() => EditSession.Open(uwvzPath, ct), ct);
         mark("ewvz 読み込み", ref swPhase);
+        DocumentSession? display = null;
         try
         {
             phase?.Report(StartPhase.View);
             var view = new EditDocumentByteSource(session.Document);
-            var display = await DocumentSession.CreateAsync(displayName, view, ct);
+            display = await DocumentSession.CreateAsync(displayName, view, ct);
             mark("表示準備", ref swPhase);
             phase?.Report(StartPhase.Lines);
             // 索引は「巻いた時点までのファイルの本文」と開いた時の表示とを結んで作る。
@@ -127,6 +130,7 @@ public sealed class EditModeController : System.IAsyncDisposable
         }
         catch
         {
+            if (display != null) await display.DisposeAsync();
             await session.DisposeAsync();
             throw;
         }
@@ -356,9 +360,8 @@ public sealed class EditModeController : System.IAsyncDisposable
     public async Task DiscardAsync()
     {
         string uwvz = _session.UwvzPath;
-        // The flag is set first, so a later DisposeAsync does nothing. That call would otherwise
-        // dispose the session a second time, and the display is not disposed on this path.
-        _disposed = true;
+        // The display is not disposed on this path. A later DisposeAsync still disposes it; the
+        // session's own DisposeAsync does nothing the second time.
         _session.EditApplied -= OnEditApplied;
         await _session.DisposeAsync();
         // A missing path skips deletion. An IOException while deleting is ignored, so discarding

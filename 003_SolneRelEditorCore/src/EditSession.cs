@@ -131,7 +131,9 @@ public sealed class EditSession : IAsyncDisposable
         long originalLines = -1)
     {
         var ewvz = EwvzFile.OpenOrCreate(ewvzPath, key);
-        return new EditSession(ewvz, original, originalLines: originalLines, owned: null);
+        // A failed restore closes the .ewvz, as Open does.
+        try { return new EditSession(ewvz, original, originalLines: originalLines, owned: null); }
+        catch { ewvz.Dispose(); throw; }
     }
 
     private void Restore(System.Threading.CancellationToken ct = default)
@@ -708,6 +710,9 @@ public sealed class EditSession : IAsyncDisposable
         _originalLines = newOriginal.TotalLines;
         OriginalNewlines = NewlineCountOf(newOriginal, newOriginal.TotalLines);
         _lineDelta = 0;
+        // The edits restored at open belong to the old original.
+        _restored = null;
+        RestoredEditsMapped = true;
         _undoStack.Clear();
         _redoStack.Clear();
         // Zero matches the empty journal of the newly created sidecar.

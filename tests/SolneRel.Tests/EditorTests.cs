@@ -84,6 +84,9 @@ public sealed class EditorTests : IDisposable
             Assert.Equal(original, Text(r.Document));
             Assert.False(r.CanUndo);
         }
+        // The undos made after the recovery are read back on the next open.
+        await using (var again = EditSession.OpenWith(new MemSource(B(original)), image, Key))
+            Assert.Equal(original, Text(again.Document));
         await s.DisposeAsync();
     }
 
@@ -124,6 +127,13 @@ public sealed class EditorTests : IDisposable
         Assert.Equal(10, EditRegions.PreviousBefore(s.Document, 50));
         Assert.Null(EditRegions.NextAfter(s.Document, 50));
         Assert.Equal([(10L, 13L), (50L, 51L)], EditRegions.InRange(s.Document, 0, 60));
+
+        // An edit behind more pieces than one lookup returns is still found.
+        await using var m = OpenMem(new string('.', 10_000), "many.ewvz");
+        m.DeleteAll(Enumerable.Range(0, 4200).Select(i => (i * 2L, 1L)));
+        m.Replace(5000, 1, B("x"));
+        Assert.Equal(5000, EditRegions.NextAfter(m.Document, 0));
+        Assert.Equal(5000, EditRegions.PreviousBefore(m.Document, 5800));
     }
 
     // A document cut short of the original's end diverges at its end.
@@ -347,5 +357,12 @@ public sealed class EditorTests : IDisposable
         cts.Cancel();
         Assert.Throws<OperationCanceledException>(() => EditSession.Open(uwvz, cts.Token));
         using var exclusive = new FileStream(EwvzFile.PathFor(uwvz), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+        // OpenWith also closes the record when its replay fails (a record made on a longer original).
+        await using var s = OpenMem("abcdef", "short.ewvz");
+        s.Delete(4, 2);
+        string image = CrashImage("short.ewvz");
+        Assert.Throws<ArgumentOutOfRangeException>(() => EditSession.OpenWith(new MemSource(B("ab")), image, Key));
+        using var imageExclusive = new FileStream(image, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
     }
 }
