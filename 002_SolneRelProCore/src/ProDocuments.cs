@@ -386,16 +386,16 @@ public static partial class ProDocuments
             }
             finally { pending?.Dispose(); }
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is OperationCanceledException || e is IOException or UnauthorizedAccessException && ct.IsCancellationRequested)
         {
+            // A failure once the build was stopped counts as the stop, so a stopped build does not
+            // fall back to a full in-memory build.
             OnUi(() => SessionInterop.SetIndexing(session, false, 0));
         }
-        catch (IOException) when (!ct.IsCancellationRequested)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // サイドカーを作れなかった。メモリ上で索引を作る。
+            // サイドカーを作れなかった（書けない・置けない）。メモリ上で索引を作る。
             OnUi(() => SessionInterop.SetIndexing(session, false, 0));
-            // Skipped when the IOException came from cancellation, so a stopped build does not
-            // fall back to a full in-memory build.
             await session.BuildIndexAsync();
         }
     }
