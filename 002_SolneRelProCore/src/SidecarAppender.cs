@@ -231,6 +231,10 @@ public sealed class SidecarAppender : IAsyncDisposable
         _toCompress.Writer.TryComplete();
         try { await _workers; } catch { }
         try { await _collector; } catch { }
-        try { await _out.DisposeAsync(); } catch (ObjectDisposedException) { }
+        try { await _out.DisposeAsync(); }
+        catch (ObjectDisposedException) { }
+        // Blocks still buffered could not be written (disk full), so the file no longer holds what
+        // the state says; it is dropped rather than resumed.
+        catch (IOException) { _state.Discard(); }
     }
 }
