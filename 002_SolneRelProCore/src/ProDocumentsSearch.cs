@@ -277,8 +277,10 @@ public static partial class ProDocuments
         {
             // 検索が全区間を読み切り、追記も完走できていれば、そのファイルを完成形にする（P2）。
             // そうでなければ、構築を止めたところから続ける。
-            bool finished = !truncated && !mine.IsCancellationRequested
-                && await appender.FinishAsync();
+            // 書き上げたファイルを置けなければ（書けない・移せない）、作りかけとして続きへ回す。
+            bool finished = false;
+            try { finished = !truncated && !mine.IsCancellationRequested && await appender.FinishAsync(); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             await appender.DisposeAsync();
             if (finished && UwvzOf(partial!) is { } made)
                 await Task.Run(() => SolneRel.Pro.Core.Skeleton.ExtraSections.AfterCreate(made, default(CancellationToken)));

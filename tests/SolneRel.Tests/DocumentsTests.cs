@@ -171,6 +171,28 @@ public sealed class DocumentsTests : IDisposable
         await ProDocuments.CleanupAsync(s);
     }
 
+    [Fact]
+    public async Task SearchDuringTheBuild_WhenTheUwvzCannotBePlaced_EndsAndIndexesInMemory()
+    {
+        var lines = LogLines(400_000);
+        var path = Write("p2d.log", Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n"));
+        Directory.CreateDirectory(path + ".uwvz");      // the finished file cannot be moved there
+        ProDocuments.MinSidecarBytes = 1;
+        ProDocuments.FinishIndexMaxBytes = 0;
+        ProDocuments.FinishIndexFraction = 2.0;
+        await using var s = ProDocuments.Open(path)!;
+        _ = ProDocuments.StartIndexingAsync(s);
+        // The search stops the build once it is writing, and appends the rest itself.
+        SpinWait.SpinUntil(() => ProDocuments.GetState(s).BuildPartial?.TmpPath.Length > 0, 10_000);
+        await ProDocuments.StartSearchAsync(s, new SearchOptions("ERROR", false, false));
+        Assert.False(s.IsSearching);
+        Assert.Equal(lines.Count(l => l.Contains("ERROR")), s.SearchHits.Count);
+        for (int i = 0; i < 300 && !s.IsIndexed; i++) await Task.Delay(50);
+        Assert.True(s.IsIndexed);
+        Assert.False(File.Exists(path + ".uwvz.tmp"));
+        await ProDocuments.CleanupAsync(s);
+    }
+
     private string Gzip(string name, byte[] text)
     {
         using var packed = new MemoryStream();
