@@ -546,11 +546,15 @@ public sealed class ConcatTextSource : ISequentialTextSource
         private static Piece OpenEntry(MergedPiece piece)
         {
             var zip = ZipFile.OpenRead(piece.Path);
-            var found = zip.GetEntry(piece.Entry!)
-                ?? throw new InvalidDataException($"missing zip entry: {piece.Name}");
-            var stream = found.Open();
-            return new Piece(piece, zip: zip, entry: stream,
-                entryLength: found.Length, entryCrc: found.Crc32);
+            try
+            {
+                var found = zip.GetEntry(piece.Entry!)
+                    ?? throw new InvalidDataException($"missing zip entry: {piece.Name}");
+                var stream = found.Open();
+                return new Piece(piece, zip: zip, entry: stream,
+                    entryLength: found.Length, entryCrc: found.Crc32);
+            }
+            catch { zip.Dispose(); throw; }
         }
 
         /// <summary>

@@ -248,7 +248,10 @@ public static partial class ProDocuments
         if (source is null) return null;
 
         // Blocks the calling thread while the session is created, because Open is synchronous.
-        var session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult();
+        // A session that cannot be created closes the source it was given.
+        DocumentSession session;
+        try { session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult(); }
+        catch { source.DisposeAsync(); throw; }
         var state = GetState(session);
         state.IsStandalone = true;                  // 本体を探しに行かない印
         var persisted = PersistedLineIndex.TryLoad(uwvzPath, null);
@@ -272,7 +275,9 @@ public static partial class ProDocuments
         {
             var source = CompressedByteSource.TryOpen(uwvzPath, null);
             if (source is null) return null;
-            var session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult();
+            DocumentSession session;
+            try { session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult(); }
+            catch { source.DisposeAsync(); throw; }
             GetState(session).IsStandalone = true;
             if (PersistedLineIndex.TryLoad(uwvzPath, null) is { } persisted)
                 SessionInterop.TryInjectIndex(session, persisted);
