@@ -248,7 +248,10 @@ public static partial class ProDocuments
         if (source is null) return null;
 
         // Blocks the calling thread while the session is created, because Open is synchronous.
-        var session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult();
+        // A session that cannot be created closes the source it was given.
+        DocumentSession session;
+        try { session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult(); }
+        catch { source.DisposeAsync(); throw; }
         var state = GetState(session);
         state.IsStandalone = true;                  // 本体を探しに行かない印
         var persisted = PersistedLineIndex.TryLoad(uwvzPath, null);
@@ -272,7 +275,9 @@ public static partial class ProDocuments
         {
             var source = CompressedByteSource.TryOpen(uwvzPath, null);
             if (source is null) return null;
-            var session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult();
+            DocumentSession session;
+            try { session = DocumentSession.CreateAsync(uwvzPath, source, default).GetAwaiter().GetResult(); }
+            catch { source.DisposeAsync(); throw; }
             GetState(session).IsStandalone = true;
             if (PersistedLineIndex.TryLoad(uwvzPath, null) is { } persisted)
                 SessionInterop.TryInjectIndex(session, persisted);
@@ -386,16 +391,16 @@ public static partial class ProDocuments
             }
             finally { pending?.Dispose(); }
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is OperationCanceledException || e is IOException or UnauthorizedAccessException && ct.IsCancellationRequested)
         {
+            // A failure once the build was stopped counts as the stop, so a stopped build does not
+            // fall back to a full in-memory build.
             OnUi(() => SessionInterop.SetIndexing(session, false, 0));
         }
-        catch (IOException) when (!ct.IsCancellationRequested)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // サイドカーを作れなかった。メモリ上で索引を作る。
+            // サイドカーを作れなかった（書けない・置けない）。メモリ上で索引を作る。
             OnUi(() => SessionInterop.SetIndexing(session, false, 0));
-            // Skipped when the IOException came from cancellation, so a stopped build does not
-            // fall back to a full in-memory build.
             await session.BuildIndexAsync();
         }
     }
