@@ -2,7 +2,7 @@
  * STAND-IN runner: starts the refusing licence server on 127.0.0.1 (port from the first argument,
  * default 8787) until Enter, or, with its input closed (as & in a script leaves it), until it is killed.
  *   dotnet run --project stubs/licence-server -- 8787 &
- *   UVG_LICENSE_SERVER=http://127.0.0.1:8787 dotnet 001_SolneRelProApp/bin/Debug/net10.0/SolneRel.Pro.App.dll
+ *   UVG_LICENSE_SERVER=http://127.0.0.1:8787 dotnet SolneRel.Pro.App/bin/Debug/net10.0/SolneRel.Pro.App.dll
  */
 using SolneRel.Stubs;
 
