@@ -14,8 +14,3 @@ public sealed record GuiRequest(
     bool Csv = false,
     string? CsvHeader = null,
     string? Source = null);
-
-public sealed record HandoffStage(
-    long[] Hits,
-    long[] Lines,
-    bool Truncated);

@@ -1,11 +1,5 @@
 namespace SolneRel.Pro.Core.Investigation;
 
-public enum OpenMode {
-  None,
-  GuiOnly,
-  AfterCli
-}
-
 /// <summary>
 /// Arguments passed to the GUI process.
 /// </summary>

@@ -1,0 +1,7 @@
+namespace SolneRel.Pro.Core.Investigation;
+
+public enum OpenMode {
+  None,
+  GuiOnly,
+  AfterCli
+}
