@@ -14,7 +14,7 @@ using SolneRel.Core.Cli;
 namespace SolneRel.Pro.Core.Investigation;
 
 /// <summary>
-/// P1-10: gathered-once, testable front-end context for <see cref="CliRunner"/>.
+/// Gathered-once, testable front-end context for <see cref="CliRunner"/>.
 /// Bundles dependencies (License, build number, UI-language flag) and the
 /// console I/O surface so tests can drive the runner without touching static
 /// singletons, the host process's stdout/stderr, or WinForms.
