@@ -572,9 +572,9 @@ public sealed class UvgTools
             if (Input.Map is not { } map)
                 return (0, TotalLines - 1);
             int index = map.IndexOf(line);
-            long center = map.FirstLineOf(index);
+            long first = map.FirstLineOf(index);
             long last = index + 1 < map.Count ? map.FirstLineOf(index + 1) - 1 : TotalLines - 1;
-            return (center, Math.Max(center, last));
+            return (first, Math.Max(first, last));
         }
 
         public ValueTask DisposeAsync() => Session.DisposeAsync();
@@ -618,9 +618,9 @@ public sealed class UvgTools
         }
 
         var found = new List<(string Path, bool Sample)>();
-        bool governed = false;
+        bool moreSources = false;
         foreach (var root in roots)
-            governed |= !Collect(root, found, sample: false, offset + MaxSources);
+            moreSources |= !Collect(root, found, sample: false, offset + MaxSources);
         if (_samples != null && a.Str("folder") is not { Length: > 0 })
             Collect(_samples, found, sample: true, int.MaxValue);
         // Working folders before samples.
@@ -628,12 +628,12 @@ public sealed class UvgTools
         working.AddRange(found.Where(f => !f.Sample));
         working.AddRange(found.Where(f => f.Sample));
         found = working;
-        governed |= found.Count > offset + MaxSources;
+        moreSources |= found.Count > offset + MaxSources;
         var page = found.Skip(offset).Take(MaxSources).ToList();
 
         var budget = new FileBudget(MaxFiles, _limits.MaxBytes);
         var items = new JsonArray();
-        (int Up, int Down)? next = null;
+        (int Offset, int FileOffset)? next = null;
         bool fileTrimmed = false;
         for (int i = 0; i < page.Count; i++)
         {
@@ -654,7 +654,7 @@ public sealed class UvgTools
                 break;
             }
         }
-        next ??= governed ? (offset + items.Count, 0) : null;
+        next ??= moreSources ? (offset + items.Count, 0) : null;
 
         var result = Envelope("uvg_sources", "ok");
         result["allowedFolders"] = McpStdioServer.Strings(_sandbox.Roots);
@@ -665,16 +665,16 @@ public sealed class UvgTools
             result["fileOffset"] = fileOffset;
         result["returned"] = items.Count;
         result["outputTruncated"] = next != null;
-        if (next is {} next1)
+        if (next != null)
         {
-            result["nextOffset"] = next.Value.Up;
-            if (next.Value.Down > 0)
-                result["nextFileOffset"] = next.Value.Down;
+            result["nextOffset"] = next.Value.Offset;
+            if (next.Value.FileOffset > 0)
+                result["nextFileOffset"] = next.Value.FileOffset;
             var nextArgs = (JsonObject)arguments.DeepClone();
             nextArgs.Remove("fileOffset");
-            nextArgs["offset"] = next.Value.Up;
-            if (next.Value.Down > 0)
-                nextArgs["fileOffset"] = next.Value.Down;
+            nextArgs["offset"] = next.Value.Offset;
+            if (next.Value.FileOffset > 0)
+                nextArgs["fileOffset"] = next.Value.FileOffset;
             result["nextCursor"] = McpCursor.Encode("uvg_sources", nextArgs);
             result["notice"] = fileTrimmed
                 ? $"収録ファイルが多いので、1 回に {MaxFiles:N0} 本・{_limits.MaxBytes:N0} バイトまでを返します（fileCount・fileBytes・fileLines は全部の値）。" +
@@ -861,9 +861,9 @@ public sealed class UvgTools
             string candidate = Path.GetFullPath(Path.IsPathRooted(name)
                 ? name : Path.Combine(Path.GetDirectoryName(uwvzPath)!, name));
             // The samples folder counts as allowed only for a sample .uwvz.
-            string? note = sample ? _samples : null;
+            string? alsoAllowed = sample ? _samples : null;
             if (!_sandbox.Roots.Any(root => UvgSandbox.IsUnder(candidate, root))
-                && (note == null || !UvgSandbox.IsUnder(candidate, note)))
+                && (alsoAllowed == null || !UvgSandbox.IsUnder(candidate, alsoAllowed)))
                 return null;
 
             string directory = Path.GetDirectoryName(candidate) ?? candidate;
@@ -874,7 +874,7 @@ public sealed class UvgTools
             if (real == null)
                 return null;
             if (!_sandbox.Roots.Any(root => UvgSandbox.IsUnder(real, root))
-                && (note == null || !UvgSandbox.IsUnder(real, note)))
+                && (alsoAllowed == null || !UvgSandbox.IsUnder(real, alsoAllowed)))
                 return null;
             if (!File.Exists(real))
                 return null;
@@ -1298,40 +1298,40 @@ public sealed class UvgTools
                 items.Add(item);
             }
 
-            var result2 = Envelope("uvg_count", "ok");
-            result2["source"] = uwvzPath;
-            result2["key"] = keySource;
-            result2["unit"] = blocks ? "blockLines" : "lines";
-            result2["items"] = items;
-            result2["distinct"] = byValue.Count;
-            result2["counted"] = lines;
-            result2["matches"] = hits;
-            result2["searchTruncated"] = truncated;
-            result2["offset"] = offset;
-            result2["returned"] = items.Count;
+            var envelope = Envelope("uvg_count", "ok");
+            envelope["source"] = uwvzPath;
+            envelope["key"] = keySource;
+            envelope["unit"] = blocks ? "blockLines" : "lines";
+            envelope["items"] = items;
+            envelope["distinct"] = byValue.Count;
+            envelope["counted"] = lines;
+            envelope["matches"] = hits;
+            envelope["searchTruncated"] = truncated;
+            envelope["offset"] = offset;
+            envelope["returned"] = items.Count;
             if (offset + items.Count < byValue.Count)
             {
-                result2["nextOffset"] = offset + items.Count;
-                McpCursor.Attach(result2, "uvg_count", arguments,
+                envelope["nextOffset"] = offset + items.Count;
+                McpCursor.Attach(envelope, "uvg_count", arguments,
                     ("offset", (long)(offset + items.Count)));
             }
-            result2["resultStatus"] = truncated ? "searchTruncated"
+            envelope["resultStatus"] = truncated ? "searchTruncated"
                 : offset + items.Count < byValue.Count ? "topOnly" : "complete";
-            result2["outputTruncated"] = vTrim || fTrim;
+            envelope["outputTruncated"] = vTrim || fTrim;
             if (vTrim)
-                result2["outputNote"] = $"値が長いので、上位 {items.Count} 件までを返しました（バイト数の上限 {_limits.MaxBytes}）。key で値を短く取り出してください";
+                envelope["outputNote"] = $"値が長いので、上位 {items.Count} 件までを返しました（バイト数の上限 {_limits.MaxBytes}）。key で値を短く取り出してください";
             else if (fTrim)
-                result2["outputNote"] = "長い値を切り詰めました（valueTruncated）。key で値を短く取り出してください";
+                envelope["outputNote"] = "長い値を切り詰めました（valueTruncated）。key で値を短く取り出してください";
             // The notices describe the filter stages and the scan as a whole, which are
             // unchanged by top/sort; a client should see them on these results too.
             var countingNotices = Notices(cached.EngineNotices, cached.HitLimitReached, false,
                 false, tallyTruncated);
             if (countingNotices.Count > 0)
-                result2["notices"] = countingNotices;
-            result2["masked"] = masker != null;
-            result2["cached"] = wasCached;
-            result2["elapsedMs"] = timer.ElapsedMilliseconds;
-            return result2;
+                envelope["notices"] = countingNotices;
+            envelope["masked"] = masker != null;
+            envelope["cached"] = wasCached;
+            envelope["elapsedMs"] = timer.ElapsedMilliseconds;
+            return envelope;
         }
         finally
         {
