@@ -63,8 +63,8 @@ namespace SolneRel.Pro.Core.Mcp
         {
             var rootArgs = new List<string>();
             var allowFiles = new List<string>();
-            var maxLines = 10_000;
-            var maxBytes = 65_536;
+            var maxLines = UvgTools.DefaultMaxLines;
+            var maxBytes = UvgLimits.DefaultMaxBytes;
             // Zero means --max-hits was not given; the real value is chosen after parsing.
             var maxHits = 0;
             for (var i = 0; i < argv.Count; i++)
@@ -80,7 +80,7 @@ namespace SolneRel.Pro.Core.Mcp
                     // An out-of-range or non-numeric value makes the guard fail, so the default
                     // case reports it; for example, --max-bytes 512 is below 1024 and exits with
                     // 2.
-                    case "--max-lines" when i + 1 < argv.Count && Number(argv[i + 1], 1, 10_000) is { } lines:
+                    case "--max-lines" when i + 1 < argv.Count && Number(argv[i + 1], 1, UvgLimits.MaxLinesCeiling) is { } lines:
                         maxLines = lines; i++;
                         break;
                     case "--max-bytes" when i + 1 < argv.Count && Number(argv[i + 1], 1024, 256 * 1024 * 1024) is { } bytes:

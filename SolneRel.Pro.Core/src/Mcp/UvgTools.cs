@@ -85,7 +85,7 @@ public sealed class UvgTools
     {
         _sandbox = sandbox;
         _license = license;
-        _limits = limits ?? new UvgLimits(DefaultMaxLines, 65536);
+        _limits = limits ?? new UvgLimits(DefaultMaxLines, UvgLimits.DefaultMaxBytes);
         _samples = samplesFolder != null && Directory.Exists(samplesFolder)
             ? UvgSandbox.RealPath(Path.GetFullPath(samplesFolder))
             : null;
@@ -410,7 +410,7 @@ public sealed class UvgTools
                         throw stage.Invalid("seq には語を 2 つ以上並べてください（例 [\"start\",\"end\"]）");
                     stages.Add(new SeqStage(words));
                     if (stage.Bool("range"))
-                        stages.Add(new RangeStage(stage.Int("maxLines", 1, int.MaxValue) ?? 100_000));
+                        stages.Add(new RangeStage(stage.Int("maxLines", 1, int.MaxValue) ?? RangeStage.DefaultMaxLines));
                     else if (stage.Has("maxLines"))
                         throw stage.Invalid("maxLines は range: true のときだけ書けます");
                 }
@@ -1206,17 +1206,17 @@ public sealed class UvgTools
                 if (blocks)
                 {
                     var (flat, blockTexts) = InvestigationEngine.ReadBlockLines(reader, result.Blocks, token);
-                    counting = Tally.RunWithFirst(blockTexts, key, 200_000, token);
+                    counting = Tally.RunWithFirst(blockTexts, key, Tally.DefaultMaxUnique, token);
                     hitLines = flat;
                 }
                 else if (result.Texts is { } kept && kept.Count == result.Hits.Count)
                 {
-                    counting = Tally.RunWithFirst(kept, key, 200_000, token);
+                    counting = Tally.RunWithFirst(kept, key, Tally.DefaultMaxUnique, token);
                     hitLines = result.Lines;
                 }
                 else
                 {
-                    counting = Tally.RunWithFirst(reader, result.Hits, key, 200_000, token);
+                    counting = Tally.RunWithFirst(reader, result.Hits, key, Tally.DefaultMaxUnique, token);
                     hitLines = result.Lines;
                 }
                 var (tally, first) = counting;
@@ -1482,7 +1482,7 @@ public sealed class UvgTools
             notices.Add($"検索が当たりの数の上限（{_maxHits:N0} 件）に達したので打ち切りました。件数は全部ではなく、上限より先は続きでも取れません。" +
                 "stages で絞るか、uvg mcp を --max-hits を大きくして起動し直してください");
         if (tallyLimit)
-            notices.Add($"集計の値の種類が上限（{200_000:N0} 種）に達したので打ち切りました。件数は全部ではありません");
+            notices.Add($"集計の値の種類が上限（{Tally.DefaultMaxUnique:N0} 種）に達したので打ち切りました。件数は全部ではありません");
         if (more)
             notices.Add("返す量の上限で切りました。続きは nextCursor を uvg_next に渡すと取れます（nextOffset を offset に入れても同じ）");
         if (blockCut)
