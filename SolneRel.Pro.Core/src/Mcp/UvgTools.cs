@@ -1313,7 +1313,7 @@ public sealed class UvgTools
             {
                 envelope["nextOffset"] = offset + items.Count;
                 McpCursor.Attach(envelope, "uvg_count", arguments,
-                    ("offset", (long)(offset + items.Count)));
+                    ("offset", offset + items.Count));
             }
             envelope["resultStatus"] = truncated ? "searchTruncated"
                 : offset + items.Count < byValue.Count ? "topOnly" : "complete";
