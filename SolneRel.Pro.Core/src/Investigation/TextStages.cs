@@ -50,11 +50,11 @@ public static class TextStages {
     int written = 0;
     IEnumerable<bool[][]> pages = texts is not null ? new PreloadedPages<bool[][]>(order.AsParallel().AsOrdered().WithCancellation(ct).Select(i => contains(texts[i])).ToArray()) : reader.Map(orderedHits, contains, progress, ct);
     foreach (bool[][] page in pages) foreach (bool[] found in page) {
-      int line = order[written++];
+      int index = order[written++];
       // Maps a line number back to its offset so sequence positions, which are line numbers, can
       // be turned back into hits; a repeated line keeps the last offset.
-      offsetOf[lines[line]] = hits[line];
-      for (int w = 0; w < words.Count; w++) if (found[w]) presence[w].Add(lines[line]);
+      offsetOf[lines[index]] = hits[index];
+      for (int w = 0; w < words.Count; w++) if (found[w]) presence[w].Add(lines[index]);
     }
     // Each presence list holds the ascending line numbers containing one word, in the order the
     // words were given.
