@@ -309,8 +309,8 @@ public static class TextReplace
             if (plan.Regex!.IsMatch(decoded))
             {
                 line.Clear();
-                lines += ReplaceInto(decoded, plan, line);
-                replaced++;
+                replaced += ReplaceInto(decoded, plan, line);
+                lines++;
                 output ??= new ArrayBufferWriter<byte>(input.Length + 4096);
                 output.Write(data[copied..start]);
                 output.Write(Encoding.UTF8.GetBytes(line.ToString()));
@@ -326,7 +326,7 @@ public static class TextReplace
             return new Piece(input, 0, 0);
         output.Write(data[copied..]);
         // The counts are passed in this order, matching the order ReplaceDecoded uses.
-        return new Piece(output.WrittenMemory, lines, replaced);
+        return new Piece(output.WrittenMemory, replaced, lines);
     }
 
     /// <summary>
@@ -365,8 +365,8 @@ public static class TextReplace
                 plan.Regex.IsMatch(line))
             {
                 replacedLine.Clear();
-                lines += ReplaceInto(line, plan, replacedLine);
-                replaced++;
+                replaced += ReplaceInto(line, plan, replacedLine);
+                lines++;
                 output ??= new ArrayBufferWriter<byte>(input.Length + 1024);
                 output.Write(data[copied..scan]);
                 output.Write(plan.Encoding.GetBytes(replacedLine.ToString()));
@@ -379,7 +379,7 @@ public static class TextReplace
         if (output == null)
             return new Piece(input, 0, 0);
         output.Write(data[copied..]);
-        return new Piece(output.WrittenMemory, lines, replaced);
+        return new Piece(output.WrittenMemory, replaced, lines);
     }
 
     /// <summary>
