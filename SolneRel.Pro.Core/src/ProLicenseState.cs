@@ -1,15 +1,5 @@
 namespace SolneRel.Pro.Core;
 
-/// <summary>
-/// Licence tiers; None is the default zero value.
-/// </summary>
-public enum LicenseTier {
-  None,
-  View,
-  EditUpgrade,
-  Trial
-}
-
 public enum ProLicenseState {
   Unactivated,
   Trial,
