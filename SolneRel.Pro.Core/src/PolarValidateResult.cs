@@ -10,11 +10,3 @@ public sealed record PolarValidateResult(
     string? BenefitId,
     string? Error,
     string? ProductId = null);
-
-/// <summary>
-/// Unlike validation, Error here is non-nullable.
-/// </summary>
-public sealed record PolarActivateResult(
-    bool Ok,
-    string ActivationId,
-    string Error);
