@@ -117,14 +117,14 @@ public static class Tally
         return (Count(batches, hitOffsets.Count, int.MaxValue, maxUnique, first), first);
     }
 
-    /// <summary>行を <see cref="DelegCap"/> 行ずつに区切り、その区間の各行から並列に値を取る。</summary>
+    /// <summary>行を <see cref="BatchLines"/> 行ずつに区切り、その区間の各行から並列に値を取る。</summary>
     static IEnumerable<List<string>[]> Batches(IReadOnlyList<string> lines, Regex regex, CancellationToken ct)
     {
-        // Runs lazily: each batch of at most DelegCap lines is computed only when Count asks for
+        // Runs lazily: each batch of at most BatchLines lines is computed only when Count asks for
         // the next one.
-        for (int from = 0; from < lines.Count; from += DelegCap)
+        for (int from = 0; from < lines.Count; from += BatchLines)
         {
-            int n = Math.Min(DelegCap, lines.Count - from);
+            int n = Math.Min(BatchLines, lines.Count - from);
             var batch = new List<string>[n];
             int f = from;
             // Each worker writes only its own slot, so the batch keeps line order without locking;
@@ -369,7 +369,7 @@ public static class Tally
     ];
 
     /// <summary>並列1回あたりの行数の上限。</summary>
-    const int DelegCap = 65_536;
+    const int BatchLines = 65_536;
 
     /// <summary>
     /// ConditionalWeakTable ties each entry to its Regex's lifetime; TryCompile always adds to a
