@@ -233,11 +233,11 @@ public sealed class EditModeController : System.IAsyncDisposable
         var set = new System.Collections.Generic.SortedDictionary<long, long>();
         foreach (long hit in hitOffsets)
         {
-            long pos = Document.OffsetToLineIndex(hit);
-            long from = Document.LineStartOffset(pos);
+            long line = Document.OffsetToLineIndex(hit);
+            long from = Document.LineStartOffset(line);
             if (!set.ContainsKey(from))
             {
-                long to = Document.LineStartOffset(pos + 1);
+                long to = Document.LineStartOffset(line + 1);
                 set[from] = to - from;
             }
         }
