@@ -304,17 +304,17 @@ public sealed class EditSession : IAsyncDisposable
     /// </summary>
     private static long ToOriginalOffset(List<(long offset, long byteDelta)> applied, long current)
     {
-        long byted = 0;
+        long shift = 0;
         foreach (var (at, d) in applied)
         {
-            long here = at + byted;
+            long here = at + shift;
             if (here >= current)
                 break;
             if (d > 0 && current < here + d)
                 return at;
-            byted += d;
+            shift += d;
         }
-        return current - byted;
+        return current - shift;
     }
 
     // StepTiming の計測値を 0 に戻す
