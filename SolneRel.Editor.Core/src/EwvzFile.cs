@@ -148,10 +148,10 @@ public sealed class EwvzFile : IDisposable
 
         // The header keeps the journal count from the last Flush. Records appended after that make
         // the scanned count differ from it.
-        var footerHintCount = BinaryPrimitives.ReadInt64LittleEndian(h.AsSpan(88));
+        var headerJournalCount = BinaryPrimitives.ReadInt64LittleEndian(h.AsSpan(88));
         ScanRecords();
         // ヘッダの journal 件数は flush のたびに更新される。一致しなければ未 flush の追記がある＝復旧が必要。
-        if (_journal.Count != footerHintCount) Recovered = true;
+        if (_journal.Count != headerJournalCount) Recovered = true;
     }
 
     /// <summary>prefix 以後のレコードを検証しながら読む。検証を通らないレコードで打ち切り、
