@@ -66,8 +66,7 @@ public sealed class ComposedLineIndex : ILineIndex
     {
         get
         {
-            long? nl = NewlineCount;
-            if (nl is not long n) return null;
+            if (NewlineCount is not long n) return null;
             long total = _doc.TotalLength;
             if (total == 0) return 0;
             Span<byte> last = stackalloc byte[1];

@@ -88,8 +88,7 @@ public sealed class EditModeController : System.IAsyncDisposable
         try
         {
             phase?.Report(StartPhase.View);
-            var view = new EditDocumentByteSource(session.Document);
-            display = await DocumentSession.CreateAsync(displayName, view, ct);
+            display = await DocumentSession.CreateAsync(displayName, new EditDocumentByteSource(session.Document), ct);
             mark("表示準備", ref swPhase);
             phase?.Report(StartPhase.Lines);
             // 索引は「巻いた時点までのファイルの本文」と開いた時の表示とを結んで作る。

@@ -110,8 +110,7 @@ public sealed class EditSession : IAsyncDisposable
         EwvzFile? ewvz = null;
         try
         {
-            var key = EwvzTargetKey.From(uwvzPath);
-            ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), key);
+            ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), EwvzTargetKey.From(uwvzPath));
             return new EditSession(ewvz, original, original, original.TotalLines, ct) { UwvzPath = uwvzPath };
         }
         catch

@@ -118,8 +118,7 @@ public sealed class EwvzFile : IDisposable
         BinaryPrimitives.WriteInt64LittleEndian(h.AsSpan(88), _journal.Count);
         // The hash covers bytes 0-95, so it protects the target key and the jump table as well. A
         // torn header write shows up as a mismatch on the next load.
-        var hash = XxHash3.HashToUInt64(h.AsSpan(0, 96));
-        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(96), hash);
+        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(96), XxHash3.HashToUInt64(h.AsSpan(0, 96)));
         _fs.Position = 0;
         _fs.Write(h);
         _fs.Flush();
