@@ -19,7 +19,7 @@ public sealed class EditDocument
     private readonly System.Threading.ReaderWriterLockSlim _rw =
         new(System.Threading.LockRecursionPolicy.SupportsRecursion);
 
-    public EditDocument(IByteRangeSource original, IEditStore edit, long originalLines = -1)
+    public EditDocument(IByteRangeSource original, IEditStore edit, long originalLines = Piece.LinesUnknown)
     {
         _original = original;
         _edit = edit;
@@ -50,7 +50,7 @@ public sealed class EditDocument
     // ガードを張らないと、Budget が編集を退避へ送って _original/_edit を差し替えた
     // ちょうどその瞬間に読み込みが走ると、まだ外部ストアだった原本を編集ストアへ
     // 捜しに行ってしまう (退避中は編集がどちらにも無い死角になる)。
-    public void ResetTo(IByteRangeSource original, IEditStore edit, long originalLines = -1) => WriteLocked(() =>
+    public void ResetTo(IByteRangeSource original, IEditStore edit, long originalLines = Piece.LinesUnknown) => WriteLocked(() =>
     {
         _original = original;
         _edit = edit;
@@ -150,7 +150,7 @@ public sealed class EditDocument
     internal void InsertExisting(long offset, PieceSource src, long srcOffset, long length)
     {
         if (length <= 0) return;
-        WriteLocked(() => _tree.InsertPiece(offset, new Piece(src, srcOffset, length, -1)));
+        WriteLocked(() => _tree.InsertPiece(offset, new Piece(src, srcOffset, length, Piece.LinesUnknown)));
     }
 
     /// <summary>[offset, offset+length) を bytes で置き換える。</summary>

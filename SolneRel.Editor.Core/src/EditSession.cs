@@ -87,7 +87,7 @@ public sealed class EditSession : IAsyncDisposable
         _owned = owned;
         _originalLines = originalLines;
         OriginalNewlines = NewlineCountOf(original, originalLines);
-        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines >= 0 ? OriginalNewlines : -1);
+        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines >= 0 ? OriginalNewlines : Piece.LinesUnknown);
 
         Restore(ct);
 
@@ -705,7 +705,7 @@ public sealed class EditSession : IAsyncDisposable
         _original = newOriginal;
         _ewvz = newEwvz;
         Document.ResetTo(newOriginal, new EwvzEditStore(newEwvz),
-            newOriginal.TotalLines >= 0 ? NewlineCountOf(newOriginal, newOriginal.TotalLines) : -1);
+            newOriginal.TotalLines >= 0 ? NewlineCountOf(newOriginal, newOriginal.TotalLines) : Piece.LinesUnknown);
         _originalLines = newOriginal.TotalLines;
         OriginalNewlines = NewlineCountOf(newOriginal, newOriginal.TotalLines);
         _lineDelta = 0;

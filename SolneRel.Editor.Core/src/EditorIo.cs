@@ -34,7 +34,7 @@ public static class EditorIo
                 : null;
 
             var editDoc = new EditDocumentByteSource(session.Document);
-            var detected = EncodingDetector.Detect(editDoc, 262_144);
+            var detected = EncodingDetector.Detect(editDoc, DocumentSession.DetectBytes);
             var newline = EncodingDetector.DetectNewline(editDoc, 65_536);
 
             var result = await SidecarBuilder.BuildAsync(

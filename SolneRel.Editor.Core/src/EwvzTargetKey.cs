@@ -3,6 +3,7 @@
  * of its fixed 72-byte header. Written into the .ewvz prefix and compared on every open.
  */
 using System.IO.Hashing;
+using SolneRel.Pro.Core;
 
 namespace SolneRel.Editor.Core;
 
@@ -10,7 +11,7 @@ namespace SolneRel.Editor.Core;
 public readonly record struct EwvzTargetKey(long UwvzFileLength, long UwvzMtimeUtcTicks, ulong UwvzHeaderHash)
 {
     /// <summary>Size of the .uwvz header the hash covers.</summary>
-    private const int UwvzHeaderSize = 72;
+    private const int UwvzHeaderSize = UwvzLayout.HeaderLength;
 
     /// <summary>Reads the key of the .uwvz at <paramref name="uwvzPath"/>.</summary>
     public static EwvzTargetKey From(string uwvzPath)
