@@ -87,7 +87,7 @@ public sealed class EditSession : IAsyncDisposable
         _owned = owned;
         _originalLines = originalLines;
         OriginalNewlines = NewlineCountOf(original, originalLines);
-        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines >= 0 ? OriginalNewlines : -1);
+        Document = new EditDocument(original, new EwvzEditStore(ewvz), originalLines >= 0 ? OriginalNewlines : Piece.LinesUnknown);
 
         Restore(ct);
 
@@ -110,8 +110,7 @@ public sealed class EditSession : IAsyncDisposable
         EwvzFile? ewvz = null;
         try
         {
-            var key = EwvzTargetKey.From(uwvzPath);
-            ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), key);
+            ewvz = EwvzFile.OpenOrCreate(EwvzFile.PathFor(uwvzPath), EwvzTargetKey.From(uwvzPath));
             return new EditSession(ewvz, original, original, original.TotalLines, ct) { UwvzPath = uwvzPath };
         }
         catch
@@ -304,17 +303,17 @@ public sealed class EditSession : IAsyncDisposable
     /// </summary>
     private static long ToOriginalOffset(List<(long offset, long byteDelta)> applied, long current)
     {
-        long byted = 0;
+        long shift = 0;
         foreach (var (at, d) in applied)
         {
-            long here = at + byted;
+            long here = at + shift;
             if (here >= current)
                 break;
             if (d > 0 && current < here + d)
                 return at;
-            byted += d;
+            shift += d;
         }
-        return current - byted;
+        return current - shift;
     }
 
     // StepTiming の計測値を 0 に戻す
@@ -706,7 +705,7 @@ public sealed class EditSession : IAsyncDisposable
         _original = newOriginal;
         _ewvz = newEwvz;
         Document.ResetTo(newOriginal, new EwvzEditStore(newEwvz),
-            newOriginal.TotalLines >= 0 ? NewlineCountOf(newOriginal, newOriginal.TotalLines) : -1);
+            newOriginal.TotalLines >= 0 ? NewlineCountOf(newOriginal, newOriginal.TotalLines) : Piece.LinesUnknown);
         _originalLines = newOriginal.TotalLines;
         OriginalNewlines = NewlineCountOf(newOriginal, newOriginal.TotalLines);
         _lineDelta = 0;

@@ -118,8 +118,7 @@ public sealed class EwvzFile : IDisposable
         BinaryPrimitives.WriteInt64LittleEndian(h.AsSpan(88), _journal.Count);
         // The hash covers bytes 0-95, so it protects the target key and the jump table as well. A
         // torn header write shows up as a mismatch on the next load.
-        var hash = XxHash3.HashToUInt64(h.AsSpan(0, 96));
-        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(96), hash);
+        BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(96), XxHash3.HashToUInt64(h.AsSpan(0, 96)));
         _fs.Position = 0;
         _fs.Write(h);
         _fs.Flush();
@@ -148,10 +147,10 @@ public sealed class EwvzFile : IDisposable
 
         // The header keeps the journal count from the last Flush. Records appended after that make
         // the scanned count differ from it.
-        var footerHintCount = BinaryPrimitives.ReadInt64LittleEndian(h.AsSpan(88));
+        var headerJournalCount = BinaryPrimitives.ReadInt64LittleEndian(h.AsSpan(88));
         ScanRecords();
         // ヘッダの journal 件数は flush のたびに更新される。一致しなければ未 flush の追記がある＝復旧が必要。
-        if (_journal.Count != footerHintCount) Recovered = true;
+        if (_journal.Count != headerJournalCount) Recovered = true;
     }
 
     /// <summary>prefix 以後のレコードを検証しながら読む。検証を通らないレコードで打ち切り、
