@@ -139,12 +139,12 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
 
             // The fixed 72-byte header; TryOpen checks below that the header length field equals
             // this.
-            Span<byte> head = stackalloc byte[72];
+            Span<byte> head = stackalloc byte[UwvzLayout.HeaderLength];
             if (RandomAccess.Read(handle, head, 0) != head.Length) { handle.Dispose(); return null; }
             if (!head[..4].SequenceEqual(SidecarBuilder.Magic)) { handle.Dispose(); return null; }
             // Anything but the current layout is a sign to rebuild, never to try to read
             // on faith.
-            if (BitConverter.ToInt32(head[4..]) != 5) { handle.Dispose(); return null; }
+            if (BitConverter.ToInt32(head[4..]) != UwvzLayout.Version) { handle.Dispose(); return null; }
             long sourceLen = BitConverter.ToInt64(head[8..]);
             long sourceTicks = BitConverter.ToInt64(head[16..]);
             int blockSize = BitConverter.ToInt32(head[24..]);
@@ -168,7 +168,7 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // Layout: a directory of blockCount+1 offsets follows the header, then blockCount
             // checksums. For 10 blocks and dirOffset 1000, hashOffset must be 1088 and dirEnd
             // 1168.
-            if (headerLen != 72 || dirOffset < headerLen || dirOffset > fileLen ||
+            if (headerLen != UwvzLayout.HeaderLength || dirOffset < headerLen || dirOffset > fileLen ||
                 hashOffset != dirOffset + (blockCount + 1) * 8L ||
                 dirEnd != hashOffset + blockCount * 8L ||
                 dirEnd > fileLen) { handle.Dispose(); return null; }

@@ -75,12 +75,12 @@ public static class UwvzExtras
         {
             using var fs = new FileStream(uwvzPath, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
-            var head = new byte[72];
+            var head = new byte[UwvzLayout.HeaderLength];
             // The header must be fully present, start with SidecarBuilder.Magic and hold 5 in its
             // int32 at byte 4, or no key is produced.
             if (fs.ReadAtLeast(head, head.Length, false) != head.Length ||
                 !SidecarBuilder.Magic.SequenceEqual(head.AsSpan(0, 4)) ||
-                BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(4)) != 5)
+                BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(4)) != UwvzLayout.Version)
                 return null;
             long sourceLength = BinaryPrimitives.ReadInt64LittleEndian(head.AsSpan(8));
             int blockSize = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(24));
@@ -130,7 +130,7 @@ public static class UwvzExtras
     {
         // A footer is recognised only by the UWVZMETA magic in its last 8 bytes, and its first 8
         // bytes hold the declared trailer end.
-        if (len >= 16)
+        if (len >= MetaFooterSize)
         {
             var foot = new byte[MetaFooterSize];
             fs.Position = len - MetaFooterSize;
