@@ -92,7 +92,7 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // The key comes from the block layout, so an extra section built for a different
             // layout is expected to fail TryOpen rather than map the wrong bytes.
             key = UwvzExtras.Key.Of(_sourceLength, _blockSize, _offsets);
-            var stack = new ExtraCache(stamp,
+            var extras = new ExtraCache(stamp,
                 new Lazy<SkeletonIndex>(() => SkeletonIndex.TryOpen(_path, key)!),
                 new Lazy<BlockMarks.Index>(() => BlockMarks.Index.TryOpen(_path, key)!));
 
@@ -100,8 +100,8 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // forgotten: whatever was handed out is reclaimed at Dispose, when the last
             // view has gone.
             if (_extras is not null) _retired.Add(_extras);
-            _extras = stack;
-            return stack;
+            _extras = extras;
+            return extras;
         }
     }
 
@@ -353,11 +353,11 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // The current record is included alongside the retired ones; only Lazy values that
             // were actually created are disposed, so opening a section is never forced just to
             // close it.
-            foreach (var stack in _retired.Append(_extras))
-                if (stack is not null)
+            foreach (var extras in _retired.Append(_extras))
+                if (extras is not null)
                 {
-                    if (stack.Skeleton.IsValueCreated) stack.Skeleton.Value?.Dispose();
-                    if (stack.Marks.IsValueCreated) stack.Marks.Value?.Dispose();
+                    if (extras.Skeleton.IsValueCreated) extras.Skeleton.Value?.Dispose();
+                    if (extras.Marks.IsValueCreated) extras.Marks.Value?.Dispose();
                 }
             _retired.Clear();
             _extras = null;
