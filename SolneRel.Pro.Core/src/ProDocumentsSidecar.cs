@@ -78,8 +78,8 @@ public static partial class ProDocuments
             _ = session.BuildIndexAsync();      // 続けられないならメモリ上で索引を作る
             return;
         }
-        var ct = new CancellationTokenSource();
-        var token = ct.Token;
+        var cts = new CancellationTokenSource();
+        var token = cts.Token;
         var syncCtx = System.Threading.SynchronizationContext.Current;
         void OnUi(Action a)
         {
@@ -87,7 +87,7 @@ public static partial class ProDocuments
             else syncCtx.Post(_ => a(), null);
         }
 
-        state.BuildCts = ct;
+        state.BuildCts = cts;
         state.BuildPartial = partial;
         SessionInterop.SetIndexing(session, true, partial.Fraction);
         P2Log($"resume indexing from A={partial.ScannedTo / 1e9:F2}GB");
