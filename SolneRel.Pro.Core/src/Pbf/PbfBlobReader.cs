@@ -15,12 +15,12 @@ namespace SolneRel.Pro.Core.Pbf;
 /// <summary>Sequential PbfBlob reader: yields blobs until EOF.</summary>
 internal sealed class PbfBlobReader : IDisposable
 {
-    private Stream sr;
+    private Stream _stream;
     private readonly byte[] _length;
 
     public PbfBlobReader(Stream stream)
     {
-        sr = stream;
+        _stream = stream;
         _length = new byte[4];
     }
 
@@ -31,12 +31,12 @@ internal sealed class PbfBlobReader : IDisposable
         blob = Array.Empty<byte>();
         // Fewer than 4 bytes, including a partial prefix, count as end of stream. A header or blob
         // cut short later makes ReadExactly throw instead.
-        if (sr.ReadAtLeast(_length, 4, false) < 4) return false;
+        if (_stream.ReadAtLeast(_length, 4, false) < 4) return false;
         int headerSize = ProtoReader.NetworkInt32(_length);
         if (headerSize <= 0 || headerSize > 64 * 1024 * 1024)
             throw new InvalidDataException("pbf: bad blob header size");
         var header = new byte[headerSize];
-        sr.ReadExactly(header);
+        _stream.ReadExactly(header);
 
         string type = "";
         int dataSize = 0;
@@ -61,7 +61,7 @@ internal sealed class PbfBlobReader : IDisposable
         if (dataSize <= 0 || dataSize > 64 * 1024 * 1024)
             throw new InvalidDataException("pbf: bad blob size");
         blob = new byte[dataSize];
-        sr.ReadExactly(blob);
+        _stream.ReadExactly(blob);
 
         // A missing or unknown type string gives Other, so callers can pass over those blocks.
         kind = type switch
@@ -131,6 +131,6 @@ internal sealed class PbfBlobReader : IDisposable
 
     public void Dispose()
     {
-        sr.Dispose();
+        _stream.Dispose();
     }
 }
