@@ -226,9 +226,8 @@ public static partial class ProDocuments
             {
                 // Appending resumes only when the search reads the raw file. Bytes read from a
                 // sidecar are not raw source bytes.
-                SidecarAppender? freshAppender = partial is { } pp && state.SearchSource is null
+                appender = partial is { } pp && state.SearchSource is null
                     ? SidecarAppender.Resume(pp) : null;
-                appender = freshAppender;
                 if (partial is { } tracked)
                     P2Log($"A={tracked.ScannedTo / 1e9:F2}GB canResume={tracked.CanResume} " +
                           $"searchSource={(state.SearchSource is null ? "生ファイル" : "uwvz")} appender={(appender is null ? "なし" : "あり")}");
