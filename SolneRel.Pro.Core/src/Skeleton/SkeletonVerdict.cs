@@ -8,5 +8,3 @@ public enum SkeletonVerdict : byte {
   Match = 1,
   Undecided = 2
 }
-
-public enum ExtraMode { AtCreate, Off }

@@ -1,0 +1,3 @@
+namespace SolneRel.Pro.Core.Skeleton;
+
+public enum ExtraMode { AtCreate, Off }
