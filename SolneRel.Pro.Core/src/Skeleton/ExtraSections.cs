@@ -81,9 +81,3 @@ public static class BlockMarks
         public void Dispose() { }
     }
 }
-
-public sealed partial class BlockFeed
-{
-    /// <summary>Bytes a consumer reads ahead of the block it was handed (the byte source's read-ahead window).</summary>
-    private const int Ahead = 2 * 1024 * 1024;
-}
