@@ -92,7 +92,7 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // The key comes from the block layout, so an extra section built for a different
             // layout is expected to fail TryOpen rather than map the wrong bytes.
             key = UwvzExtras.Key.Of(_sourceLength, _blockSize, _offsets);
-            var stack = new ExtraCache(stamp,
+            var extras = new ExtraCache(stamp,
                 new Lazy<SkeletonIndex>(() => SkeletonIndex.TryOpen(_path, key)!),
                 new Lazy<BlockMarks.Index>(() => BlockMarks.Index.TryOpen(_path, key)!));
 
@@ -100,8 +100,8 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // forgotten: whatever was handed out is reclaimed at Dispose, when the last
             // view has gone.
             if (_extras is not null) _retired.Add(_extras);
-            _extras = stack;
-            return stack;
+            _extras = extras;
+            return extras;
         }
     }
 
@@ -139,12 +139,12 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
 
             // The fixed 72-byte header; TryOpen checks below that the header length field equals
             // this.
-            Span<byte> head = stackalloc byte[72];
+            Span<byte> head = stackalloc byte[UwvzLayout.HeaderLength];
             if (RandomAccess.Read(handle, head, 0) != head.Length) { handle.Dispose(); return null; }
             if (!head[..4].SequenceEqual(SidecarBuilder.Magic)) { handle.Dispose(); return null; }
             // Anything but the current layout is a sign to rebuild, never to try to read
             // on faith.
-            if (BitConverter.ToInt32(head[4..]) != 5) { handle.Dispose(); return null; }
+            if (BitConverter.ToInt32(head[4..]) != UwvzLayout.Version) { handle.Dispose(); return null; }
             long sourceLen = BitConverter.ToInt64(head[8..]);
             long sourceTicks = BitConverter.ToInt64(head[16..]);
             int blockSize = BitConverter.ToInt32(head[24..]);
@@ -168,7 +168,7 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // Layout: a directory of blockCount+1 offsets follows the header, then blockCount
             // checksums. For 10 blocks and dirOffset 1000, hashOffset must be 1088 and dirEnd
             // 1168.
-            if (headerLen != 72 || dirOffset < headerLen || dirOffset > fileLen ||
+            if (headerLen != UwvzLayout.HeaderLength || dirOffset < headerLen || dirOffset > fileLen ||
                 hashOffset != dirOffset + (blockCount + 1) * 8L ||
                 dirEnd != hashOffset + blockCount * 8L ||
                 dirEnd > fileLen) { handle.Dispose(); return null; }
@@ -353,11 +353,11 @@ public sealed class CompressedByteSource : IByteSource, IAsyncDisposable
             // The current record is included alongside the retired ones; only Lazy values that
             // were actually created are disposed, so opening a section is never forced just to
             // close it.
-            foreach (var stack in _retired.Append(_extras))
-                if (stack is not null)
+            foreach (var extras in _retired.Append(_extras))
+                if (extras is not null)
                 {
-                    if (stack.Skeleton.IsValueCreated) stack.Skeleton.Value?.Dispose();
-                    if (stack.Marks.IsValueCreated) stack.Marks.Value?.Dispose();
+                    if (extras.Skeleton.IsValueCreated) extras.Skeleton.Value?.Dispose();
+                    if (extras.Marks.IsValueCreated) extras.Marks.Value?.Dispose();
                 }
             _retired.Clear();
             _extras = null;
