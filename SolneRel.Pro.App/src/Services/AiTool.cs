@@ -13,16 +13,3 @@ public enum AiTool
     Gemini,
     VsCode,
 }
-
-public enum AiToolState
-{
-    /// <summary>
-    /// As value zero, Unknown is what an unset state defaults to.
-    /// </summary>
-    Unknown,
-    Missing,
-    Available,
-    Installed,
-    HandRegistered,
-    Unreadable
-}
