@@ -72,7 +72,7 @@ public sealed class McpSetupPanel : UserControl
         _noFolderNote = noFolderNote;
 
         // The command name is shown in the intro, its tooltip and the folder tooltip.
-        var yourAnalyzer = setup.CommandName;
+        var commandName = setup.CommandName;
 
         FontSize = 14;
         var textBrush = TextBrush;
@@ -82,8 +82,8 @@ public sealed class McpSetupPanel : UserControl
         // Buttons, list rows and check boxes all use the one UI size, so the page reads as a single dialog rather than a stack of controls.
         Styles.Add(UniformStyles());
 
-        var intro = Body(T($"AI ツールに {appName} の MCP サーバー（{yourAnalyzer}）とスキルを設定します。", $"Set up {appName}'s MCP server ({yourAnalyzer}) and skill in your AI tools."));
-        ToolTip.SetTip(intro, T($"「{yourAnalyzer} を使う」スキルも入ります。どのフォルダで AI ツールを開いても使えるようになります（AI ツールを起動し直すと効きます）。", $"A skill telling the AI to use {yourAnalyzer} is added too. It works in any folder you open in the AI tool (restart the AI tool to apply)."));
+        var intro = Body(T($"AI ツールに {appName} の MCP サーバー（{commandName}）とスキルを設定します。", $"Set up {appName}'s MCP server ({commandName}) and skill in your AI tools."));
+        ToolTip.SetTip(intro, T($"「{commandName} を使う」スキルも入ります。どのフォルダで AI ツールを開いても使えるようになります（AI ツールを起動し直すと効きます）。", $"A skill telling the AI to use {commandName} is added too. It works in any folder you open in the AI tool (restart the AI tool to apply)."));
 
         // The middle column and the 6-high rows are spacers. Tools go into columns 0 and 2 and
         // rows 0, 2 and 4, which gives room for six tools in two columns.
@@ -142,7 +142,7 @@ public sealed class McpSetupPanel : UserControl
         _drop.Content = T("外す", "Remove");
         // The header and the list share one tooltip, and the caller's note is appended after the
         // translated sentence.
-        var foldersToolTip = $"{T($"{yourAnalyzer} が読んでよいフォルダ（全ツール共通・複数可）。この外のファイルは扱いません。", $"Folders {yourAnalyzer} may read (shared by all tools; several allowed). Files outside them are not used.")} {_noFolderNote}";
+        var foldersToolTip = $"{T($"{commandName} が読んでよいフォルダ（全ツール共通・複数可）。この外のファイルは扱いません。", $"Folders {commandName} may read (shared by all tools; several allowed). Files outside them are not used.")} {_noFolderNote}";
         ToolTip.SetTip(_add, T("読んでよいフォルダを足す（AI ツールで MCP を起動し直すと効きます）", "Add folders it may read (restart MCP in the AI tool to apply)"));
         ToolTip.SetTip(_drop, T("一覧で選んだフォルダを外す", "Remove the selected folders"));
         ToolTip.SetTip(_folders, foldersToolTip);
