@@ -61,7 +61,7 @@ public partial class ProMainView
         var tab = _vm?.ActiveTab;
         var pattern = (_vm?.SearchText ?? "").Trim();
         string options;
-        if (pattern.Length > 0 && CommandQueryParserIfCommand(pattern) is { } q)
+        if (pattern.Length > 0 && ParseIfCommand(pattern) is { } q)
             options = SolneRel.Pro.Core.CommandQueryParser.OptionText(q);
         else
         {
@@ -90,7 +90,7 @@ public partial class ProMainView
         window.Show(owner);
     }
 
-    private static SolneRel.Pro.Core.CommandQuery? CommandQueryParserIfCommand(string pattern)
+    private static SolneRel.Pro.Core.CommandQuery? ParseIfCommand(string pattern)
     {
         if (!SolneRel.Pro.Core.CommandQueryParser.LooksLikeCommand(pattern)) return null;
         var parsed = SolneRel.Pro.Core.CommandQueryParser.Parse(pattern, 8);

@@ -87,7 +87,7 @@ public partial class ProMainView : UserControl
             _statusSession.SearchUpdated += OnSearchUpdated;
             _statusSession.TailGrew += OnTailGrew;
             _statusSession.BookmarksChanged += OnBookmarksChanged;
-            if (_statusSession.Source is INotifyDataArrived na2) na2.DataArrived += OnDataArrived;
+            if (_statusSession.Source is INotifyDataArrived na) na.DataArrived += OnDataArrived;
         }
         // The flag marks the encoding change as coming from the tab, not the user, so it is not
         // applied back to the session.
