@@ -476,16 +476,16 @@ public sealed class LicenseService
         if (Trial is { } trial && !TrialExpired && Features.CanEdit)
         {
             // When the trial has no remaining-day count, 0 is shown.
-            int days1 = trial.RemainingDays(DateTimeOffset.UtcNow) ?? 0;
+            int days = trial.RemainingDays(DateTimeOffset.UtcNow) ?? 0;
             if (trial.ActivationId == "fixed-trial")
             {
                 return ja
-                    ? $"試験用の試用キー（残り {days1} 日・閲覧＋編集・ビルドから 2 日）"
-                    : $"Test trial key — {days1} day(s) left (view + edit, 2 days from build)";
+                    ? $"試験用の試用キー（残り {days} 日・閲覧＋編集・ビルドから 2 日）"
+                    : $"Test trial key — {days} day(s) left (view + edit, 2 days from build)";
             }
             return ja
-                ? $"7日試用（残り {days1} 日・閲覧＋編集）"
-                : $"7-day trial — {days1} day(s) left (view + edit)";
+                ? $"7日試用（残り {days} 日・閲覧＋編集）"
+                : $"7-day trial — {days} day(s) left (view + edit)";
         }
 
         if (TrialExpired && !Features.CanView)
