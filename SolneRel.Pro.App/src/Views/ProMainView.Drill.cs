@@ -23,7 +23,7 @@ public partial class ProMainView
         bool csv = _pendingCliCsv;
         string? header = _pendingCliHeader;
         var open = _pendingCliOpen;
-        string? tail = _pendingCliTally is { } key ? EditT("集計: ", "Tally: ") + key : (_pendingCliText as PipelineStage)?.Describe();
+        string? tail = _pendingCliTally is { } key ? EditT("集計: ", "Tally: ") + key : _pendingCliText?.Describe();
         var stages = command.Stages.Skip(1).Select(s => s.Stage).ToList();
         while (window.IsVisible && window.Session.IsSearching) await Task.Delay(50);
         if (!window.IsVisible) return;

@@ -625,7 +625,7 @@ public partial class ProMainView : UserControl
     {
         if (!_filterVms.TryGetValue(session, out var vm)) return;
         vm.LineLabel = _mergedMaps.TryGetValue(session, out var map)
-            ? line => map.NumberText(line, Localizer.Instance.Culture) : (Func<long, string>?)null;
+            ? line => map.NumberText(line, Localizer.Instance.Culture) : null;
     }
 
     private void OpenMergedFiles()
