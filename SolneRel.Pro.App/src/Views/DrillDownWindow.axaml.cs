@@ -19,6 +19,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using SolneRel.Localization;
+using SolneRel.Pro.Core.Investigation;
 
 namespace SolneRel.Pro.App.Views;
 
@@ -232,7 +233,7 @@ public partial class DrillDownWindow : Window
             Minimum = 1,
             Maximum = 100000000,
             Increment = 1000,
-            Value = 100000,
+            Value = RangeStage.DefaultMaxLines,
             FormatString = "0",
             VerticalAlignment = VerticalAlignment.Center
         }));

@@ -71,7 +71,7 @@ public partial class ProMainView : UserControl
                 break;
             case FileOpenAction.RefuseFull:
                 // Only a transient message is shown; no tab is opened and nothing is jumped to.
-                SetTransientStatus(L.Format("TabsFull", 8, 7));
+                SetTransientStatus(L.Format("TabsFull", 8, FileTabGroup<DocumentTabViewModel>.MaxSources));
                 break;
             case FileOpenAction.OpenNewTab:
                 await OpenSourceInTabAsync(session, map, index, main, group, jump);
