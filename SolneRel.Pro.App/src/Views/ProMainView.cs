@@ -87,7 +87,7 @@ public partial class ProMainView : UserControl
             _statusSession.SearchUpdated += OnSearchUpdated;
             _statusSession.TailGrew += OnTailGrew;
             _statusSession.BookmarksChanged += OnBookmarksChanged;
-            if (_statusSession.Source is INotifyDataArrived na2) na2.DataArrived += OnDataArrived;
+            if (_statusSession.Source is INotifyDataArrived na) na.DataArrived += OnDataArrived;
         }
         // The flag marks the encoding change as coming from the tab, not the user, so it is not
         // applied back to the session.
@@ -625,7 +625,7 @@ public partial class ProMainView : UserControl
     {
         if (!_filterVms.TryGetValue(session, out var vm)) return;
         vm.LineLabel = _mergedMaps.TryGetValue(session, out var map)
-            ? line => map.NumberText(line, Localizer.Instance.Culture) : (Func<long, string>?)null;
+            ? line => map.NumberText(line, Localizer.Instance.Culture) : null;
     }
 
     private void OpenMergedFiles()
