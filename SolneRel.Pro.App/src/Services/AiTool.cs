@@ -1,5 +1,5 @@
 /*
- * Lists the assistant targets and the integration states each one can report.
+ * Lists the assistant targets; AiToolState lists the integration states each one can report.
  */
 using System.Text.Json;
 
